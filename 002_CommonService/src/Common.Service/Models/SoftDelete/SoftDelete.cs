@@ -1,0 +1,10 @@
+namespace Common.Service.Models.SoftDelete;
+
+public class SoftDelete : ISoftDelete
+{
+    #region Prop
+
+    public bool IsDelete { get; set; }
+
+    #endregion
+}

@@ -1,0 +1,7 @@
+namespace Common.Service.Pager.Models;
+
+public enum WhereLogic
+{
+    And,
+    Or,
+}

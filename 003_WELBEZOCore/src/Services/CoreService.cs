@@ -1,0 +1,5 @@
+namespace WELBEZO.Core.Services;
+
+public partial class CoreService : ICoreService, IAsyncDisposable
+{
+}

@@ -1,0 +1,56 @@
+using WELBEZO.Core.Configuration.Memorys;
+using WELBEZO.Data.Models.Base;
+using WELBEZO.Data.Models.Data;
+
+namespace WELBEZO.Core.Services.Occupies;
+
+/// <summary>
+/// 占用类型
+/// </summary>
+public enum OccupyOperation
+{
+    /// <summary>
+    /// 进入区域
+    /// </summary>
+    EnterZone = 0,
+
+    /// <summary>
+    /// 进入节点
+    /// </summary>
+    EnterNode = 1,
+
+    /// <summary>
+    /// 离开节点
+    /// </summary>
+    LeaveNode = 2,
+
+    /// <summary>
+    /// 进入边
+    /// </summary>
+    EnterEdge = 3,
+
+    /// <summary>
+    /// 离开边
+    /// </summary>
+    LeaveEdge = 4,
+}
+
+/// <summary>
+/// 尝试仲裁占用资源请求处理委托
+/// 参数：
+/// - request: 占用请求
+/// 返回：
+/// - bool: 如果需要安排执行则返回true，否则返回false
+/// </summary>
+public delegate bool? OccupyDecisionHandler(OccupyRequest request);
+
+/// <summary>
+/// 占用资源的请求
+/// </summary>
+/// <param name="occupyType">占用类型</param>
+/// <param name="car">车辆对象</param>
+/// <param name="zone">分区对象</param>
+/// <param name="node">节点对象</param>
+/// <param name="edge">边对象</param>
+/// <param name="sections">路径段列表</param>
+public readonly record struct OccupyRequest(OccupyOperation occupyType, Car car, Zone? zone = null, Node? node = null, Edge? edge = null, IReadOnlyList<Section>? sections = null);

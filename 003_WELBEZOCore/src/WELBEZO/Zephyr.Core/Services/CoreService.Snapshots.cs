@@ -1,0 +1,56 @@
+using WELBEZO.Core.Extensions;
+using WELBEZO.Core.Helpers;
+using WELBEZO.Core.Services;
+using WELBEZO.Core.Services.Cars;
+using WELBEZO.Core.Services.Data;
+using WELBEZO.Core.Services.Flows;
+using WELBEZO.Core.Services.Occupies;
+using WELBEZO.Core.Services.Routes;
+using WELBEZO.Core.Services.Traffics;
+using WELBEZO.Data.Models;
+using WELBEZO.Data.Models.Base;
+using WELBEZO.Data.Models.Data;
+using WELBEZO.Data.Models.Flow;
+using WELBEZO.Data.Models.Instant;
+namespace WELBEZO.Core.Services;
+
+public partial class CoreService
+{
+    private CarDataService CarData => CarService.CarDataService;
+    private CarFlowService CarFlows => CarService.CarFlowService;
+    private CarInstantService CarInstant => CarService.CarInstantService;
+    private CarEventService CarEvents => CarService.CarEventService;
+    private FlowTaskInstanceService FlowTasks => FlowService.FlowTaskInstanceService;
+    private RoutePlanService RoutePlans => RouteService.RoutePlanService;
+    private OccupyControlService OccupyControl => OccupyService.OccupyControlService;
+    private TrafficAvoidService TrafficAvoid => TrafficService.TrafficAvoidService;
+    private DataAccessService Access => DataService.DataAccessService;
+    private DataReadSnapshot Snapshot => DataService.GetReadSnapshotNoLock();
+    public IReadOnlyList<Map> MapList => Snapshot.Maps;
+    public IReadOnlyDictionary<string, Map> MapDict => Snapshot.MapById;
+    public IReadOnlyList<Zone> ZoneList => Snapshot.Zones;
+    public IReadOnlyList<Node> NodeList => Snapshot.Nodes;
+    public IReadOnlyList<Edge> EdgeList => Snapshot.Edges;
+    public IReadOnlyList<Car> CarAllList => Snapshot.Cars;
+    public IReadOnlyList<Car> CarList => Snapshot.EnabledCars;
+    public IReadOnlyList<Standby> StandbyList => Snapshot.Standbys;
+    public IReadOnlyList<Charge> ChargeList => Snapshot.Charges;
+    public IReadOnlyList<Avoid> AvoidList => Snapshot.Avoids;
+    public IReadOnlyList<TaskTemplate> TaskTemplateList => Snapshot.TaskTemplates;
+    public IReadOnlyList<CarInstantAction> CarInstantActionList => Snapshot.CarInstantActions;
+    public IReadOnlyList<TaskInstance> TaskInstanceList => Snapshot.TaskInstances;
+    public IReadOnlyList<CarTraffic> CarTrafficList => Snapshot.CarTraffics;
+    public long DataVersion => Snapshot.Version;
+    public IReadOnlyDictionary<string, Zone> ZoneDict => Snapshot.ZoneById;
+    public IReadOnlyDictionary<string, Node> NodeDict => Snapshot.NodeById;
+    public IReadOnlyDictionary<string, Edge> EdgeDict => Snapshot.EdgeById;
+    public IReadOnlyDictionary<string, Car> CarDict => Snapshot.CarById;
+    public IReadOnlyDictionary<string, Standby> StandbyDict => Snapshot.StandbyById;
+    public IReadOnlyDictionary<string, Charge> ChargeDict => Snapshot.ChargeById;
+    public IReadOnlyDictionary<string, Avoid> AvoidDict => Snapshot.AvoidById;
+    public IReadOnlyDictionary<string, IReadOnlyList<Edge>> EdgeOutDict => Snapshot.EdgeOutByNodeId;
+    public IReadOnlyList<Diary> CarDiaryList => Snapshot.CarDiaries;
+    public IReadOnlyList<Alarm> CarAlarmList => Snapshot.CarAlarms;
+    public IReadOnlyList<TaskInstance> DistributeTaskInstanceList => Snapshot.DistributeTaskInstances;
+    public IReadOnlyList<CarTraffic> NotFinishCarTrafficList => Snapshot.ActiveCarTraffics;
+}

@@ -1,0 +1,21 @@
+using Common.NETCore.Extensions;
+using Common.NETCore.Helpers;
+using Common.NETCore.Json;
+using System.Text.Json;
+using WELBEZO.Core.Services;
+using WELBEZO.Boot.Services.Cars.Interfaces;
+using WELBEZO.Data.Models.Data;
+using WELBEZO.Data.Services.Data.Interfaces;
+using WELBEZO.Data.Services.Record.Interfaces;
+using WELBEZO.Data.Services.Instant.Interfaces;
+using Common.NETCore.Xml;
+using Common.NETCore.Mapping;
+using WELBEZO.Data.Models.Traffic;
+using WELBEZO.Data.Models.Instant;
+using WELBEZO.Data.Models.Flow;
+using WELBEZO.Data.Dtos.Instant;
+using WELBEZO.Core.Extensions;
+using WELBEZO.Boot.Services.Traffics;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace WELBEZO.Boot.Services.Cars;

@@ -1,0 +1,20 @@
+using Common.Frame.Dtos.Frame;
+using Common.Frame.Infrastructure.Web;
+using Common.Frame.Services.Trace.Interfaces;
+using Common.Frame.Utilities.Enums;
+using Common.NETCore.Extensions;
+using Common.NETCore.Helpers;
+using Common.NETCore.Mapping;
+using WELBEZO.Data.Dtos.Instant;
+using WELBEZO.Boot.Services.Cars.Interfaces;
+using WELBEZO.Boot.Services.Traffics;
+using WELBEZO.Core;
+using WELBEZO.Core.Services;
+using WELBEZO.Data.Models.Data;
+using WELBEZO.Data.Models.Instant;
+using WELBEZO.Data.Services.Data.Interfaces;
+using WELBEZO.Data.Services.Instant.Interfaces;
+using WELBEZO.Data.Services.Record.Interfaces;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace WELBEZO.Boot.Services.Cars;

@@ -1,0 +1,26 @@
+namespace WELBEZO.Boot.Services.Data.Stores;
+
+internal readonly record struct DataStoreHealthSnapshot(
+    bool IsRunning,
+    bool IsRecovering,
+    bool IsRecoverStoreDirty,
+    int BatchQueueCapacity,
+    int RecoverCompactThreshold,
+    int RecoverReplayBatchSize,
+    int HealthPendingWarningCount,
+    int HealthRecoverWarningCount,
+    int HealthPendingAgeMilliseconds,
+    long LastAcceptedSequence,
+    long LastFlushedSequence,
+    long PendingBatchCount,
+    long OldestPendingAgeMilliseconds,
+    int RecoverBatchCount,
+    int RecoverQueueCapacity,
+    long RecoverBytes,
+    long RecoverByteLimit,
+    long JournalBytes,
+    int RecoverJournalEntryCount,
+    int RecoverDeletedEntryCount,
+    int RecoverQuarantinedBatchCount,
+    long QueueSaturationCount,
+    bool IsHealthWarningActive);

@@ -1,0 +1,1 @@
+namespace WELBEZO.Boot.Services.Traffics;

@@ -1,0 +1,25 @@
+using Common.Service.Dtos;
+
+namespace WELBEZO.Data.Dtos.Flow
+{
+    /// <summary>
+    /// 任务模板-参数
+    /// </summary>
+    public class TaskTemplateParameterDto : AuditDto
+    {
+        /// <summary>
+        /// 动作编码
+        /// </summary>
+        public required string ActionId { get; set; }
+
+        /// <summary>
+        /// 参数键
+        /// </summary>
+        public required string Key { get; set; }
+
+        /// <summary>
+        /// 参数值
+        /// </summary>
+        public string Value { get; set; }
+    }
+}

@@ -1,0 +1,25 @@
+namespace WELBEZO.Data.Consts.Data;
+
+/// <summary>
+/// 待命常量.
+/// </summary>
+public class StandbyConst
+{
+    public class State
+    {
+        /// <summary>
+        /// 空.
+        /// </summary>
+        public const string None = "None";
+
+        /// <summary>
+        /// 正常.
+        /// </summary>
+        public const string Normal = "Normal";
+
+        /// <summary>
+        /// 异常.
+        /// </summary>
+        public const string Anomaly = "Anomaly";
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using Common.Service.Entities;
+using WELBEZO.Data.Entities.Base;
+
+namespace WELBEZO.Data.Entities.Data;
+
+public class CarEdgeEntity : AuditEntity
+{
+    public required string CarId { get; set; }
+    public required string EdgeId { get; set; }
+    public required string CarCode { get; set; }
+    public required string EdgeCode { get; set; }
+    public string Type { get; set; }
+    public double Process { get; set; }
+
+    public virtual CarEntity Car { get; set; }
+    public virtual EdgeEntity Edge { get; set; }
+}
