@@ -34,6 +34,15 @@ public partial class AuditService<Context, Entity, Dto> : BaseService<Context, E
     }
 
     /// <summary>
+    /// 构造函数 (使用全局映射器)
+    /// </summary>
+    /// <param name="repository"></param>
+    /// <param name="validator"></param>
+    public AuditService(IRepository<Context, Entity> repository, IValidator<Dto> validator) : base(repository, validator)
+    {
+    }
+
+    /// <summary>
     /// 新增或修改
     /// </summary>
     /// <param name="keyValue"></param>

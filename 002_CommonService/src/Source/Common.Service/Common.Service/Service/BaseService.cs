@@ -50,6 +50,13 @@ public class BaseService<Context, Entity, Dto> : IBaseService<Context, Entity, D
     }
 
     /// <summary>
+    /// 构造函数 (使用全局映射器) / constructor using the application's global mapper
+    /// </summary>
+    /// <param name="repository"></param>
+    /// <param name="validator"></param>
+    public BaseService(IRepository<Context, Entity> repository, IValidator<Dto> validator) : this(repository, Common.Mapping.Mapper.Instance, validator) { }
+
+    /// <summary>
     /// 操作类
     /// </summary>
     public IRepository<Context, Entity> Repository { get; }
@@ -57,7 +64,9 @@ public class BaseService<Context, Entity, Dto> : IBaseService<Context, Entity, D
     /// <summary>
     /// AutoMapper对象映射接口
     /// </summary>
-    public IMapper Mapper { get; }
+    private IMapper Mapper { get; }
+
+    IMapper IBaseService<Context, Entity, Dto>.Mapper => Mapper;
 
     /// <summary>
     /// 实体验证器
@@ -640,14 +649,35 @@ public class BaseService<Context, Entity, Dto> : IBaseService<Context, Entity, D
         return rows;
     }
 
+    /// <summary>
+    /// 删除
+    /// </summary>
+    /// <param name="keyValues"></param>
+    /// <returns></returns>
+    public virtual int Delete(List<string> keyValues) => Delete(e => keyValues.Contains(e.Id));
+
+    /// <summary>
+    /// 异步 - 删除
+    /// </summary>
+    /// <param name="keyValues"></param>
+    /// <returns></returns>
+    public virtual Task<int> DeleteAsync(List<string> keyValues) => DeleteAsync(e => keyValues.Contains(e.Id));
+
     #region 内部方法
+
+    /// <summary>
+    /// 可删除的实体查询
+    /// </summary>
+    /// <param name="whereExpressionDto"></param>
+    /// <returns></returns>
+    protected IQueryable<Entity> Deletable(Expression<Func<Dto, bool>> whereExpressionDto) => Repository.DbContext.Set<Entity>().Where(MapperHelper.Map<Expression<Func<Entity, bool>>>(whereExpressionDto));
 
     /// <summary>
     /// 实体验证
     /// </summary>
     /// <param name="dto"></param>
     /// <param name="ruleSet"></param>
-    private void ValidateDto(Dto dto, string ruleSet)
+    protected void ValidateDto(Dto dto, string ruleSet)
     {
         var validateResult = Validator.Validate(dto, options =>
         {
@@ -663,7 +693,7 @@ public class BaseService<Context, Entity, Dto> : IBaseService<Context, Entity, D
     /// <param name="ruleSet"></param>
     /// <param name="cancellationToken"></param>
     /// <returns></returns>
-    private Task ValidateDtoAsync(Dto dto, string ruleSet, CancellationToken cancellationToken = default)
+    protected Task ValidateDtoAsync(Dto dto, string ruleSet, CancellationToken cancellationToken = default)
     {
         var validateResult = Validator.ValidateAsync(dto, options =>
         {
@@ -679,7 +709,7 @@ public class BaseService<Context, Entity, Dto> : IBaseService<Context, Entity, D
     /// </summary>
     /// <param name="dtos"></param>
     /// <param name="ruleSet"></param>
-    private void ValidateDtos(IEnumerable<Dto> dtos, string ruleSet)
+    protected void ValidateDtos(IEnumerable<Dto> dtos, string ruleSet)
     {
         foreach (var dto in dtos) ValidateDto(dto, ruleSet);
     }
@@ -690,7 +720,7 @@ public class BaseService<Context, Entity, Dto> : IBaseService<Context, Entity, D
     /// <param name="dtos"></param>
     /// <param name="ruleSet"></param>
     /// <param name="cancellationToken"></param>
-    private async Task ValidateDtosAsync(IEnumerable<Dto> dtos, string ruleSet, CancellationToken cancellationToken = default)
+    protected async Task ValidateDtosAsync(IEnumerable<Dto> dtos, string ruleSet, CancellationToken cancellationToken = default)
     {
         foreach (var dto in dtos) await ValidateDtoAsync(dto, ruleSet, cancellationToken).ConfigureAwait(false);
     }
