@@ -18,8 +18,8 @@ public static class Mapper
 {
     #region Field
 
-    /// <summary>类型对之间可复制的属性 / the copy delegates per (source, destination) type pair</summary>
-    private static readonly ConcurrentDictionary<(Type, Type), Action<object, object>> CopyActions = new();
+    /// <summary>类型对之间可复制的属性 / the copy delegates per (source, destination) type pair and values-only flag</summary>
+    private static readonly ConcurrentDictionary<(Type, Type, bool), Action<object, object>> CopyActions = new();
 
     #endregion
 
@@ -55,7 +55,9 @@ public static class Mapper
 
     /// <summary>
     /// 浅复制同名属性到新对象 / shallow copy of the same-named public properties whose types fit into a new <typeparamref name="TDestination"/>
-    /// (无需无参构造 / no parameterless constructor needed).
+    /// (无需无参构造 / no parameterless constructor needed). 只复制值（值类型、字符串、数组），导航与集合保持新对象构造时的值 /
+    /// only values are copied (value types, strings, arrays); navigations and collections keep what the new object was constructed with
+    /// (callers such as the core's SnapshotHelper.CopyTask fill the copied collections themselves).
     /// </summary>
     public static TDestination CopyValues<TSource, TDestination>(this TSource source)
     {
@@ -65,7 +67,7 @@ public static class Mapper
         var destination = destinationType.GetConstructor(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes) is null
             ? RuntimeHelpers.GetUninitializedObject(destinationType)
             : Activator.CreateInstance(destinationType, true)!;
-        GetCopyAction(source.GetType(), destinationType)(source, destination);
+        GetCopyAction(source.GetType(), destinationType, true)(source, destination);
         return (TDestination)destination;
     }
 
@@ -129,11 +131,11 @@ public static class Mapper
                target.PropertyType.IsAssignableFrom(source.PropertyType);
     }
 
-    private static Action<object, object> GetCopyAction(Type sourceType, Type destinationType)
+    private static Action<object, object> GetCopyAction(Type sourceType, Type destinationType, bool valuesOnly = false)
     {
-        return CopyActions.GetOrAdd((sourceType, destinationType), static key =>
+        return CopyActions.GetOrAdd((sourceType, destinationType, valuesOnly), static key =>
         {
-            var (sourceType, destinationType) = key;
+            var (sourceType, destinationType, valuesOnly) = key;
             var source = Expression.Parameter(typeof(object), "source");
             var destination = Expression.Parameter(typeof(object), "destination");
             var typedSource = Expression.Variable(sourceType, "typedSource");
@@ -148,6 +150,7 @@ public static class Mapper
             {
                 var targetProperty = destinationType.GetProperty(sourceProperty.Name, BindingFlags.Public | BindingFlags.Instance);
                 if (targetProperty is null || !IsCopyable(sourceProperty, targetProperty)) continue;
+                if (valuesOnly && !(sourceProperty.PropertyType.IsValueType || sourceProperty.PropertyType == typeof(string) || sourceProperty.PropertyType.IsArray)) continue;
 
                 body.Add(Expression.Assign(
                     Expression.Property(typedDestination, targetProperty),

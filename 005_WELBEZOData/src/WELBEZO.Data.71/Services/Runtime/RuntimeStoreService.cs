@@ -60,7 +60,9 @@ public sealed partial class RuntimeStoreService(FrameContext frameContext, ICarS
     internal static async Task<HashSet<string>> GetDeletedRootsAsync<TEntity>(DbContext context, IEnumerable<string> ids, CancellationToken token)
     {
         string type = typeof(TEntity) == typeof(Entities.Flow.TaskInstanceEntity) ? "T" : "I";
-        return await context.Set<DeletionJournalEntity>().Where(item => item.EntityType == type).Where(item => ids.Contains(item.Key)).Select(static item => item.Key).ToHashSetAsync(token).ConfigureAwait(false);
+        string[] keys = [.. ids.Select(RootDeleteKey<TEntity>)];
+        HashSet<string> found = await context.Set<DeletionJournalEntity>().Where(item => item.EntityType == type).Where(item => keys.Contains(item.Key)).Select(static item => item.Key).ToHashSetAsync(token).ConfigureAwait(false);
+        return [.. ids.Where(id => found.Contains(RootDeleteKey<TEntity>(id)))];
     }
 
     /// <summary>
@@ -81,12 +83,11 @@ public sealed partial class RuntimeStoreService(FrameContext frameContext, ICarS
             return 0;
         }
         string type = typeof(TEntity) == typeof(Entities.Flow.TaskInstanceEntity) ? "T" : "I";
-        string[] keys = [.. rows.Select(RootDeleteKey<TEntity>)];
-        HashSet<string> existing = await GetDeletedRootsAsync<TEntity>(context, keys, token).ConfigureAwait(false);
+        HashSet<string> existing = await GetDeletedRootsAsync<TEntity>(context, rows, token).ConfigureAwait(false);
         foreach (string row in rows)
         {
             string key = RootDeleteKey<TEntity>(row);
-            if (!existing.Contains(key))
+            if (!existing.Contains(row))
             {
                 _ = await context.Set<DeletionJournalEntity>().InsertOnDeduplicateAsync([DeletionJournalEntity.Create(key, type)], upsert: false, cancellationToken: token).ConfigureAwait(false);
             }
@@ -142,27 +143,9 @@ public sealed partial class RuntimeStoreService(FrameContext frameContext, ICarS
             timeout.CancelAfter(TimeSpan.FromSeconds(60));
         }
         CancellationToken token = timeout.Token;
-        var graph = await new RuntimeWriteStrategy(_frameContext).RunAsync(async token =>
-        {
-            List<Entities.Base.ZoneEntity> zones = await _frameContext.Set<Entities.Base.ZoneEntity>().AsNoTracking().OrderBy(static item => item.Id).ToListAsync(token).ConfigureAwait(false);
-            List<Entities.Base.NodeEntity> nodes = await _frameContext.Set<Entities.Base.NodeEntity>().AsNoTracking().OrderBy(static item => item.Id).ToListAsync(token).ConfigureAwait(false);
-            List<Entities.Base.EdgeEntity> edges = await _frameContext.Set<Entities.Base.EdgeEntity>().AsNoTracking().OrderBy(static item => item.Id).ToListAsync(token).ConfigureAwait(false);
-            List<Entities.Data.CarEntity> cars = await _frameContext.Set<Entities.Data.CarEntity>().AsNoTracking().OrderBy(item => item.Id).ToListAsync(token).ConfigureAwait(false);
-            List<Entities.Data.StandbyEntity> standbys = await _frameContext.Set<Entities.Data.StandbyEntity>().AsNoTracking().OrderBy(static item => item.Id).ToListAsync(token).ConfigureAwait(false);
-            List<Entities.Data.ChargeEntity> charges = await _frameContext.Set<Entities.Data.ChargeEntity>().AsNoTracking().OrderBy(static item => item.Id).ToListAsync(token).ConfigureAwait(false);
-            List<Entities.Data.AvoidEntity> avoids = await _frameContext.Set<Entities.Data.AvoidEntity>().AsNoTracking().OrderBy(item => item.Id).ToListAsync(token).ConfigureAwait(false);
-            List<Entities.Flow.TaskTemplateEntity> taskTemplates = await _frameContext.Set<Entities.Flow.TaskTemplateEntity>().AsNoTracking().OrderBy(item => item.Id).ToListAsync(token).ConfigureAwait(false);
-            List<Entities.Instant.CarInstantActionEntity> instantActions = await _frameContext.Set<Entities.Instant.CarInstantActionEntity>().AsNoTracking().OrderBy(item => item.Id).ToListAsync(token).ConfigureAwait(false);
-            List<Entities.Flow.TaskInstanceEntity> taskInstances = await _frameContext.Set<Entities.Flow.TaskInstanceEntity>().AsNoTracking().OrderBy(item => item.Id).ToListAsync(token).ConfigureAwait(false);
-            List<Entities.Flow.TaskInstanceProcessEntity> taskInstanceProcesses = await _frameContext.Set<Entities.Flow.TaskInstanceProcessEntity>().AsNoTracking().OrderBy(item => item.Id).ToListAsync(token).ConfigureAwait(false);
-            List<Entities.Flow.TaskInstanceActionEntity> taskInstanceActions = await _frameContext.Set<Entities.Flow.TaskInstanceActionEntity>().AsNoTracking().OrderBy(item => item.Id).ToListAsync(token).ConfigureAwait(false);
-            List<Entities.Flow.TaskInstanceParameterEntity> taskInstanceParameters = await _frameContext.Set<Entities.Flow.TaskInstanceParameterEntity>().AsNoTracking().OrderBy(item => item.Id).ToListAsync(token).ConfigureAwait(false);
-            List<Entities.Data.CarTrafficEntity> carTraffics = await _frameContext.Set<Entities.Data.CarTrafficEntity>().AsNoTracking().OrderBy(item => item.Id).ToListAsync(token).ConfigureAwait(false);
-            List<Entities.Base.MapEntity> maps = await _frameContext.Set<Entities.Base.MapEntity>().AsNoTracking().OrderBy(item => item.Id).ToListAsync(token).ConfigureAwait(false);
-            return (zones, nodes, edges, cars, standbys, charges, avoids, (taskTemplates, instantActions, (taskInstances, taskInstanceProcesses, taskInstanceActions, taskInstanceParameters), carTraffics, maps));
-        }, token).ConfigureAwait(false);
+        var graph = await new RuntimeWriteStrategy(_frameContext).RunAsync(LoadFleetDataAsync, token).ConfigureAwait(false);
         token.ThrowIfCancellationRequested();
-        return new(graph.Item1.Map<List<Models.Base.Zone>>(options: ConfigureMapper), graph.Item2.Map<List<Models.Base.Node>>(options: ConfigureMapper), graph.Item3.Map<List<Models.Base.Edge>>(options: options => options.OverwriteNulls()), graph.Item4.Map<List<Models.Data.Car>>(options: options => options.OverwriteNulls()), graph.Item5.Map<List<Models.Data.Standby>>(options: options => options.OverwriteNulls()), graph.Item6.Map<List<Models.Data.Charge>>(options: options => options.OverwriteNulls()), graph.Item7.Map<List<Models.Data.Avoid>>(options: options => options.OverwriteNulls()), graph.Rest.Item1.Map<List<Models.Flow.TaskTemplate>>(options: options => options.OverwriteNulls()), graph.Rest.Item2.Map<List<Models.Instant.CarInstantAction>>(options: options => options.OverwriteNulls()), BuildTaskInstances(graph.Rest.Item3), graph.Rest.Item4.Map<List<Models.Data.CarTraffic>>(options: options => options.OverwriteNulls()), graph.Rest.Item5.Map<List<Models.Base.Map>>(options: options => options.OverwriteNulls()));
+        return new(graph.Item1.Map<List<Models.Base.Zone>>(options: ConfigureMapper), graph.Item2.Map<List<Models.Base.Node>>(options: ConfigureMapper), graph.Item3.Map<List<Models.Base.Edge>>(options: options => options.OverwriteNulls()), graph.Item4.Map<List<Models.Data.Car>>(options: options => options.OverwriteNulls()), graph.Item5.Map<List<Models.Data.Standby>>(options: options => options.OverwriteNulls()), graph.Item6.Map<List<Models.Data.Charge>>(options: options => options.OverwriteNulls()), graph.Item7.Map<List<Models.Data.Avoid>>(options: options => options.OverwriteNulls()), graph.Item8.Item1.Map<List<Models.Flow.TaskTemplate>>(options: options => options.OverwriteNulls()), graph.Item8.Item2.Map<List<Models.Instant.CarInstantAction>>(options: options => options.OverwriteNulls()), BuildTaskInstances(graph.Item8.Item3), graph.Item8.Item4.Map<List<Models.Data.CarTraffic>>(options: options => options.OverwriteNulls()), graph.Item8.Item5.Map<List<Models.Base.Map>>(options: options => options.OverwriteNulls()));
     }
 
     /// <summary>
@@ -174,7 +157,7 @@ public sealed partial class RuntimeStoreService(FrameContext frameContext, ICarS
     /// <param name="value">状态值</param>
     /// <param name="cancellationToken">取消令牌</param>
     /// <returns>命中标识和影响行数</returns>
-    public async Task<(List<string> keys, int changed)> SetResourceStateAsync(ResourceKind kind, bool lockState, List<string> keyValues, bool value, CancellationToken cancellationToken = default)
+    public async Task<(List<string> Ids, int Count)> SetResourceStateAsync(ResourceKind kind, bool lockState, List<string> keyValues, bool value, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(keyValues);
         cancellationToken.ThrowIfCancellationRequested();
@@ -221,7 +204,7 @@ public sealed partial class RuntimeStoreService(FrameContext frameContext, ICarS
         {
             return ([], 0);
         }
-        int changed = lockState ? await _frameContext.Set<TEntity>().Where(item => found.Contains(item.Id)).ExecuteUpdateAsync(setters => setters.SetProperty(item => item.IsLocked, value).SetProperty(item => item.Version, item => item.Version + 1), token).ConfigureAwait(false) : await _frameContext.Set<TEntity>().Where(item => found.Contains(item.Id)).ExecuteUpdateAsync(setters => setters.SetProperty(item => item.IsDisabled, value).SetProperty(item => item.Version, item => item.Version + 1), token).ConfigureAwait(false);
+        int changed = lockState ? await _frameContext.Set<TEntity>().Where(item => found.Contains(item.Id)).ExecuteUpdateAsync(setters => setters.SetProperty(item => EF.Property<bool>(item, "IsLock"), value).SetProperty(item => item.UpdateAt, Common.NETCore.Timing.Clock.Now), token).ConfigureAwait(false) : await _frameContext.Set<TEntity>().Where(item => found.Contains(item.Id)).ExecuteUpdateAsync(setters => setters.SetProperty(item => item.IsEnable, value).SetProperty(item => item.UpdateAt, Common.NETCore.Timing.Clock.Now), token).ConfigureAwait(false);
         return (found, changed);
     }
 
@@ -291,7 +274,7 @@ public sealed partial class RuntimeStoreService(FrameContext frameContext, ICarS
     /// <param name="token">取消令牌</param>
     /// <param name="prepare">写入前准备，返回 false 时跳过写入</param>
     /// <returns>写入行数</returns>
-    internal static async Task<int> WriteAsync(DbContext context, Func<CancellationToken, Task<int>> write, CancellationToken token, Func<bool>? prepare = null)
+    internal static async Task<int> WriteAsync(DbContext context, Func<CancellationToken, Task<int>> write, CancellationToken token = default, Func<bool>? prepare = null)
     {
         token.ThrowIfCancellationRequested();
         if (context.Database.CurrentTransaction is not null)
@@ -350,13 +333,13 @@ public sealed partial class RuntimeStoreService(FrameContext frameContext, ICarS
     /// <param name="token">取消令牌</param>
     internal static async Task CheckScopeAsync<TEntity>(DbContext context, Expression<Func<TEntity, string>> parent, IReadOnlySet<string> scope, List<TEntity> entities, CancellationToken token) where TEntity : AuditEntity
     {
-        string[] ids = [.. entities.Where(item => !item.IsNew).Select(item => item.Id).Distinct()];
+        string[] ids = [.. entities.Select(item => item.Id).Distinct()];
         if (ids.Length == 0)
         {
             return;
         }
         List<string> parents = await context.Set<TEntity>().Where(item => ids.Contains(item.Id)).Select(parent).ToListAsync(token).ConfigureAwait(false);
-        if (parents.Count != ids.Length || !parents.All(scope.Contains))
+        if (!parents.All(scope.Contains))
         {
             throw new InvalidOperationException($"{typeof(TEntity).Name}不能跨父级修改。");
         }
@@ -372,7 +355,7 @@ public sealed partial class RuntimeStoreService(FrameContext frameContext, ICarS
     /// <returns>删除行数</returns>
     internal static Task<int> DeleteMissingAsync<TEntity>(IQueryable<TEntity> scope, List<TEntity> entities, CancellationToken token) where TEntity : AuditEntity
     {
-        string[] keepIds = [.. entities.Where(static item => !item.IsNew).Select(static item => item.Id).Distinct()];
+        string[] keepIds = [.. entities.Select(static item => item.Id).Distinct()];
         return (keepIds.Length == 0 ? scope : scope.Where(item => !keepIds.Contains(item.Id))).DeleteFromQueryAsync(token);
     }
 
@@ -388,9 +371,7 @@ public sealed partial class RuntimeStoreService(FrameContext frameContext, ICarS
     internal static Task<int> DeleteChildrenAsync<TEntity>(DbContext context, IQueryable<TEntity> query, Expression<Func<TEntity, string>> parent, bool instant = false) where TEntity : AuditEntity => WriteAsync(context, async token =>
     {
         string[] ids = [.. await query.Select(parent).Distinct().ToArrayAsync(token).ConfigureAwait(false)];
-        return ids.Length == 0 ? 0 : instant
-            ? await context.Set<Entities.Instant.CarInstantActionItemEntity>().Where(item => ids.Contains(item.InstantActionId)).DeleteFromQueryAsync(token).ConfigureAwait(false) + await context.Set<Entities.Instant.CarInstantActionParameterEntity>().Where(item => ids.Contains(item.InstantActionId)).DeleteFromQueryAsync(token).ConfigureAwait(false)
-            : await query.DeleteFromQueryAsync(token).ConfigureAwait(false);
+        return ids.Length == 0 ? 0 : await query.DeleteFromQueryAsync(token).ConfigureAwait(false);
     }, CancellationToken.None);
 
     #endregion

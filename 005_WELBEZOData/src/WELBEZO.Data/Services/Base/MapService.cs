@@ -11,6 +11,9 @@ using Common.Service.Service;
 using Microsoft.EntityFrameworkCore;
 using Common.EntityFramework.Extensions;
 using System.Linq.Expressions;
+using Common.NETCore.Timing;
+using Common.Service.Entities;
+using EFCore.BulkExtensions;
 
 namespace WELBEZO.Data.Services.Base
 {
@@ -152,47 +155,55 @@ namespace WELBEZO.Data.Services.Base
             List<ZoneNodeEntity> zoneNodeEntities = Mapper.Map<List<ZoneNodeEntity>>(zoneNodeDtos);
             List<ZoneExtendEntity> zoneExtendEntities = Mapper.Map<List<ZoneExtendEntity>>(zoneExtendDtos);
 
-            return Repository.CommitOrRollback(() =>
+            mapEntity.Id ??= Guid.CreateVersion7().ToString();
+            mapExtendEntities.ForEach(e => e.MapId = mapEntity.Id);
+            int affected = 0;
+            Repository.CommitOrRollback(() =>
             {
-                SyncCollection(nodeEntities, SyncAsync(mapEntity, e => e.Nodes, nodeEntities));
-                SyncCollection(edgeEntities, SyncAsync(mapEntity, e => e.Edges, edgeEntities));
-                SyncCollection(zoneEntities, SyncAsync(mapEntity, e => e.Zones, zoneEntities));
+                FrameContext db = Repository.DbContext;
+                // 先删除输入中已不存在的记录，子表在前 / first delete the rows missing from the input, children first
+                affected += DeleteMissing(db.Set<ZoneExtendEntity>(), zoneExtendEntities) + DeleteMissing(db.Set<ZoneNodeEntity>(), zoneNodeEntities) + DeleteMissing(db.Set<ZoneEntity>(), zoneEntities);
+                affected += DeleteMissing(db.Set<EdgeExtendEntity>(), edgeExtendEntities) + DeleteMissing(db.Set<EdgeActionParameterEntity>(), edgeActionParamEntities) + DeleteMissing(db.Set<EdgeActionEntity>(), edgeActionEntities);
+                affected += DeleteMissing(db.Set<ControlPointEntity>(), controlPointEntities) + DeleteMissing(db.Set<TrajectoryEntity>(), trajectoryEntities) + DeleteMissing(db.Set<EdgeEntity>(), edgeEntities);
+                affected += DeleteMissing(db.Set<NodeExtendEntity>(), nodeExtendEntities) + DeleteMissing(db.Set<NodeActionParameterEntity>(), nodeActionParamEntities) + DeleteMissing(db.Set<NodeActionEntity>(), nodeActionEntities);
+                affected += DeleteMissing(db.Set<NodePositionEntity>(), nodePositionEntities) + DeleteMissing(db.Set<NodeEntity>(), nodeEntities) + DeleteMissing(db.Set<MapExtendEntity>().Where(e => e.MapId == mapEntity.Id), mapExtendEntities);
 
-                SyncCollection(mapEntity.MapExtends, SyncReferenceAsync(mapExtendEntities, e => e.Map, m => mapEntity));
-                SyncCollection(mapExtendEntities, SyncAsync(mapEntity, e => e.MapExtends, mapExtendEntities));
-                SyncCollection(nodeExtendEntities, SyncAsync(mapEntity, e => e.NodeExtends, nodeExtendEntities));
-
-                Dictionary<string, NodeEntity> nodesById = nodeEntities.ToDictionary(node => node.Id, StringComparer.Ordinal);
-                SyncCollection(nodeActionEntities, SyncCollectionAsync(nodeEntities, e => e.ActionName, nodeActionEntities, e => e.Node.Id, nodesById));
-                SyncCollection(nodeActionParamEntities, SyncCollectionAsync(nodeActionEntities, e => e.ParameterName, nodeActionParamEntities, e => e.NodeAction.Id));
-                SyncCollection(nodeExtendEntities, SyncCollectionAsync(nodeEntities, e => e.ExtendName, nodeExtendEntities, e => e.Node.Id));
-
-                Dictionary<string, EdgeEntity> edgesById = edgeEntities.ToDictionary(edge => edge.Id, StringComparer.Ordinal);
-                for (int i = 0; i < edgeEntities.Count; i++)
-                {
-                    EdgeEntity edge = edgeEntities[i];
-                    edge.StartNode = nodesById[edgeDtos[i].StartNodeId];
-                    edge.EndNode = nodesById[edgeDtos[i].EndNodeId];
-                }
-
-                SyncCollection(trajectoryEntities, SyncCollectionAsync(edgeEntities, e => e.Trajectory, trajectoryEntities, e => e.Edge.Id, edgesById));
-                SyncCollection(controlPointEntities, SyncCollectionAsync(trajectoryEntities, e => e.ControlPointMinPercent, controlPointEntities, e => e.Trajectory.Id));
-                SyncCollection(edgeActionEntities, SyncCollectionAsync(edgeEntities, e => e.ActionName, edgeActionEntities, e => e.Edge.Id, edgesById));
-                SyncCollection(edgeActionParamEntities, SyncCollectionAsync(edgeActionEntities, e => e.ParameterName, edgeActionParamEntities, e => e.EdgeAction.Id));
-                SyncCollection(edgeExtendEntities, SyncCollectionAsync(edgeEntities, e => e.ExtendName, edgeExtendEntities, e => e.Edge.Id, edgesById));
-
-                Dictionary<string, ZoneEntity> zonesById = zoneEntities.ToDictionary(zone => zone.Id, StringComparer.Ordinal);
-                for (int i = 0; i < zoneNodeEntities.Count; i++)
-                {
-                    zoneNodeEntities[i].Zone = zonesById[zoneNodeDtos[i].ZoneId];
-                    zoneNodeEntities[i].Node = nodesById[zoneNodeDtos[i].NodeId];
-                }
-
-                SyncCollection(zoneNodeEntities, SyncCollectionAsync(zoneEntities, e => e.ZoneNodes, zoneNodeEntities, e => e.Zone.Id));
-                SyncCollection(zoneExtendEntities, SyncCollectionAsync(zoneEntities, e => e.ZoneExtends, zoneExtendEntities, e => e.Zone.Id));
-
-                Save(mapEntity);
+                // 再按主键插入或更新，父表在前 / then upsert by primary key, parents first
+                DateTime now = Clock.Now;
+                affected += Upsert(db, [mapEntity], now) + Upsert(db, mapExtendEntities, now);
+                affected += Upsert(db, nodeEntities, now) + Upsert(db, nodePositionEntities, now) + Upsert(db, nodeActionEntities, now) + Upsert(db, nodeActionParamEntities, now) + Upsert(db, nodeExtendEntities, now);
+                affected += Upsert(db, edgeEntities, now) + Upsert(db, trajectoryEntities, now) + Upsert(db, controlPointEntities, now) + Upsert(db, edgeActionEntities, now) + Upsert(db, edgeActionParamEntities, now) + Upsert(db, edgeExtendEntities, now);
+                affected += Upsert(db, zoneEntities, now) + Upsert(db, zoneNodeEntities, now) + Upsert(db, zoneExtendEntities, now);
             });
+            return affected;
+        }
+
+        /// <summary>
+        /// 删除范围内不在输入中的记录 / delete the rows of the scope that are not in the input
+        /// </summary>
+        private static int DeleteMissing<TEntity>(IQueryable<TEntity> scope, List<TEntity> entities) where TEntity : AuditEntity
+        {
+            foreach (TEntity entity in entities)
+                entity.Id ??= Guid.CreateVersion7().ToString();
+            string[] keepIds = [.. entities.Select(e => e.Id!)];
+            return scope.Where(e => !keepIds.Contains(e.Id)).ExecuteDelete();
+        }
+
+        /// <summary>
+        /// 按主键插入或更新，并写入审计时间 / upsert by primary key, stamping the audit times
+        /// </summary>
+        private static int Upsert<TEntity>(FrameContext db, List<TEntity> entities, DateTime now) where TEntity : AuditEntity
+        {
+            if (entities.Count == 0)
+                return 0;
+            foreach (TEntity entity in entities)
+            {
+                entity.UpdateAt = now;
+                if (entity.CreateAt == default)
+                    entity.CreateAt = now;
+            }
+            db.BulkInsertOrUpdate(entities);
+            return entities.Count;
         }
 
         private static void ValidateSaveInput(MapDto mapDto, IReadOnlyList<NodeDto> nodes, IReadOnlyList<EdgeDto> edges, IReadOnlyList<ZoneNodeDto> zoneNodes)

@@ -461,15 +461,15 @@ public partial class TaskInstanceService(
             [],
             [],
             []);
-        foreach (var task in payload.TaskInstances)
+        foreach (var task in accepted)
         {
             foreach (var process in task.TaskInstanceProcesses)
             {
-                payload.TaskInstanceProcesses.Add(process);
+                payload.TaskInstanceProcesses.Add(Mapper.Map<TaskInstanceProcessEntity>(process));
                 foreach (var action in process.TaskInstanceActions)
                 {
-                    payload.TaskInstanceActions.Add(action);
-                    payload.TaskInstanceParameters.AddRange(action.TaskInstanceParameters);
+                    payload.TaskInstanceActions.Add(Mapper.Map<TaskInstanceActionEntity>(action));
+                    payload.TaskInstanceParameters.AddRange(Mapper.Map<List<TaskInstanceParameterEntity>>(action.TaskInstanceParameters));
                 }
             }
         }

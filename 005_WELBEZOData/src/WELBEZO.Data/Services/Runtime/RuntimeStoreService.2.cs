@@ -1,8 +1,7 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using Common.Mapping;
-using Common.Repository.Database;
-using Common.Repository.Database.Cache;
+using System.Data.Common;
 using Common.Service.Entities;
 using Common.Service.Models;
 using WELBEZO.Data.Entities.Base;
@@ -14,7 +13,6 @@ using WELBEZO.Data.Models.Data;
 using WELBEZO.Data.Models.Flow;
 using WELBEZO.Data.Models.Instant;
 using WELBEZO.Data.Models.RuntimeStore;
-using WELBEZO.Data.Services.Practices.Interfaces;
 using WELBEZO.Data.Services.Runtime.Interfaces;
 using FluentValidation;
 using Microsoft.EntityFrameworkCore;
@@ -42,12 +40,12 @@ public sealed partial class RuntimeStoreService :
     /// <para>重试仅对数据库驱动判定为暂时失效（死锁、超时、连接失效）的异常生效。</para>
     /// </summary>
     private sealed class RuntimeWriteStrategy(
-        ICurrentContextDatabase database,
-        ILogger logger,
-        Guid operationId)
-        : ExecutionStrategy(database.Context, 3, TimeSpan.FromMilliseconds(200))
+        DbContext context,
+        ILogger? logger = null,
+        Guid operationId = default)
+        : ExecutionStrategy(context, 3, TimeSpan.FromMilliseconds(200))
     {
-        private readonly ILogger _log = logger;
+        private readonly ILogger _log = logger ?? NullLogger.Instance;
         private readonly Guid _operationId = operationId;
 
         protected override bool ShouldRetryOn(Exception exception)

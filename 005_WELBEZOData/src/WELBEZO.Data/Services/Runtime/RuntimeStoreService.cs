@@ -1,13 +1,7 @@
 using EFCore.BulkExtensions;
 
-using WELBEZO.Data.ContextExtend;
 using WELBEZO.Data.Entities.Data;
-using WELBEZO.Data.Services.Clusters;
-using WELBEZO.Data.Services.Dispatches;
-using WELBEZO.Data.Services.Monitors;
 using WELBEZO.Data.Services.Runtime.Interfaces;
-using WELBEZO.Data.Services.Terminals;
-using WELBEZO.Data.Services.Traffics;
 
 using Microsoft.EntityFrameworkCore;
 

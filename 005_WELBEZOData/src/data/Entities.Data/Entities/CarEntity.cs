@@ -8,6 +8,8 @@ using WELBEZO.Data.Entities.Flow;
 using WELBEZO.Data.Entities.Instant;
 using WELBEZO.Data.Entities.Order;
 using WELBEZO.Data.Entities.State;
+using NodeEntity = WELBEZO.Data.Entities.Base.NodeEntity;
+using EdgeEntity = WELBEZO.Data.Entities.Base.EdgeEntity;
 
 namespace WELBEZO.Data.Entities.Data;
 

@@ -3,12 +3,8 @@ using Common.EntityFramework.Services.Interfaces;
 using Common.Frame.Contexts;
 using Common.Mapping;
 using Common.Service.Pager;
-using Common.Service.Pager.Extensions;
 using Common.Service.Pager.Models;
 using Common.Service.Service;
-using Common.Validation.Attributes;
-using Common.Validation.Dtos;
-using Common.Validation.Results;
 using WELBEZO.Data.Dtos.Data;
 using WELBEZO.Data.Entities.Data;
 using WELBEZO.Data.Models.Data;
@@ -102,7 +98,7 @@ namespace WELBEZO.Data.Services.Data
         /// <summary>
         /// 查询相关车辆分页
         /// </summary>
-        public async Task<IPage<CarDto>> CarGetPageAsync([NotNull, GuidId] string keyValue, Page page)
+        public async Task<IPage<CarDto>> CarGetPageAsync(string keyValue, Page page)
         {
             return await Repository.Set<StandbyEntity>()
                          .AsNoTracking()
@@ -118,15 +114,15 @@ namespace WELBEZO.Data.Services.Data
         /// <summary>
         /// 添加相关车辆
         /// </summary>
-        public async Task<int> CarAddAsync([NotNull, GuidId] string keyValue, [NotNull] List<string> carIds)
+        public async Task<int> CarAddAsync(string keyValue, List<string> carIds)
         {
-            return await this.AddLinksAsync(
-                 linkRepository: Repository.GetRepository<CarStandbyEntity>(),
-                 linkIds: carIds,
-                 entityIds: carIds,
-                 linkExpression: e => e.StandbyId == keyValue,
-                 linkKeySelector: e => e.CarId,
-                 createLink: (id) => new CarStandbyEntity
+            return await CarService.AddLinksAsync(
+                 Repository.GetRepository<CarStandbyEntity>(),
+                 carIds,
+                 carIds,
+                 e => e.StandbyId == keyValue,
+                 e => e.CarId,
+                 (id) => new CarStandbyEntity
                  {
                      StandbyId = keyValue,
                      CarId = id
@@ -139,14 +135,13 @@ namespace WELBEZO.Data.Services.Data
         /// <summary>
         /// 移除相关车辆
         /// </summary>
-        public async Task<int> CarDeleteAsync([NotNull, GuidId] string keyValue, [NotNull] List<string> carIds)
+        public async Task<int> CarDeleteAsync(string keyValue, List<string> carIds)
         {
-            return await this.DeleteLinksAsync(
-                linkRepository: Repository.GetRepository<CarStandbyEntity>(),
-                linkIds: carIds,
-                entityIds: carIds,
-                linkExpression: e => e.StandbyId == keyValue,
-                linkKeySelector: e => e.CarId
+            return await CarService.DeleteLinksAsync(
+                Repository.GetRepository<CarStandbyEntity>(),
+                carIds,
+                carIds,
+                ids => e => e.StandbyId == keyValue && ids.Contains(e.CarId)
             );
         }
         #endregion

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Threading;
 using System.Threading.Channels;
-using WELBEZO.Data.DataSource.MySQL.Context;
 
 namespace WELBEZO.Data.Models.Runtime;
 

@@ -1,4 +1,3 @@
-using WELBEZO.Data.DataSource.MySQL.Context;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Threading.Channels;

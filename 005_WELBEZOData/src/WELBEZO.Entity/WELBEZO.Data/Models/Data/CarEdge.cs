@@ -8,6 +8,13 @@ namespace WELBEZO.Data.Models.Data
     /// </summary>
     public class CarEdge : SyncModel
     {
+        #region 类型常量
+        /// <summary>
+        /// 车辆边类型：上一、当前、下一（取值同 CarEdgeConst.Type）/ type values: previous, current, next
+        /// </summary>
+        public const string Prev = Consts.Data.CarEdgeConst.Type.Prev, Curr = Consts.Data.CarEdgeConst.Type.Curr, Next = Consts.Data.CarEdgeConst.Type.Next;
+        #endregion
+
         #region 默认字段
         // CarId
         // CarCode

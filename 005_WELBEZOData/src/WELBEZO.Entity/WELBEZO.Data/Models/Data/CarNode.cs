@@ -8,6 +8,13 @@ namespace WELBEZO.Data.Models.Data
     /// </summary>
     public class CarNode : SyncModel
     {
+        #region 类型常量
+        /// <summary>
+        /// 车辆节点类型：上一、当前、下一（取值同 CarNodeConst.Type）/ type values: previous, current, next
+        /// </summary>
+        public const string Prev = Consts.Data.CarNodeConst.Type.Prev, Curr = Consts.Data.CarNodeConst.Type.Curr, Next = Consts.Data.CarNodeConst.Type.Next;
+        #endregion
+
         #region 默认字段
         // CarId
         // CarCode

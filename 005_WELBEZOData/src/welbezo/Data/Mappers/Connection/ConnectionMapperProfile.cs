@@ -1,7 +1,7 @@
 using AutoMapper;
 using WELBEZO.Data.Dtos.Connection;
 using WELBEZO.Data.Entities.Connection;
-using Models = WELBEZO.Data.Models.Connection;
+using ConnectionModel = WELBEZO.Data.Models.Connection.Connection;
 
 namespace WELBEZO.Data.Mappers
 {
@@ -24,9 +24,9 @@ namespace WELBEZO.Data.Mappers
             #endregion
 
             #region ---------------Controller解绑---------------
-            CreateMap<ConnectionEntity, Models.Connection>();
+            CreateMap<ConnectionEntity, ConnectionModel>();
 
-            CreateMap<Models.Connection, ConnectionEntity>()
+            CreateMap<ConnectionModel, ConnectionEntity>()
                 .ForMember(d => d.Car, o => o.Ignore());
             #endregion
         }

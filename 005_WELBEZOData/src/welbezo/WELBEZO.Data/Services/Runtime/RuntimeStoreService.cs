@@ -6,7 +6,7 @@ namespace WELBEZO.Data.Services.Runtime;
 
 public sealed partial class RuntimeStoreService : IRuntimeStoreService, IResourceStateStoreService
 {
-    private async Task<IReadOnlySet<string>> QueryExistingIdsAsync<TEntity>(HashSet<string> ids, CancellationToken token)
+    private async Task<IReadOnlySet<string>> LoadIdsAsync<TEntity>(HashSet<string> ids, CancellationToken token)
         where TEntity : AuditEntity
     {
         if (ids.Count == 0)

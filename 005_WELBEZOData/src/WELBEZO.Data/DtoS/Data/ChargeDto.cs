@@ -1,0 +1,35 @@
+using Common.Service.Dtos;
+
+namespace WELBEZO.Data.Dtos.Data
+{
+    /// <summary>
+    /// 充电点 数据传输对象 / charge data transfer object
+    /// </summary>
+    public class ChargeDto : AuditDto
+    {
+        /// <summary>
+        /// 节点ID
+        /// </summary>
+        public string NodeId { get; set; }
+
+        /// <summary>
+        /// 编码
+        /// </summary>
+        public required string Code { get; set; }
+
+        /// <summary>
+        /// 名称
+        /// </summary>
+        public string Name { get; set; }
+
+        /// <summary>
+        /// 状态 / state
+        /// </summary>
+        public required string State { get; set; }
+
+        /// <summary>
+        /// 节点编码
+        /// </summary>
+        public string? NodeCode { get; set; }
+    }
+}

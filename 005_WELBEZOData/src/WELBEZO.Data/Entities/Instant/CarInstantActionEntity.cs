@@ -1,0 +1,57 @@
+using Common.Service.Entities;
+using WELBEZO.Data.Entities.Base;
+using WELBEZO.Data.Entities.Data;
+
+namespace WELBEZO.Data.Entities.Instant
+{
+    /// <summary>
+    /// 车辆即时-动作实体 / car instant action entity
+    /// </summary>
+    public class CarInstantActionEntity : AuditEntity
+    {
+        /// <summary>
+        /// 车辆编码
+        /// </summary>
+        public required string CarId { get; set; }
+
+        /// <summary>
+        /// 动作类型
+        /// </summary>
+        public required string ActionType { get; set; }
+
+        /// <summary>
+        /// 动作描述
+        /// </summary>
+        public string? ActionDescription { get; set; }
+
+        /// <summary>
+        /// 阻塞类型【NONE, HARD】
+        /// </summary>
+        public required string BlockingType { get; set; }
+
+        /// <summary>
+        /// 状态【INITIALIZED, RUNNING, PAUSED, FINISHED】
+        /// </summary>
+        public required string State { get; set; }
+
+        /// <summary>
+        /// 开始时间
+        /// </summary>
+        public DateTime? StartTime { get; set; }
+
+        /// <summary>
+        /// 结束时间
+        /// </summary>
+        public DateTime? EndTime { get; set; }
+
+        /// <summary>
+        /// 车辆
+        /// </summary>
+        public virtual CarEntity Car { get; set; } = null!;
+
+        /// <summary>
+        /// 动作即时-参数
+        /// </summary>
+        public virtual ICollection<CarInstantParameterEntity> CarInstantParameters { get; set; } = [];
+    }
+}

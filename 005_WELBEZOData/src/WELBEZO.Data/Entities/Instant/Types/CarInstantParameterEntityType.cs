@@ -1,0 +1,28 @@
+using Common.Service.Entities.Types;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using Microsoft.EntityFrameworkCore;
+using WELBEZO.Data.Entities.Base;
+using WELBEZO.Data.Entities.Data;
+
+namespace WELBEZO.Data.Entities.Instant.Types
+{
+    /// <summary>
+    /// IEntityTypeConfiguration 车辆即时-参数配置类 / EF configuration of CarInstantParameterEntity
+    /// </summary>
+    public class CarInstantParameterEntityType : AuditEntityType<CarInstantParameterEntity>
+    {
+        /// <summary>
+        /// 配置表名、列名和关系 / configure table, columns and relations
+        /// </summary>
+        public override void Configure(EntityTypeBuilder<CarInstantParameterEntity> builder)
+        {
+            base.Configure(builder);
+            builder.ToTable("instant_car_instant_parameter");
+            builder.Property(e => e.ActionId).HasColumnName("action_id").HasColumnType("varchar(50)").IsRequired();
+            builder.Property(e => e.Key).HasColumnName("key").HasColumnType("varchar(50)").IsRequired();
+            builder.Property(e => e.Value).HasColumnName("value").HasColumnType("text");
+            builder.HasOne(e => e.CarInstantAction).WithMany(e => e.CarInstantParameters).HasForeignKey(e => e.ActionId).OnDelete(DeleteBehavior.Cascade);
+            builder.HasIndex(e => e.ActionId);
+        }
+    }
+}

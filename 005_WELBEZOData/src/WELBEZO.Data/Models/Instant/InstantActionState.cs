@@ -1,0 +1,7 @@
+namespace WELBEZO.Data.Models.Instant
+{
+    /// <summary>
+    /// 车辆即时动作状态（取值同 CarInstantActionConst.State）/ car instant action state
+    /// </summary>
+    public enum InstantActionState { Created, Released, Running, Completing, Canceling, Faulting, Completed, Canceled, Faulted }
+}

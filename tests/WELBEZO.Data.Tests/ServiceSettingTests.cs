@@ -1,0 +1,44 @@
+using FluentValidation;
+using WELBEZO.Data.Dtos.Connection;
+using WELBEZO.Data.Dtos.Factsheet;
+using WELBEZO.Data.Dtos.Setting;
+using WELBEZO.Data.Dtos.State;
+using WELBEZO.Data.Services.Connection.Interfaces;
+using WELBEZO.Data.Services.Factsheet.Interfaces;
+using WELBEZO.Data.Services.Setting.Interfaces;
+using WELBEZO.Data.Services.State.Interfaces;
+
+namespace WELBEZO.Data.Tests;
+
+/// <summary>设备说明书、连接、状态服务与系统配置 / factsheet, connection and state services, and the system settings</summary>
+[Collection("services")]
+public class ServiceSettingTests(ServiceDatabase db)
+{
+    [Fact]
+    public void Factsheet_connection_and_state_of_a_car_are_stored()
+    {
+        var car = ServiceDataTests.AddCar(db, "S1");
+        Assert.Equal(1, db.Use<IFactsheetService, int>(s => s.Add(new FactsheetDto { CarId = car.Id!, Manufacturer = "ACME", SerialNumber = "S1" })));
+        Assert.Equal(1, db.Use<IStateService, int>(s => s.Add(new StateDto { CarId = car.Id!, Manufacturer = "ACME", SerialNumber = "S1", Driving = true })));
+        var connection = new ConnectionDto { CarId = car.Id!, Manufacturer = "ACME", SerialNumber = "S1", ConnectionState = "ONLINE" };
+        Assert.Equal(1, db.Use<IConnectionService, int>(s => s.Add(connection)));
+        connection.ConnectionState = "OFFLINE";
+        Assert.Equal(1, db.Use<IConnectionService, int>(s => s.Update(connection)));
+
+        Assert.Equal("ACME", db.Use<IFactsheetService, string>(s => s.ToList(e => e.CarId == car.Id).Single().Manufacturer));
+        Assert.Equal("OFFLINE", db.Use<IConnectionService, string>(s => s.FirstOrDefault(connection.Id!).ConnectionState));
+        Assert.True(db.Use<IStateService, bool>(s => s.ToList(e => e.CarId == car.Id).Single().Driving));
+    }
+
+    [Fact]
+    public async Task Config_data_is_saved_read_back_and_refused_when_invalid()
+    {
+        Assert.Equal("10", db.Use<IConfigDataService, ConfigDataDto>(s => s.Get()).AlarmDayLimit);
+        await db.UseAsync<IConfigDataService, int>(s => s.SaveAsync(new ConfigDataDto { AlarmDayLimit = "20", PreemptMode = "Action" }));
+        var read = await db.UseAsync<IConfigDataService, ConfigDataDto>(s => s.GetAsync());
+        Assert.Equal(("20", "Action"), (read.AlarmDayLimit, read.PreemptMode));
+
+        Assert.Throws<ValidationException>(() => db.Use<IConfigDataService, int>(s => s.Save(read with { CarMinBattery = "90", CarMaxBattery = "10" })));
+        Assert.Equal("30", db.Use<IConfigDataService, ConfigDataDto>(s => s.Get()).CarMinBattery);
+    }
+}
