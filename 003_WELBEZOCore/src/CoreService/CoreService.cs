@@ -1,4 +1,3 @@
-using WELBEZO.Core.Contracts;
 using WELBEZO.Core.Services.Data;
 using WELBEZO.Core.Services.Flows;
 using WELBEZO.Core.Services.Occupies;
@@ -7,7 +6,6 @@ using WELBEZO.Data.Models.Base;
 using WELBEZO.Data.Models.Data;
 using WELBEZO.Data.Models.Flow;
 using WELBEZO.Data.Models.Instant;
-using WELBEZO.Data.Models.Interfaces;
 using WELBEZO.Data.Models.Record;
 using WELBEZO.Data.Models.RuntimeStore;
 using WELBEZO.Data.Services.Runtime.Interfaces;

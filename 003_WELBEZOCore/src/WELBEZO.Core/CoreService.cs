@@ -1,19 +1,12 @@
-using WELBEZO.Core.Helper;
 using WELBEZO.Core.Helpers;
-using WELBEZO.Core.Interfaces;
 using WELBEZO.Core.Locks;
-using WELBEZO.Core.Models.API;
 using WELBEZO.Core.Services.Cars;
 using WELBEZO.Core.Services.Data;
-using WELBEZO.Core.Services.WriteData;
 using WELBEZO.Core.Utility;
-using WELBEZO.Data.Helpers;
 using WELBEZO.Data.Models.Base;
 using WELBEZO.Data.Models.Data;
 using WELBEZO.Data.Models.Flow;
 using WELBEZO.Data.Models.Instant;
-using WELBEZO.Data.Models.Process;
-using WELBEZO.Data.Repositories;
 using Common.Service.Models;
 using Common.Service.Utility;
 using Microsoft.Extensions.Logging;
@@ -211,19 +204,21 @@ public partial class CoreService : ICoreService, IAsyncDisposable
         ref T entity,
         string name,
         EventInvoker.Decision1<THandler, Car, T> invoke,
-        bool dispatch = false)
+        bool dispatch = false,
+        bool isRequired = true,
+        bool continueOnAllow = false)
         where THandler : Delegate
         where T : SyncModel
     {
         if (TryLifecycleDecision is { } values && IsCoreLockHeld &&
             CaptureExecutionDecision(values, car, ref entity, "Values:" + name,
-                static (callback, car, entity) => callback(car, entity), dispatch) is { } lifecycle)
+                static (_, _, ref _) => null, dispatch) is { } lifecycle)
             return lifecycle;
         if (handler == null)
             return null;
         return IsCoreLockHeld
-            ? CaptureExecutionDecision(handler, car, ref entity, name, invoke, dispatch)
-            : EventInvoker.InvokeDecision(Logger, handler, car, ref entity, name, invoke, ignoreMissingWriter: true);
+            ? CaptureExecutionDecision(handler, car, ref entity, name, invoke, dispatch, isRequired, continueOnAllow)
+            : EventInvoker.InvokeDecision(Logger, handler, car, ref entity, name, invoke, isRequired: isRequired, continueAfterResult: continueOnAllow, ignoreMissingWriter: true);
     }
 
     private bool? CaptureExecutionDecision<THandler, T>(
@@ -232,7 +227,9 @@ public partial class CoreService : ICoreService, IAsyncDisposable
         ref T entity,
         string name,
         EventInvoker.Decision1<THandler, Car, T> invoke,
-        bool dispatch)
+        bool dispatch,
+        bool isRequired = true,
+        bool continueOnAllow = false)
         where THandler : Delegate
         where T : SyncModel
     {
@@ -273,12 +270,12 @@ public partial class CoreService : ICoreService, IAsyncDisposable
         if (callback != null)
         {
             var nameKey = name["Values:".Length..];
-            var lifecycleCar = CarReadView.Capture(car, Stopwatch.GetTimestamp());
+            var lifecycleCar = SnapshotHelper.ReadCar(car, Stopwatch.GetTimestamp());
             var task = car.CurrTaskInstance;
             var context = new LifecycleContext(
                 nameKey,
                 lifecycleCar,
-                task is null ? null : TaskReadView.Capture(task, Stopwatch.GetTimestamp()));
+                task is null ? null : SnapshotHelper.ReadTask(task, Stopwatch.GetTimestamp(), includeChildren: true));
             var input = SnapshotHelper.ReadLifecycle(entity);
             recorded = new ExecutionDecision(handler, entity, decision =>
             {
@@ -291,7 +288,7 @@ public partial class CoreService : ICoreService, IAsyncDisposable
                         context,
                         ref lifecycle!,
                         name,
-                        static (callback, context, item) => callback(context, item),
+                        static (callback, context, ref item) => callback(context, ref item),
                         ignoreMissingWriter: true,
                         allowReplacement: true);
                     if (lifecycle != null)
@@ -310,7 +307,7 @@ public partial class CoreService : ICoreService, IAsyncDisposable
             {
                 var value = input.Entity;
                 decision.Result = EventInvoker.InvokeDecision(
-                    Logger, handler, input.Car, ref value, name, invoke, ignoreMissingWriter: true);
+                    Logger, handler, input.Car, ref value, name, invoke, isRequired: isRequired, continueAfterResult: continueOnAllow, ignoreMissingWriter: true);
                 try { decision.Patch = SnapshotHelper.CaptureLifecycle(value); }
                 catch (Exception ex) when (ex is ArgumentException or NullReferenceException)
                 {
@@ -386,6 +383,6 @@ public partial class CoreService : ICoreService, IAsyncDisposable
             ? CapturePreemptDecision(handler, car, previous, candidates, ref result)
             : EventInvoker.InvokeDecision(
                 Logger, handler, car, previous, candidates, ref result, "TrySelectPreemptTaskInstance",
-                static (callback, car, previous, planned, result) => callback(car, previous, planned, result));
+                static (callback, car, previous, planned, ref result) => callback(car, previous, planned, ref result));
     }
 }

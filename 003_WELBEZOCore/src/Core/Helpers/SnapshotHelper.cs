@@ -21,22 +21,22 @@ namespace WELBEZO.Core.Helpers
                 Online: car.IsOnline,
                 Normal: car.IsNormal,
                 Locked: car.IsLock,
-                RecoveryState: car.RecoveryState,
-                Lifecycle: car.CurrState,
+                Recovery: car.RecoveryState,
+                State: car.CurrState,
                 X: car.X,
                 Y: car.Y,
                 Theta: car.Theta,
                 Battery: car.Battery,
-                CurrentNodeId: car.CurrNodeId,
-                CurrentEdgeId: car.CurrEdgeId,
-                CurrentTaskInstanceId: car.CurrTaskInstance?.Id,
-                CurrentTaskInstanceLifecycle: car.CurrTaskInstance?.State,
-                CurrentTaskInstanceProcessId: car.CurrTaskInstanceProcess?.Id,
-                CurrentTaskInstanceProcessLifecycle: car.CurrTaskInstanceProcess?.State,
-                CurrentTaskInstanceActionId: car.CurrTaskInstanceAction?.Id,
-                CurrentTaskInstanceActionLifecycle: car.CurrTaskInstanceAction?.State,
-                CurrentCarInstantActionId: car.CurrCarInstantAction?.Id,
-                CurrentCarInstantActionLifecycle: car.CurrCarInstantAction?.State
+                NodeId: car.CurrNodeId,
+                EdgeId: car.CurrEdgeId,
+                TaskId: car.CurrTaskInstance?.Id,
+                TaskState: car.CurrTaskInstance?.State,
+                ProcessId: car.CurrTaskInstanceProcess?.Id,
+                ProcessState: car.CurrTaskInstanceProcess?.State,
+                ActionId: car.CurrTaskInstanceAction?.Id,
+                ActionState: car.CurrTaskInstanceAction?.State,
+                InstantId: car.CurrCarInstantAction?.Id,
+                InstantState: car.CurrCarInstantAction?.State
             )
             { Version = version };
         }
@@ -48,32 +48,32 @@ namespace WELBEZO.Core.Helpers
                 Version: version,
                 Id: task.Id,
                 Code: task.Code,
-                VehicleId: task.CarId,
-                Lifecycle: task.State,
+                CarId: task.CarId,
+                State: task.State,
                 Priority: task.GetPriority(),
-                BreakAllowed: task.GetEffectiveIsBreak(),
-                PreemptAllowed: task.GetEffectiveIsPreempt(),
+                IsBreak: task.GetEffectiveIsBreak(),
+                IsPreempt: task.GetEffectiveIsPreempt(),
                 InterruptMode: task.InterruptMode,
-                InterruptedAt: task.InterruptTime,
-                ActureStart: task.StartTime,
-                ActureEnd: task.EndTime,
-                LastChangedAt: task.UpdateAt,
+                InterruptTime: task.InterruptTime,
+                StartTime: task.StartTime,
+                EndTime: task.EndTime,
+                UpdateAt: task.UpdateAt,
                 Processes: includeChildren
                     ? [.. task.TaskInstanceProcesses.Select(process => new TaskProcessReadView
                     (
                         Id: process.Id,
                         Code: process.Code,
-                        SequenceNo: process.SortNumber,
-                        Lifecycle: process.State,
-                        ActureStart: process.StartTime,
-                        ActureEnd: process.EndTime,
+                        SortNumber: process.SortNumber,
+                        State: process.State,
+                        StartTime: process.StartTime,
+                        EndTime: process.EndTime,
                         Actions: [.. process.TaskInstanceActions.Select(action => new TaskActionReadView
                         (
                             Id: action.Id,
-                            SequenceNo: action.SortNumber,
-                            Lifecycle: action.State,
-                            ActureStart: action.StartTime,
-                            ActureEnd: action.EndTime
+                            SortNumber: action.SortNumber,
+                            State: action.State,
+                            StartTime: action.StartTime,
+                            EndTime: action.EndTime
                         ))]
                     ))]
                     : []
@@ -92,7 +92,7 @@ namespace WELBEZO.Core.Helpers
                     Enabled: node.IsEnable,
                     Locked: node.IsLock,
                     Occupied: node.IsOccupy,
-                    OccupyingCarId: node.OccupyCarId,
+                    OwnerId: node.OccupyCarId,
                     X: node.NodePosition?.X ?? 0,
                     Y: node.NodePosition?.Y ?? 0,
                     MapId: node.NodePosition?.MapId
@@ -101,13 +101,13 @@ namespace WELBEZO.Core.Helpers
                 (
                     Id: edge.Id,
                     Code: edge.Code,
-                    StartNodeId: edge.StartNodeId,
-                    EndNodeId: edge.EndNodeId,
+                    StartId: edge.StartNodeId,
+                    EndId: edge.EndNodeId,
                     Length: edge.Length,
                     Enabled: edge.IsEnable,
                     Locked: edge.IsLock,
                     Occupied: edge.IsOccupy,
-                    OccupyingCarId: edge.OccupyCarId
+                    OwnerId: edge.OccupyCarId
                 ))]
             );
 

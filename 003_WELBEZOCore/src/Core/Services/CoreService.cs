@@ -1,19 +1,12 @@
 using WELBEZO.Core.Locks;
 using WELBEZO.Core.Models;
-using WELBEZO.Core.Models.Dispatches;
-using WELBEZO.Core.Models.Paths;
-using WELBEZO.Core.Models.Runtime;
-using WELBEZO.Core.Models.Snapshots;
-using WELBEZO.Core.Models.Sessions;
 using WELBEZO.Core.Services.Cars;
 using WELBEZO.Core.Services.Data;
 using WELBEZO.Core.Services.Flows;
-using WELBEZO.Core.Services.Interfaces;
 using WELBEZO.Core.Services.Occupies;
 using WELBEZO.Core.Services.Routes;
 using WELBEZO.Core.Services.Traffics;
 using WELBEZO.Core.Utility;
-using WELBEZO.Data.Helpers;
 using WELBEZO.Data.Models.Data;
 using WELBEZO.Data.Models.Flow;
 using Microsoft.Extensions.Logging;
@@ -35,11 +28,11 @@ namespace WELBEZO.Core.Services
     /// </remarks>
     /// <param name="serviceProvider"></param>
     /// <param name="logger"></param>
-    public partial class CoreService(IServiceProvider serviceProvider, Microsoft.Extensions.Logging.ILogger<CoreService> logger) : ICoreService, IAsyncDisposable
+    public partial class CoreService : ICoreService, IAsyncDisposable
     {
         #region 属性和变量
-        internal IServiceProvider ServiceProvider { get; } = serviceProvider;
-        internal Microsoft.Extensions.Logging.ILogger<CoreService> Logger { get; } = logger;
+        internal IServiceProvider ServiceProvider { get; }
+        internal Microsoft.Extensions.Logging.ILogger<CoreService> Logger { get; }
         internal DataService DataService { get; private set; } = default!;
         internal RouteService RouteService { get; private set; } = default!;
         internal OccupyService OccupyService { get; private set; } = default!;
@@ -88,14 +81,14 @@ namespace WELBEZO.Core.Services
             var input = WELBEZO.Core.Helpers.SnapshotHelper.CopyDecision(car, previous);
             var copies = candidates.Select(task =>
                 input.Car.TaskInstances.Find(item => item.Id == task.Id) ??
-                WELBEZO.Core.Helpers.SnapshotHelper.CopyDecision(car, task).TaskInstance).ToList();
+                WELBEZO.Core.Helpers.SnapshotHelper.CopyDecision(car, task).Entity).ToList();
             cached = new ExecutionDecision(handler, previous, decision =>
             {
                 TaskInstance? selected = null;
                 decision.Result = Utility.EventInvoker.InvokeDecision(
-                    Logger, handler, input.Car, input.TaskInstance, copies, ref selected,
-                    nameof(OccupyControlService.TrySelectPreemptTaskInstance),
-                    static (h, c, p, l, out r) => h(c, p, l, out r));
+                    Logger, handler, input.Car, input.Entity, copies, ref selected,
+                    "TrySelectPreemptTaskInstance",
+                    static (h, c, p, l, ref r) => h(c, p, l, ref r));
                 decision.SelectedId = selected?.Id;
             });
             evaluation.Calls.Add(key, cached);
@@ -176,12 +169,12 @@ namespace WELBEZO.Core.Services
             return this.WriteLock(this.DataService.DataAccessService.BeginWriteScopeNoLock);
         }
         #endregion
-        internal bool LoadExecutionState(Data.Models.Data.Car car, bool publishStateChange)
+        internal bool LoadExecutionState(WELBEZO.Data.Models.Data.Car car, bool publishStateChange)
         {
             return this.CarService.CarDataService.LoadExecutionState(car, publishStateChange);
         }
 
-        public void AdvanceTaskFlow(Data.Models.Data.Car car)
+        public void AdvanceTaskFlow(WELBEZO.Data.Models.Data.Car car)
         {
             this.CarService.CarFlowService.AdvanceTaskFlow(car);
         }

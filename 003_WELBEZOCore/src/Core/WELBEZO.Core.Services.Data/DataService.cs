@@ -1,14 +1,9 @@
 using WELBEZO.Core.Extensions;
 using WELBEZO.Core.Helpers;
-using WELBEZO.Core.Services.Context;
-using WELBEZO.Data.Core.Services;
-using WELBEZO.Data.Core.Services.Context;
 using WELBEZO.Data.Models.Base;
 using WELBEZO.Data.Models.Data;
 using WELBEZO.Data.Models.Flow;
 using WELBEZO.Data.Models.Record;
-using WELBEZO.Data.Models.Runtime;
-using WELBEZO.Data.Models.Service;
 
 namespace WELBEZO.Core.Services.Data;
 
@@ -139,7 +134,7 @@ internal sealed partial class DataService
 
                 car.RecoveryState = "Resyncing";
                 car.CollapseRouteToCurrent();
-                MarkCarUpdateCaptureDirtyNoLock(car.Id, removed: true);
+                MarkCarUpdateCaptureDirtyNoLock(car.Id);
                 MarkCarOccupyAndTrafficDirtyNoLock(car.Id);
                 changed = true;
             }
@@ -211,7 +206,7 @@ internal sealed partial class DataService
     {
         _monitorDirty = true;
         InvalidateCarExecutionNoLock(carId);
-        MarkCarUpdateCaptureDirtyNoLock(carId, removed: false);
+        MarkCarUpdateCaptureDirtyNoLock(carId);
         MarkCarOccupyAndTrafficDirtyNoLock(carId);
         CommitRuntimeStateChangedNoLock(refreshDispatchableIndex, includeTaskSnapshot: false, scanRuntimePayload: false);
     }
@@ -235,6 +230,52 @@ internal sealed partial class DataService
 
         CoreService.CarExecutionPublishState afterState = RefreshCarExecutionPublishStateNoLock(car);
         return PublishCarExecutionStateChangeNoLock(car, beforeState, afterState, includeTaskSnapshot);
+    }
+
+    /// <summary>
+    /// 比较车辆写入前后的执行状态并发布变化 / compare a car's execution state before and after a write and publish the change:
+    /// 车辆与路线更新捕获、变化的任务和即时动作、占用/交通脏集、可派车索引，必要时连同任务快照。未变化时返回 false。
+    /// </summary>
+    internal bool PublishCarExecutionStateChangeNoLock(
+        Car car,
+        CoreService.CarExecutionPublishState beforeState,
+        CoreService.CarExecutionPublishState afterState,
+        bool includeTaskSnapshot)
+    {
+        bool tasksChanged = !beforeState.Execution.Tasks.Equals(afterState.Execution.Tasks);
+        if (beforeState == afterState && !includeTaskSnapshot)
+        {
+            return false;
+        }
+
+        _monitorDirty = true;
+        MarkCarUpdateCaptureDirtyNoLock(car.Id);
+        if (tasksChanged || includeTaskSnapshot)
+        {
+            foreach (TaskInstanceHelper.TaskState task in beforeState.Execution.Tasks.Items)
+                MarkTaskInstanceUpdateCaptureDirtyNoLock(task.Life.Audit.Id);
+            foreach (TaskInstanceHelper.TaskState task in afterState.Execution.Tasks.Items)
+                MarkTaskInstanceUpdateCaptureDirtyNoLock(task.Life.Audit.Id);
+        }
+
+        if (!beforeState.Execution.Actions.Equals(afterState.Execution.Actions))
+        {
+            foreach (TaskInstanceHelper.ActionState action in beforeState.Execution.Actions.Items)
+                MarkCarInstantActionUpdateCaptureDirtyNoLock(action.Life.Audit.Id);
+            foreach (TaskInstanceHelper.ActionState action in afterState.Execution.Actions.Items)
+                MarkCarInstantActionUpdateCaptureDirtyNoLock(action.Life.Audit.Id);
+        }
+
+        if (beforeState.Occupy != afterState.Occupy)
+        {
+            MarkCarOccupyAndTrafficDirtyNoLock(car.Id);
+        }
+
+        CommitRuntimeStateChangedNoLock(
+            HasDispatchableStateChanged(beforeState, afterState),
+            includeTaskSnapshot || tasksChanged,
+            scanRuntimePayload: false);
+        return true;
     }
 
     private static void SyncCarPositionRouteNoLock(Car car, string? previousNodeId)

@@ -1,10 +1,8 @@
-using Common.NETCore.Primitives;
 using Common.NETCore.Timing;
 using WELBEZO.Core.Enums.Routes;
 using WELBEZO.Core.Extensions;
 using WELBEZO.Core.Helpers;
 using WELBEZO.Core.Services.Data;
-using WELBEZO.Core.Services.Data.Hooks;
 using WELBEZO.Core.Services.Routes;
 using WELBEZO.Core.Utility;
 using WELBEZO.Data.Models.Base;

@@ -1,4 +1,3 @@
-using WELBEZO.Core.Configuration.Memorys;
 using WELBEZO.Data.Models.Base;
 using WELBEZO.Data.Models.Data;
 
@@ -43,14 +42,3 @@ public enum OccupyOperation
 /// - bool: 如果需要安排执行则返回true，否则返回false
 /// </summary>
 public delegate bool? OccupyDecisionHandler(OccupyRequest request);
-
-/// <summary>
-/// 占用资源的请求
-/// </summary>
-/// <param name="occupyType">占用类型</param>
-/// <param name="car">车辆对象</param>
-/// <param name="zone">分区对象</param>
-/// <param name="node">节点对象</param>
-/// <param name="edge">边对象</param>
-/// <param name="sections">路径段列表</param>
-public readonly record struct OccupyRequest(OccupyOperation occupyType, Car car, Zone? zone = null, Node? node = null, Edge? edge = null, IReadOnlyList<Section>? sections = null);

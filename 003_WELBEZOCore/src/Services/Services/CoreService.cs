@@ -1,33 +1,15 @@
 using WELBEZO.Core.Extensions;
-using WELBEZO.Core.Extensions.Runtime;
-using WELBEZO.Core.Extensions.Schema;
-using WELBEZO.Core.Factories;
-using WELBEZO.Core.Factories.Data;
 using WELBEZO.Core.Services.Cars;
-using WELBEZO.Core.Services.Common;
 using WELBEZO.Core.Services.Data;
-using WELBEZO.Core.Services.Flow;
-using WELBEZO.Core.Services.Flow.Actions;
-using WELBEZO.Core.Services.Maps;
-using WELBEZO.Core.Services.Maps.Strategies;
 using WELBEZO.Core.Utility;
-using WELBEZO.Core.Utility.CarsValidator;
-using WELBEZO.Core.Utility.EventInvoker;
-using WELBEZO.Core.Utility.Helpers;
-using WELBEZO.Core.Utility.Loggers;
-using WELBEZO.Core.Utility.MapValidator;
 using WELBEZO.Data.Models.Base;
 using WELBEZO.Data.Models.Data;
 using WELBEZO.Data.Models.Flow;
-using WELBEZO.Data.Models.Maps;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Text.Json;
 using Car = WELBEZO.Data.Models.Data.Car;
-using MapModel = WELBEZO.Data.Models.Maps.Map;
-using ModelMap = WELBEZO.Data.Models.Maps.Map;
-using RuntimeMap = WELBEZO.Core.Services.Maps.Map;
 
 namespace WELBEZO.Core.Services
 {

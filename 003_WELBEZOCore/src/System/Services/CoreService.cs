@@ -1,5 +1,4 @@
 using Common.Service;
-using WELBEZO.Core.Interfaces;
 using WELBEZO.Core.Services;
 using WELBEZO.Core.Services.Cars;
 using WELBEZO.Core.Services.Flows;
@@ -134,7 +133,7 @@ public partial class CoreService : ICoreService
 	internal bool? OnTryGetPlanRouteExecute(Car car, Node startNode, Node endNode, ref Queue<Edge> result)
 	{
 		return EventInvoker.InvokeDecision(Logger, TryGetPlanRouteExecute, car, startNode, endNode, ref result, nameof(TryGetPlanRouteExecute),
-			static (handler, arg1, arg2, arg3, out value) => handler(arg1, arg2, arg3, out value));
+			static (handler, arg1, arg2, arg3, ref value) => handler(arg1, arg2, arg3, ref value));
 	}
 
 	internal (Delegate? TryGetPlanNextEdgeExecute, Delegate? TryGetPlanNextNodeExecute, Delegate? TryGetPlanNextEnvelopeExecute, Delegate? TryGetPlanNextEdgesExecute, Delegate? TryGetPlanRouteExecute, Delegate? TryGetRouteExecute) RoutePolicy
@@ -146,85 +145,85 @@ public partial class CoreService : ICoreService
 	internal bool? OnTryGetPlanNextEdgesExecute(Car car, Node currNode, ref IReadOnlyList<Edge> result)
 	{
 		return EventInvoker.InvokeDecision(Logger, TryGetPlanNextEdgesExecute, car, currNode, ref result, nameof(TryGetPlanNextEdgesExecute),
-			static (handler, arg1, arg2, out value) => handler(arg1, arg2, out value));
+			static (handler, arg1, arg2, ref value) => handler(arg1, arg2, ref value));
 	}
 
 	internal bool? OnTryGetPlanNextEdgeExecute(Car car, Edge nextEdge, ref Edge result)
 		=> InvokeResourceDecision(TryGetPlanNextEdgeExecute, car, nextEdge, ref result, nameof(TryGetPlanNextEdgeExecute),
-			static (handler, arg1, arg2, out value) => handler(arg1, arg2, out value));
+			static (handler, arg1, arg2, ref value) => handler(arg1, arg2, ref value));
 
 	internal bool? OnTryGetPlanNextNodeExecute(Car car, Node nextNode, ref Node result)
 		=> InvokeResourceDecision(TryGetPlanNextNodeExecute, car, nextNode, ref result, nameof(TryGetPlanNextNodeExecute),
-			static (handler, arg1, arg2, out value) => handler(arg1, arg2, out value));
+			static (handler, arg1, arg2, ref value) => handler(arg1, arg2, ref value));
 
 	internal bool? OnTryGetPlanNextEnvelopeExecute(Car car, Edge nextEdge, ref Edge result)
 		=> InvokeResourceDecision(TryGetPlanNextEnvelopeExecute, car, nextEdge, ref result, nameof(TryGetPlanNextEnvelopeExecute),
-			static (handler, arg1, arg2, out value) => handler(arg1, arg2, out value));
+			static (handler, arg1, arg2, ref value) => handler(arg1, arg2, ref value));
 
 	internal bool? OnTryGetAvoidPlanRouteExecute(Car car, Node startNode, Node endNode, ref Queue<Edge> result)
 	{
 		return EventInvoker.InvokeDecision(Logger, TryGetAvoidPlanRouteExecute, car, startNode, endNode, ref result, nameof(TryGetAvoidPlanRouteExecute),
-			static (handler, arg1, arg2, arg3, out value) => handler(arg1, arg2, arg3, out value));
+			static (handler, arg1, arg2, arg3, ref value) => handler(arg1, arg2, arg3, ref value));
 	}
 
 	internal bool? OnTryGetAvoidPlanNextEdgesExecute(Car car, Node currNode, ref IReadOnlyList<Edge> result)
 	{
 		return EventInvoker.InvokeDecision(Logger, TryGetAvoidPlanNextEdgesExecute, car, currNode, ref result, nameof(TryGetAvoidPlanNextEdgesExecute),
-			static (handler, arg1, arg2, out value) => handler(arg1, arg2, out value));
+			static (handler, arg1, arg2, ref value) => handler(arg1, arg2, ref value));
 	}
 
 	internal bool? OnTryGetAvoidPlanNextEdgeExecute(Car car, Edge nextEdge, ref Edge result)
 		=> InvokeResourceDecision(TryGetAvoidPlanNextEdgeExecute, car, nextEdge, ref result, nameof(TryGetAvoidPlanNextEdgeExecute),
-			static (handler, arg1, arg2, out value) => handler(arg1, arg2, out value));
+			static (handler, arg1, arg2, ref value) => handler(arg1, arg2, ref value));
 
 	internal bool? OnTryGetAvoidPlanNextNodeExecute(Car car, Node nextNode, ref Node result)
 		=> InvokeResourceDecision(TryGetAvoidPlanNextNodeExecute, car, nextNode, ref result, nameof(TryGetAvoidPlanNextNodeExecute),
-			static (handler, arg1, arg2, out value) => handler(arg1, arg2, out value));
+			static (handler, arg1, arg2, ref value) => handler(arg1, arg2, ref value));
 
 	internal bool? OnTryGetAvoidPlanNextEnvelopeExecute(Car car, Edge nextEdge, ref Edge result)
 		=> InvokeResourceDecision(TryGetAvoidPlanNextEnvelopeExecute, car, nextEdge, ref result, nameof(TryGetAvoidPlanNextEnvelopeExecute),
-			static (handler, arg1, arg2, out value) => handler(arg1, arg2, out value));
+			static (handler, arg1, arg2, ref value) => handler(arg1, arg2, ref value));
 
 	internal bool? OnTryGetRouteExecute(Car car, Node startNode, Node endNode, ref Queue<Edge> result)
 	{
 		return EventInvoker.InvokeDecision(Logger, TryGetRouteExecute, car, startNode, endNode, ref result, nameof(TryGetRouteExecute),
-			static (handler, arg1, arg2, arg3, out value) => handler(arg1, arg2, arg3, out value));
+			static (handler, arg1, arg2, arg3, ref value) => handler(arg1, arg2, arg3, ref value));
 	}
 
 	internal bool? OnTryGetAvoidRouteExecute(Car car, Node startNode, Node endNode, ref Queue<Edge> result)
 	{
 		return EventInvoker.InvokeDecision(Logger, TryGetAvoidRouteExecute, car, startNode, endNode, ref result, nameof(TryGetAvoidRouteExecute),
-			static (handler, arg1, arg2, arg3, out value) => handler(arg1, arg2, arg3, out value));
+			static (handler, arg1, arg2, arg3, ref value) => handler(arg1, arg2, arg3, ref value));
 	}
 
 	internal bool? OnTryGetRoute2Execute(Car car, Node startNode, Node middleNode, Node endNode, ref Queue<Edge> result)
 	{
 		return EventInvoker.InvokeDecision(Logger, TryGetRoute2Execute, car, startNode, middleNode, endNode, ref result, nameof(TryGetRoute2Execute),
-			static (handler, arg1, arg2, arg3, arg4, out value) => handler(arg1, arg2, arg3, arg4, out value));
+			static (handler, arg1, arg2, arg3, arg4, ref value) => handler(arg1, arg2, arg3, arg4, ref value));
 	}
 
 	internal bool? OnTryGetAvoidRoute2Execute(Car car, Node startNode, Node middleNode, Node endNode, ref Queue<Edge> result)
 	{
 		return EventInvoker.InvokeDecision(Logger, TryGetAvoidRoute2Execute, car, startNode, middleNode, endNode, ref result, nameof(TryGetAvoidRoute2Execute),
-			static (handler, arg1, arg2, arg3, arg4, out value) => handler(arg1, arg2, arg3, arg4, out value));
+			static (handler, arg1, arg2, arg3, arg4, ref value) => handler(arg1, arg2, arg3, arg4, ref value));
 	}
 
 	internal bool? OnTryGetRoute3Execute(Car car, Node startNode, Node[] endNodes, ref Queue<Edge> result)
 	{
 		return EventInvoker.InvokeDecision(Logger, TryGetRoute3Execute, car, startNode, endNodes, ref result, nameof(TryGetRoute3Execute),
-			static (handler, arg1, arg2, arg3, out value) => handler(arg1, arg2, arg3, out value));
+			static (handler, arg1, arg2, arg3, ref value) => handler(arg1, arg2, arg3, ref value));
 	}
 
 	internal bool? OnTryGetAvoidRoute3Execute(Car car, Node startNode, Node[] endNodes, ref Queue<Edge> result)
 	{
 		return EventInvoker.InvokeDecision(Logger, TryGetAvoidRoute3Execute, car, startNode, endNodes, ref result, nameof(TryGetAvoidRoute3Execute),
-			static (handler, arg1, arg2, arg3, out value) => handler(arg1, arg2, arg3, out value));
+			static (handler, arg1, arg2, arg3, ref value) => handler(arg1, arg2, arg3, ref value));
 	}
 
 	internal bool? OnTryGetCarExecute(Node node, Func<Car, double> evaluator, ref Car result)
 	{
 		return EventInvoker.InvokeDecision(Logger, TryGetCarExecute, node, evaluator, ref result, nameof(TryGetCarExecute),
-			static (handler, arg1, arg2, out value) => handler(arg1, arg2, out value));
+			static (handler, arg1, arg2, ref value) => handler(arg1, arg2, ref value));
 	}
 
 	internal bool? OnTryGetStandbyExecute(Car car, Func<Standby, double> evaluator, ref Standby standbyResult, ref Queue<Edge> edgesResult)
@@ -260,7 +259,7 @@ public partial class CoreService : ICoreService
 	internal bool? OnTryTaskInstanceFindStart(TaskInstance taskInstance, ref Node result)
 	{
 		return EventInvoker.InvokeDecision(Logger, TryTaskInstanceFindStart, taskInstance, ref result, nameof(TryTaskInstanceFindStart),
-			static (handler, arg1, out value) => handler(arg1, out value), false, false);
+			static (handler, arg1, ref value) => handler(arg1, ref value), false, false);
 	}
 
 	internal bool? OnTryTaskInstanceFindCar(TaskInstance taskInstance, Node node, ref Car result, ref bool hasCandidate)
@@ -276,7 +275,7 @@ public partial class CoreService : ICoreService
 	internal bool? OnTryValidateTaskInstanceDispatch(TaskInstance taskInstance, Car car, ref bool result)
 	{
 		return EventInvoker.InvokeDecision(Logger, TryValidateTaskInstanceDispatch, taskInstance, car, ref result, nameof(TryValidateTaskInstanceDispatch),
-			static (handler, arg1, arg2, out value) => handler(arg1, arg2, out value));
+			static (handler, arg1, arg2, ref value) => handler(arg1, arg2, ref value));
 	}
 
 	internal TryValidateTaskInstanceDispatchHandler DispatchValidationHandlers

@@ -18,7 +18,7 @@ internal static class CarStateHelper
     /// <param name="first">对象 1</param>
     /// <param name="second">对象 2</param>
     /// <returns>是否为同一小车</returns>
-    internal static bool IsSameCar(Car? first, Car? second)
+    internal static bool IsSameCar(this Car? first, Car? second)
     {
         if (first == second)
         {
@@ -197,7 +197,7 @@ internal static class CarStateHelper
         return null;
     }
 
-    internal static bool IsLockedForEntry(Car car, Node node)
+    internal static bool IsLockedForEntry(this Car car, Node node)
         => node.IsLock || node.Map is { IsLock: true } map && !IsInside(car, map) ||
            node.Zones.Any(zone => zone.IsLock && !IsInside(car, zone));
 
@@ -232,7 +232,7 @@ internal static class CarStateHelper
             : null;
     }
 
-    internal static bool IsLockedForEntry(Car car, Edge edge)
+    internal static bool IsLockedForEntry(this Car car, Edge edge)
         => edge.IsLock || edge.Zones.Any(zone => zone.IsLock && !IsInside(car, zone));
 
     internal static bool HasPassedZone(Car car, Edge edge, Zone zone)

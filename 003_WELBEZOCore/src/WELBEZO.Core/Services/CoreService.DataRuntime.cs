@@ -52,7 +52,7 @@ namespace WELBEZO.Core.Services
                 if (before.HasValue && after == before.Value)
                     return false;
 
-                if (TryQueueRuntimeStateChangeNoLock(refreshOccupyTraffic: false, refreshImmediately: false))
+                if (TryQueueRuntimeStateChangeNoLock(false, false))
                 {
                     DataService.MarkCarOccupyAndTrafficDirtyNoLock(car.Id);
                     return true;

@@ -480,7 +480,7 @@ namespace WELBEZO.Core.Services.Data
             IsEnabledCarsDirty = true;
             IsDistributeTaskInstancesDirty = true;
             ResetTaskConstraintIndexNoLock();
-            ResetCarRecordSnapshotStateNoLock(resetSource: false);
+            ResetCarRecordSnapshotStateNoLock(true);
             TouchCarRuntimeSnapshotNoLock();
             InvalidateRuntimeReadSnapshotNoLock(
                 RuntimeReadSnapshotDirtyFlags.DistributeTaskInstances |
@@ -491,7 +491,7 @@ namespace WELBEZO.Core.Services.Data
         internal void TouchCarEnableStateBatchIndexNoLock()
         {
             ResetEnabledCarIndexNoLock();
-            ResetCarRecordSnapshotStateNoLock(resetSource: false);
+            ResetCarRecordSnapshotStateNoLock(true);
             ResetTaskConstraintIndexNoLock();
             IsDistributeTaskInstancesDirty = true;
             InvalidateRuntimeReadSnapshotNoLock(

@@ -178,6 +178,18 @@ public static class EventInvoker
             (invoker, arg1, arg2));
     }
 
+    /// <summary>
+    /// 记录被拒绝的生命周期补丁（调用方按汇总窗口限频）/ warn that lifecycle patches returned by decision handlers were rejected
+    /// (the caller rate-limits through <see cref="CallbackCounter.Record"/> and passes the count of the window).
+    /// </summary>
+    internal static void LogRejectedLifecyclePatch(ILogger logger, string eventName, string? id, long rejectedCount)
+    {
+        if (!logger.IsEnabled(LogLevel.Warning)) return;
+        logger.LogWarning(
+            "生命周期补丁已拒绝：窗口[{Window}ms] 拒绝[{RejectedCount}] 最近事件[{EventName}] 最近实体[{Id}]。",
+            SummaryIntervalMilliseconds, rejectedCount, eventName, id);
+    }
+
     #endregion 方法
 
     #region 可拦截决策事件
@@ -260,6 +272,10 @@ public static class EventInvoker
     /// <param name="invoker">决策调用委托</param>
     /// <param name="propagateException">是否重新抛出异常（用于需要传播异常到上层调用方的场景）</param>
     /// <param name="requireResult">是否强制要求事件处理结果不能为 null，如果为 null 则抛出异常（用于需要严格要求事件处理结果的场景）</param>
+    /// <param name="isRequired">结果是否必填（同 requireResult）/ the result must not be left null (same check as requireResult)</param>
+    /// <param name="continueAfterResult">得到允许决策后继续调用后续订阅器，拒绝仍立即返回 / keep calling later subscribers after an allowing decision; a refusal still returns at once</param>
+    /// <param name="ignoreMissingWriter">订阅器未写入结果（结果为 null）时视为弃权并恢复原结果，不视为异常 / a subscriber that leaves the result null abstains (the previous result is restored) instead of failing</param>
+    /// <param name="allowReplacement">是否允许订阅器把传入的实体换成另一个对象，否则撤销替换并视为异常（只针对实体结果）/ whether a subscriber may swap the entity it was given for another object; otherwise the swap is undone and counts as an error (entity results only)</param>
     public static bool? InvokeDecision<THandler, TArg, TRef>(
         ILogger logger,
         THandler? handler,
@@ -268,35 +284,50 @@ public static class EventInvoker
         string eventName,
         Decision1<THandler, TArg, TRef> invoker,
         bool propagateException = false,
-        bool requireResult = false) where THandler : Delegate
+        bool requireResult = false,
+        bool isRequired = false,
+        bool continueAfterResult = false,
+        bool ignoreMissingWriter = false,
+        bool allowReplacement = false) where THandler : Delegate
     {
         if (handler is null) return null;
 
         // 使用 ref 状态结构传递一次性结果，避免循环开始前为每个订阅器分配一个结果盒子。
-        (Decision1<THandler, TArg, TRef> invoker, TArg arg, TRef result, bool requireResult) state =
-            (invoker, arg, result, requireResult);
+        (Decision1<THandler, TArg, TRef> invoker, TArg arg, TRef result, bool requireResult, bool ignoreMissingWriter, bool allowReplacement) state =
+            (invoker, arg, result, requireResult || isRequired, ignoreMissingWriter, allowReplacement);
         bool? value = InvokeDecisionCore(logger, handler, eventName, ref state,
-            static (THandler typedSubscriber, ref (Decision1<THandler, TArg, TRef> invoker, TArg arg, TRef result, bool requireResult) state) =>
+            static (THandler typedSubscriber, ref (Decision1<THandler, TArg, TRef> invoker, TArg arg, TRef result, bool requireResult, bool ignoreMissingWriter, bool allowReplacement) state) =>
             {
                 TRef previousResult = state.result;
                 try
                 {
                     bool? value = state.invoker(typedSubscriber, state.arg, ref state.result);
-                    if (state.requireResult && state.result is null)
+                    if (state.result is null && (state.requireResult || state.ignoreMissingWriter))
                     {
+                        if (state.ignoreMissingWriter)
+                        {
+                            return null;
+                        }
                         throw new InvalidOperationException("执行回调不能返回空对象。");
+                    }
+                    if (!state.allowReplacement && previousResult is Common.Service.Models.SyncModel &&
+                        state.result is not null && !ReferenceEquals(previousResult, state.result))
+                    {
+                        state.result = previousResult;
+                        throw new InvalidOperationException("执行回调不能替换结果对象。");
                     }
                     return value;
                 }
                 finally
                 {
-                    if (state.requireResult && state.result is null)
+                    if ((state.requireResult || state.ignoreMissingWriter) && state.result is null)
                     {
                         state.result = previousResult;
                     }
                 }
             },
-            propagateException);
+            propagateException,
+            continueAfterResult);
         result = state.result;
         return value;
     }
@@ -508,16 +539,20 @@ public static class EventInvoker
         string eventName,
         ref TState state,
         DecisionInvoker<THandler, TState> invoker,
-        bool propagateException = false) where THandler : Delegate
+        bool propagateException = false,
+        bool continueAfterResult = false) where THandler : Delegate
     {
         TrimCallbackStateIfDue(Stopwatch.GetTimestamp());
+        bool? allowed = null;
         foreach (THandler subscriber in Delegate.EnumerateInvocationList(handler))
         {
             long startTimestamp = Stopwatch.GetTimestamp();
             try
             {
                 bool? v = invoker(subscriber, ref state);
-                if (v.HasValue)
+                if (v == true && continueAfterResult)
+                    allowed = true;
+                else if (v.HasValue)
                     return v;
             }
             catch (Exception ex)
@@ -540,7 +575,7 @@ public static class EventInvoker
                 }
             }
         }
-        return null;
+        return allowed;
     }
 
     private static void InvokeCore<THandler, TState>(

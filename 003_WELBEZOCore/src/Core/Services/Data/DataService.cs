@@ -1,10 +1,8 @@
 using WELBEZO.Core.Helpers;
-using WELBEZO.Data.Helpers;
 using WELBEZO.Data.Models.Base;
 using WELBEZO.Data.Models.Data;
 using WELBEZO.Data.Models.Flow;
 using WELBEZO.Data.Models.Instant;
-using Common.Frame.Helpers;
 using Common.NETCore;
 using Common.NETCore.Timing;
 using Common.Service.Models;
@@ -146,7 +144,7 @@ namespace WELBEZO.Core.Services.Data
                     if (!car.IsEnable)
                     {
                         RemoveCarUpdateCaptureStateNoLock(car.Id, true);
-                        MarkCarUpdateCaptureDirtyNoLock(car.Id, forceCollapse: true);
+                        MarkCarUpdateCaptureDirtyNoLock(car.Id);
                     }
                 }
                 foreach (var carTraffic in carTraffics)
@@ -220,9 +218,9 @@ namespace WELBEZO.Core.Services.Data
         {
             for (var index = 1; index < items.Count; index++)
             {
-                if (CompareChildren(items[index - 1], items[index]) > 0)
+                if (CompareBySortNumber(items[index - 1], items[index]) > 0)
                 {
-                    items.Sort(CompareChildren);
+                    items.Sort(CompareBySortNumber);
                     return;
                 }
             }
@@ -258,7 +256,7 @@ namespace WELBEZO.Core.Services.Data
             _monitorDirty = true;
             TrimCarLinks(car);
             InvalidateCarExecutionNoLock(car.Id);
-            MarkCarUpdateCaptureDirtyNoLock(car.Id, forceCollapse: true);
+            MarkCarUpdateCaptureDirtyNoLock(car.Id);
             if (!car.IsEnable)
                 RemoveCarFromMapNoLock(car);
             car.CarType = ResolveCarType(car.CarTypeId, car.CarType);
@@ -302,7 +300,7 @@ namespace WELBEZO.Core.Services.Data
 
         internal void RemoveCarFromMapNoLock(Car car)
         {
-            MarkCarsReferencingRouteDirtyNoLock(car.CurrNodeId, car.NextNodeId, car.CurrEdgeId, car.NextEdgeId, requireBoth: false);
+            MarkCarsReferencingRouteDirtyNoLock(car.CurrNodeId, car.NextNodeId, car.CurrEdgeId, car.NextEdgeId);
             car.PrevNode = car.CurrNode = null;
             car.PrevNodeId = car.CurrNodeId = null;
             car.CollapseRouteToCurrent();
@@ -310,7 +308,7 @@ namespace WELBEZO.Core.Services.Data
             car.IsOnline = false;
             car.CarOrder = car.CarState = car.WaitReason = null;
             car.RecoveryState = "Recovering";
-            MarkCarUpdateCaptureDirtyNoLock(car.Id, forceCollapse: true);
+            MarkCarUpdateCaptureDirtyNoLock(car.Id);
         }
 
         private void NormalizeCarTargetsNoLock(Car car)
@@ -440,7 +438,7 @@ namespace WELBEZO.Core.Services.Data
             var carTraffics = AttachCarTrafficReferencesNoLock();
             AttachTaskTemplateReferencesNoLock();
             foreach (var task in TaskInstances)
-                AttachTaskInstanceRuntimeReferencesNoLock(task, mapRuntimeState: true);
+                AttachTaskInstanceRuntimeReferencesNoLock(task);
             return carTraffics;
         }
 

@@ -1,4 +1,6 @@
 using WELBEZO.Core.Helpers;
+using WELBEZO.Data.Models.Base;
+using WELBEZO.Data.Models.Data;
 
 namespace WELBEZO.Core.Services.Occupies
 {

@@ -3,7 +3,6 @@ using WELBEZO.Core.Extensions;
 using WELBEZO.Core.Services.Data;
 using WELBEZO.Data.Models.Data;
 using WELBEZO.Data.Models.Instant;
-using Common.NETCore.ComponentModel;
 
 namespace WELBEZO.Core.Services.Cars;
 

@@ -2,8 +2,6 @@ using Common.Service.Dtos;
 using Common.Service.Models;
 using WELBEZO.Core.Extensions;
 using WELBEZO.Core.Helpers;
-using WELBEZO.Core.Services.Runtime;
-using WELBEZO.Data.Dtos.Base;
 using WELBEZO.Data.Dtos.Data;
 using WELBEZO.Data.Dtos.Flow;
 using WELBEZO.Data.Dtos.Instant;
@@ -1251,7 +1249,7 @@ internal sealed class DataAccessService
         }
 
         var fromState = existing.State;
-        if (!fromState.IsCarInstantActionTransitionAllowed(toState))
+        if (!TaskTransitionExtension.IsCarInstantActionTransitionAllowed(fromState, toState))
         {
             LogCarInstantActionWriteRejected(operation, existing, "状态迁移非法。", fromState, toState);
             return 0;
@@ -1418,7 +1416,7 @@ internal sealed class DataAccessService
 
     internal int CarInstantActionAdd(List<CarInstantActionDto> dtos)
     {
-        return ExecuteWrite(dtos, dto => CarInstantActionAddNoLock(Mapper.Map<CarInstantAction>(dto)));
+        return ExecuteWrite<CarInstantActionDto>(dtos, dto => CarInstantActionAddNoLock(Mapper.Map<CarInstantAction>(dto)));
     }
 
     internal int CarInstantActionAdd(
@@ -2080,7 +2078,7 @@ internal sealed class DataAccessService
         }
 
         var fromState = taskInstance.State;
-        if (!fromState.IsTaskInstanceTransitionAllowed(toState))
+        if (!TaskTransitionExtension.IsTaskInstanceTransitionAllowed(fromState, toState))
         {
             LogTaskInstanceWriteRejected(operation, taskInstance, "状态迁移非法。", fromState, toState);
             return 0;

@@ -2,8 +2,6 @@ using WELBEZO.Data.Models.Base;
 using WELBEZO.Data.Models.Data;
 using System.Collections.Frozen;
 using System.Collections.Concurrent;
-using WELBEZO.Data.Models.Dtos.SignalR;
-using WELBEZO.Data.Models.Enums;
 using WELBEZO.Data.Models.Flow;
 using WELBEZO.Data.Models.Instant;
 using Common.Mapping;
@@ -859,7 +857,7 @@ internal sealed partial class DataService
     private static bool TryResolveReservedAvoidNodeId(TaskInstance taskInstance, out string nodeId)
     {
         nodeId = string.Empty;
-        if (taskInstance.Type != nameof(TaskInstanceType.Avoid) ||
+        if (taskInstance.Type != TaskTypeConst.Avoid ||
             taskInstance.State.IsTaskInstanceStopState())
         {
             return false;

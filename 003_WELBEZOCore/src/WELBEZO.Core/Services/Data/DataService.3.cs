@@ -1,14 +1,11 @@
-using Common.Frame.Attributes;
 using Common.Service;
 
 using WELBEZO.Core.Extensions;
 using WELBEZO.Core.Models;
 using WELBEZO.Data;
 using WELBEZO.Data.Models.Base;
-using WELBEZO.Data.Models.Config;
 using WELBEZO.Data.Models.Data;
 using WELBEZO.Data.Models.Flow;
-using WELBEZO.Data.Models.History;
 using WELBEZO.Data.Models.Instant;
 
 using BaseModel = Common.Service.Models.BaseModel;

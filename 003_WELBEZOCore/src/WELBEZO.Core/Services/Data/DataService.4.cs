@@ -405,19 +405,18 @@ namespace WELBEZO.Core.Services.Data
             return c == 0 ? StringComparer.Ordinal.Compare(left.Id, right.Id) : c;
         }
 
-        private static void RecordIntegrityCheck(bool valid, string location, ref IntegrityAuditState state)
+        /// <summary>一致性检查：不成立时累计一个错误（location 标明检查位置）/ consistency check: counts one error when it does not hold</summary>
+        private static void Check(bool valid, string location, ref int errorCount)
         {
-            state.count++;
-            if (valid) return;
-            state.errors++;
-            if (state.first.Length == 0) state.first = location;
+            if (!valid) errorCount++;
         }
 
-        private static void VerifyIndexEntry<T>(string id, T value, IReadOnlyDictionary<string, T> lookup, string location, [Optional, DefaultParameterValue(false)] bool required, ref IntegrityAuditState state) where T : class
+        /// <summary>引用一致：有编号时引用须为索引中的同一实例，无编号时（非必填）引用须为空 / the reference is the indexed instance of its id, or empty when it has no id and is optional</summary>
+        private static void ReferenceConsistent<T>(string id, T value, IReadOnlyDictionary<string, T> lookup, string location, bool required, ref int errorCount) where T : class
         {
-            RecordIntegrityCheck(string.IsNullOrWhiteSpace(id)
+            Check(string.IsNullOrWhiteSpace(id)
                 ? !required && value == null
-                : lookup.TryGetValue(id, out var existing) && ReferenceEquals(value, existing), location, ref state);
+                : lookup.TryGetValue(id, out var existing) && ReferenceEquals(value, existing), location, ref errorCount);
         }
     }
 }

@@ -1,14 +1,11 @@
-using Common.Service.Extensions;
 using WELBEZO.Core.Enums;
 using WELBEZO.Core.Extensions;
 using WELBEZO.Core.Helpers;
-using WELBEZO.Data.Enums;
 using WELBEZO.Data.Models.Base;
 using WELBEZO.Data.Models.Data;
 using WELBEZO.Data.Models.Flow;
 using WELBEZO.Data.Models.Instant;
 using WELBEZO.Data.Models.RuntimeStore;
-using WELBEZO.Data.Models.Tasks;
 using System.Diagnostics;
 using static WELBEZO.Core.Helpers.TaskInstanceHelper;
 
@@ -80,7 +77,7 @@ internal sealed partial class DataService
                         }
                     }
                     Edges = edges;
-                    CarStateHelper.BindAreas(maps, zones);
+                    CarStateHelper.BindAreas(maps, zones, edges);
                     Cars = cars;
                     Standbys = standbys;
                     Charges = charges;
@@ -97,7 +94,7 @@ internal sealed partial class DataService
                     CarTraffics = carTraffics ?? [];
                     IsEntityLookupDirty = true;
                     ClearCarExecutionCacheNoLock();
-                    ResetCarRecordSnapshotStateNoLock(resetRecognitionFlags: true);
+                    ResetCarRecordSnapshotStateNoLock(true);
                     InvalidateStaticReadSnapshotNoLock();
                     InvalidateRuntimeReadSnapshotNoLock(RuntimeReadSnapshotDirtyFlags.All);
                 })
@@ -125,7 +122,7 @@ internal sealed partial class DataService
                     runtime.TaskTemplates, runtime.CarInstantActions,
                     runtime.TaskInstances, runtime.CarTraffics, runtime.Maps);
                 SetData();
-                CoreService.RefreshOccupyAndTraffic(releaseWaiters: true);
+                CoreService.RefreshOccupyAndTraffic(rebuild: true);
             }
             catch
             {

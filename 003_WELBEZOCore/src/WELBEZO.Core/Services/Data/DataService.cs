@@ -70,7 +70,7 @@ namespace WELBEZO.Core.Services.Data
         internal Dictionary<string, Car> CarById { get; set; } = new();
         internal Dictionary<string, Car> CarByCode { get; set; } = new(StringComparer.Ordinal);
         internal Dictionary<string, Car> CarBySerialNumber { get; set; } = new(StringComparer.Ordinal);
-        private readonly Dictionary<string, (string Map, string Serial)> _carKeys = new(StringComparer.Ordinal);
+        private readonly Dictionary<string, (string Code, string SerialNumber)> _carKeys = new(StringComparer.Ordinal);
         internal Dictionary<string, Standby> StandbyById { get; set; } = new();
         internal Dictionary<string, Charge> ChargeById { get; set; } = new();
         internal Dictionary<string, Avoid> AvoidById { get; set; } = new();
@@ -110,7 +110,7 @@ namespace WELBEZO.Core.Services.Data
         private List<Car> EnabledCars { get; set; } = new();
         private bool IsEnabledCarsDirty { get; set; } = true;
         private List<Car> DispatchableCars { get; set; } = new();
-        private readonly Dictionary<string, (Car Car, string NodeId, string CarTypeId)> _dispatchableKeys = new(StringComparer.Ordinal);
+        private readonly Dictionary<string, (Car Car, string CurrNodeId, string CarTypeId)> _dispatchableKeys = new(StringComparer.Ordinal);
         private Dictionary<string, IReadOnlyList<Car>> DispatchableCarsByCurrNodeId { get; set; } = new(StringComparer.Ordinal);
         private Dictionary<string, IReadOnlyList<Car>> DispatchableCarsByCarTypeId { get; set; } = new(StringComparer.Ordinal);
         private Dictionary<(string CurrNodeId, string CarTypeId), IReadOnlyList<Car>> DispatchableCarsByCurrNodeIdAndCarTypeId { get; set; } = new();

@@ -58,7 +58,7 @@ internal sealed class OccupyControlService(OccupyService occupyService) {
   internal OccupyService OccupyService { get; } = occupyService;
 
   /// <summary>读取占用等待器只读运行指标快照。</summary>
-  internal OccupyDecisionHealthSnapshot GetHealthSnapshot() => OccupyService.CoreService.ReadLock(() => {
+  internal OccupyDecisionHealthSnapshot GetHealthSnapshot() => OccupyService.CoreService.ReadLock<OccupyDecisionHealthSnapshot>(() => {
     var now = Stopwatch.GetTimestamp();
     var oldest = now;
     foreach (var started in _pendingCars.Values) {
@@ -232,9 +232,9 @@ internal sealed class OccupyControlService(OccupyService occupyService) {
       ? core.DataService.IsCurrentCarNoLock(car)
       : CanWait(car))
       && resource switch {
-        Node node => core.DataService.NodeById.TryGetValue(id, out var n) && n == node,
-        Edge edge => core.DataService.EdgeById.TryGetValue(id, out var e) && e == edge,
-        Zone zone => core.DataService.ZoneById.TryGetValue(id, out var z) && z == zone,
+        Node node => core.DataService.NodeById.TryGetValue(id, out var n) && ReferenceEquals(n, node),
+        Edge edge => core.DataService.EdgeById.TryGetValue(id, out var e) && ReferenceEquals(e, edge),
+        Zone zone => core.DataService.ZoneById.TryGetValue(id, out var z) && ReferenceEquals(z, zone),
         _ => true
       }) {
       // --- 请求显式构造为原值类型 Copy，不携带运行时对象实例 ---

@@ -289,7 +289,7 @@ internal sealed class TrafficAvoidService
     /// </summary>
     private bool TryGetAvoidTaskInstance(Car car, out TaskInstance? result)
     {
-        return TrafficService.CoreService.TryGetAvoidTaskInstance(car, _ => 0, out result);
+        return TrafficService.CoreService.TryGetAvoidTaskInstance(TrafficService.CoreService.FindCarByKey(car.Id) ?? car, _ => 0, out result);
     }
 
     /// <summary>

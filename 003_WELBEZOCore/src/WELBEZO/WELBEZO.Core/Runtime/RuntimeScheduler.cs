@@ -1129,41 +1129,6 @@ public sealed partial class RuntimeScheduler : IAsyncDisposable
         }
 
         /// <summary>
-        /// 停止当前对象或服务流程。
-        /// </summary>
-        /// <param name="cancellationToken">请求取消令牌。</param>
-        public async Task StopAsync(CancellationToken cancellationToken)
-        {
-            Task[] workers;
-            lock (_workerSyncRoot)
-            {
-                workers = _workers.ToArray();
-                _retiredWorkers.AddRange(workers);
-                _workers.Clear();
-                _linkedTokenSource?.Cancel();
-            }
-
-            foreach (Task worker in workers)
-            {
-                try
-                {
-                    await worker.WaitAsync(cancellationToken);
-                }
-                catch (OperationCanceledException)
-                {
-                }
-            }
-
-            lock (_workerSyncRoot)
-            {
-                _linkedTokenSource?.Dispose();
-                _linkedTokenSource = null;
-                TrimRetiredWorkersNoLock();
-            }
-            ClearPendingQueues();
-        }
-
-        /// <summary>
         /// 释放当前分片占用的资源。
         /// </summary>
         public void Dispose()

@@ -1,9 +1,7 @@
 using System.Collections.Immutable;
 using Common.Frame.Dtos.Frame;
-using WELBEZO.Core.Environment;
 using WELBEZO.Core.Extensions;
 using WELBEZO.Core.Helpers;
-using WELBEZO.Core.Routes;
 using WELBEZO.Core.Utility;
 using WELBEZO.Data.Dtos.Setting;
 

@@ -26,7 +26,7 @@ public partial class CoreService
     internal void CacheData() => DataService.CacheData();
     internal void SetData() => DataService.SetData();
     public DataReadSnapshot GetDataReadSnapshot() => Snapshot;
-    public CoreReadView GetReadView() => ReadLock(() => Snapshot.ReadView());
+    public CoreReadView GetReadView() => ReadLock(() => SnapshotHelper.ReadView(Snapshot));
     public CarReadView? GetCarReadView(string key) => ReadLock(() => FindCarByKey(key) is { } car ? SnapshotHelper.ReadCar(car, DataVersion) : null);
     public TaskInstanceReadView? GetTaskInstanceReadView(string key, bool includeChildren = true)
         => ReadLock(() => FindTaskInstanceByKey(key) is { } task ? SnapshotHelper.ReadTask(task, DataVersion, includeChildren) : null);
@@ -102,7 +102,7 @@ public partial class CoreService
             DataService.UpsertCarInstantActionLookupNoLock(action);
             DataService.SyncCarInstantActionExecuteIndexNoLock(action);
             DataService.TouchCarInstantActionSnapshotNoLock();
-            DataService.MarkRuntimeStateChangedNoLock();
+            DataService.MarkRuntimeStateChangedNoLock(false);
             return true;
         });
     }

@@ -12,6 +12,7 @@ using WELBEZO.Data.Models.Base;
 using WELBEZO.Data.Models.Data;
 using WELBEZO.Data.Models.Flow;
 using WELBEZO.Data.Models.Instant;
+using WELBEZO.Data.Models.Record;
 namespace WELBEZO.Core.Services;
 
 public partial class CoreService

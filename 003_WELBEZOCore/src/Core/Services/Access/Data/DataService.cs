@@ -1,16 +1,10 @@
 using Common.Service.Models;
 using WELBEZO.Core.Extensions;
 using WELBEZO.Core.Helpers;
-using WELBEZO.Data.Models.Algorithm;
-using WELBEZO.Data.Models.Archive;
 using WELBEZO.Data.Models.Base;
 using WELBEZO.Data.Models.Data;
-using WELBEZO.Data.Models.Event.Log;
-using WELBEZO.Data.Models.Event.Ui;
 using WELBEZO.Data.Models.Flow;
 using WELBEZO.Data.Models.Instant;
-using WELBEZO.Data.Models.Process;
-using WELBEZO.Data.Models.System;
 using System;
 using System.Buffers;
 using System.Collections.Generic;

@@ -919,13 +919,13 @@ internal sealed class CarFlowService
         if (car.CurrNode != car.EndNode || taskInstanceProcess.State.IsTaskInstanceProcessStopState())
             return false;
 
-        _ = taskInstanceProcess.TryAdvanceByChildren(force: true);
+        _ = taskInstanceProcess.TryAdvanceByChildren(allowComplete: true);
         return true;
     }
 
     private static bool TryAdvanceTaskProcessByChildren(TaskInstanceProcess? process, Car car)
     {
-        return process is not null && process.TryAdvanceByChildren(force: IsTaskProcessAtTarget(process, car));
+        return process is not null && process.TryAdvanceByChildren(allowComplete: IsTaskProcessAtTarget(process, car));
     }
 
     private bool AdvanceTaskProcessWithoutActionNoLock(Car car, TaskInstanceProcess taskInstanceProcess)
@@ -983,8 +983,8 @@ internal sealed class CarFlowService
     {
         TaskInstanceProcess? taskInstanceProcess = taskInstanceAction?.TaskInstanceProcess;
         return taskInstanceProcess is not null &&
-               taskInstanceAction!.State is TaskInstanceProcess.Faulting or TaskInstanceProcess.Faulted &&
-               taskInstanceProcess.TryAdvanceByChildren(force: true);
+               taskInstanceAction!.State is TaskInstanceAction.Faulting or TaskInstanceAction.Faulted &&
+               taskInstanceProcess.TryAdvanceByChildren(allowComplete: true);
     }
 
     private bool FinalizeTaskActionLifecycleStateNoLock(
@@ -1264,7 +1264,7 @@ internal sealed class CarFlowService
                     return false;
 
                 // 完成态每次都重新查询动作；仍有停止中的动作时继续等待事件，进入终态后再发布完成事实。
-                _ = process.TryAdvanceByChildren(force: true);
+                _ = process.TryAdvanceByChildren(allowComplete: true);
                 if (process.State != TaskInstanceProcess.Completing ||
                     process.TaskInstanceActions.Exists(action => !action.State.IsTaskInstanceActionStopState()) ||
                     core.OnTryTaskInstanceProcessCompleted(car, ref process) is not null || core.OnTryTaskInstanceProcessStop(car, ref process) is not null)

@@ -1,17 +1,8 @@
-using WELBEZO.Core.Caches;
-using WELBEZO.Core.Messages;
-using WELBEZO.Core.Models;
-using WELBEZO.Core.Models.CustomMessages;
-using WELBEZO.Data.Context;
 using WELBEZO.Data.Models.Base;
-using WELBEZO.Data.Models.RuntimeEntities;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using Uranus.EFCore.Providers;
-using Uranus.Proxies;
-using static WELBEZO.Core.Runtime.RuntimeData;
 
 namespace WELBEZO.Core.Runtime;
 

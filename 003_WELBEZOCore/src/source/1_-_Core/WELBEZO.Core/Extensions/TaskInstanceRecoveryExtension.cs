@@ -283,7 +283,7 @@ public static class TaskInstanceRecoveryExtension
     {
         return taskInstance?.TaskInstanceProcesses.FindExecuting(
             checkpoint?.CurrProcessId,
-            static process => process.State == ProcessStateEnum.Released.ToString() ||
+            static process => process.State == TaskInstanceProcess.Released ||
                               process.State.IsTaskInstanceProcessExecuteState());
     }
 
@@ -293,7 +293,7 @@ public static class TaskInstanceRecoveryExtension
     {
         return taskInstanceProcess?.TaskInstanceActions.FindExecuting(
             checkpoint?.CurrActionId,
-            static action => action.State == ActionStateEnum.Released.ToString() ||
+            static action => action.State == TaskInstanceAction.Released ||
                              action.State.IsTaskInstanceActionExecuteState());
     }
 
@@ -312,7 +312,7 @@ public static class TaskInstanceRecoveryExtension
         for (var i = 0; i < processes.Count; i++)
         {
             TaskInstanceProcess process = processes[i];
-            if (process.State == ProcessStateEnum.Released.ToString() ||
+            if (process.State == TaskInstanceProcess.Released ||
                 process.State.IsTaskInstanceProcessExecuteState())
             {
                 return process;

@@ -44,21 +44,21 @@ namespace WELBEZO.Core.Services.Data
             taskInstance.Append = ResolveTaskInstanceReferenceNoLock(taskInstance.AppendId, taskInstance.Append);
             taskInstance.Car = ResolveCarReferenceNoLock(taskInstance.CarId);
             taskInstance.CarId = taskInstance.Car?.Id ?? taskInstance.CarId;
-            taskInstance.Nodes = NormalizeRouteRefs(taskInstance.Nodes, key => ResolveNodeReference(key));
-            taskInstance.Edges = NormalizeRouteRefs(taskInstance.Edges, key => ResolveEdgeReference(key));
+            taskInstance.Nodes = NormalizeRouteRefs(taskInstance.Nodes, key => ResolveNodeReference(key, null));
+            taskInstance.Edges = NormalizeRouteRefs(taskInstance.Edges, key => ResolveEdgeReference(key, null));
 
             foreach (TaskInstanceNode taskInstanceNode in taskInstance.TaskInstanceNodes)
             {
                 taskInstanceNode.TaskInstance = taskInstance;
                 taskInstanceNode.TaskInstanceId = taskInstance.Id;
-                taskInstanceNode.Node = ResolveNodeReference(taskInstanceNode.NodeId);
+                taskInstanceNode.Node = ResolveNodeReference(taskInstanceNode.NodeId, taskInstanceNode.Node);
             }
 
             foreach (TaskInstanceEdge taskInstanceEdge in taskInstance.TaskInstanceEdges)
             {
                 taskInstanceEdge.TaskInstance = taskInstance;
                 taskInstanceEdge.TaskInstanceId = taskInstance.Id;
-                taskInstanceEdge.Edge = ResolveEdgeReference(taskInstanceEdge.EdgeId);
+                taskInstanceEdge.Edge = ResolveEdgeReference(taskInstanceEdge.EdgeId, taskInstanceEdge.Edge);
             }
 
             foreach (TaskInstanceProcess taskInstanceProcess in taskInstance.TaskInstanceProcesses)

@@ -1,9 +1,7 @@
 using Common.Service.Models;
-using WELBEZO.Core.Dispatch;
 using WELBEZO.Core.Extensions;
 using WELBEZO.Core.Helpers;
 using WELBEZO.Core.Locks;
-using WELBEZO.Core.Route;
 using WELBEZO.Core.Services.Cars;
 using WELBEZO.Core.Services.Data;
 using WELBEZO.Core.Services.Flows;
@@ -16,7 +14,6 @@ using WELBEZO.Data.Dtos.Record;
 using WELBEZO.Data.Dtos.Setting;
 using WELBEZO.Data.Models.Base;
 using WELBEZO.Data.Models.Data;
-using WELBEZO.Data.Models.Enum;
 using WELBEZO.Data.Models.Flow;
 using WELBEZO.Data.Models.Instant;
 using WELBEZO.Data.Models.Record;

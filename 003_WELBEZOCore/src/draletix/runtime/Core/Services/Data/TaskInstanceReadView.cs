@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using WELBEZO.Data.Entity;
-using WELBEZO.Data.Enum;
 
 namespace WELBEZO.Core.Services.Data;
 
