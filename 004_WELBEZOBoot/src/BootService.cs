@@ -4,26 +4,10 @@ using WELBEZO.Data.Dtos.Flow;
 using WELBEZO.Data.Dtos.Instant;
 using WELBEZO.Data.Models.Flow;
 using WELBEZO.Data.Models.Instant;
-using WELBEZO.Data.Services.Check.Interfaces;
-using WELBEZO.Data.Services.CodingRule.Interfaces;
-using WELBEZO.Data.Services.Dispatch.Interfaces;
-using WELBEZO.Data.Services.Executors;
-using WELBEZO.Data.Services.Flow.Bindings.Interfaces;
-using WELBEZO.Data.Services.Flow.Instances.Interfaces;
-using WELBEZO.Data.Services.Material.Contracts;
-using WELBEZO.Data.Services.Material.Interfaces;
-using WELBEZO.Data.Services.Material.Normalizers;
-using WELBEZO.Data.Services.Material.Processors;
-using WELBEZO.Data.Services.Path.Interfaces;
-using WELBEZO.Data.Services.Planner.Interfaces;
 using WELBEZO.Data.Services.Runtime.Interfaces;
-using WELBEZO.Data.Services.Scheduler.Interfaces;
 using System.Buffers;
 using System.Runtime.InteropServices;
 using WELBEZO.Data.Services.Data.Interfaces;
-using WELBEZO.Data.Services.DeskStore;
-using WELBEZO.Data.Services.Executors.Car;
-using WELBEZO.Data.Services.Executors.Machine;
 using Common.Mapping;
 using Microsoft.Extensions.Logging;
 
@@ -44,7 +28,7 @@ public partial class BootService
   /// <param name="cancellationToken"></param>
   /// <returns></returns>
   public Task<int> CarDeleteAsync(string keyValue, CancellationToken cancellationToken = default) =>
-  ExecuteCarRuntimeSyncAsync(nameof(CarDelete), () => { return CarDelete(keyValue); }, new { keyValue }, cancellationToken);
+  ExecuteCarRuntimeSyncAsync(nameof(CarDelete), () => { return CarDelete(keyValue); }, [keyValue], cancellationToken);
 
   /// <summary>
   /// 删除AGV。
@@ -178,7 +162,7 @@ public partial class BootService
       // 命令锁持有期间变更核心状态。
       return Task.FromResult(value ? SetCarLock(keys) : SetCarUnLock(keys));
     }, () => ResolveCarRuntimeActorKey(keys), token,
-    refreshWaitMember: true);
+    completeAfterStart: true);
   }
 
   #region 扩展-即时-指令 
@@ -192,13 +176,13 @@ public partial class BootService
   public Task<int> CarInstantActionAddAsync(CarInstantActionDto dto, CancellationToken cancellationToken = default) =>
     ExecuteDtoCommandAsync(nameof(CarInstantActionAddAsync), dto,
         CarInstantActionAdd,
-        static e => ResolveCarRuntimeActorKey(e.CarId),
+        e => ResolveCarRuntimeActorKey(e.CarId),
         cancellationToken);
 
   public Task<int> CarInstantActionAddAsync(List<CarInstantActionDto> dtos, CancellationToken cancellationToken = default) =>
      ExecuteDtoCommandAsync(nameof(CarInstantActionAddAsync), dtos,
         CarInstantActionAdd,
-        static items => GetActorKey(items, dto => ResolveCarRuntimeActorKey(dto.CarId)),
+        items => GetActorKey(items, dto => ResolveCarRuntimeActorKey(dto.CarId)),
         cancellationToken);
 
   public Task<int> CarInstantActionAddAsync(string carId, string actionType, string remark = "",
@@ -215,7 +199,7 @@ public partial class BootService
   public Task<int> CarInstantActionUpdateAsync(List<CarInstantActionDto> dtos, CancellationToken cancellationToken = default) =>
      ExecuteDtoCommandAsync(nameof(CarInstantActionUpdateAsync), dtos,
         CarInstantActionUpdate,
-       static items => GetActorKey(items, ResolveCarInstantActionActorKey),
+       items => GetActorKey(items, ResolveCarInstantActionActorKey),
         cancellationToken);
 
   public Task<int> SetCarInstantActionStateAsync(string actionId, string state,
@@ -236,7 +220,7 @@ public partial class BootService
 
   public Task<int> CarInstantActionAddOrUpdateAsync(List<CarInstantActionDto> dtos, CancellationToken cancellationToken = default) =>
       ExecuteDtoCommandAsync(nameof(CarInstantActionAddOrUpdateAsync), dtos,
-        CarInstantActionAddOrUpdate, static items => GetActorKey(items, ResolveCarInstantActionActorKey), cancellationToken);
+        CarInstantActionAddOrUpdate, items => GetActorKey(items, ResolveCarInstantActionActorKey), cancellationToken);
 
   public Task<int> CarInstantActionDeleteAsync(string keyValue, CancellationToken cancellationToken = default) =>
     ExecuteKeyCommandAsync(nameof(CarInstantActionDeleteAsync), keyValue, CarInstantActionDelete, ResolveCarInstantActionActorKey, cancellationToken);
@@ -262,7 +246,7 @@ public partial class BootService
 
   public Task<int> CarInstantParameterAddOrUpdateAsync(List<CarInstantParameterDto> dtos, CancellationToken cancellationToken = default) =>
     ExecuteDtoCommandAsync(nameof(CarInstantParameterAddOrUpdateAsync), dtos,
-        CarInstantParameterAddOrUpdate, static items => GetActorKey(items, ResolveCarInstantParameterActorKey), cancellationToken);
+        CarInstantParameterAddOrUpdate, items => GetActorKey(items, ResolveCarInstantParameterActorKey), cancellationToken);
 
   public Task<int> CarInstantParameterDeleteAsync(string keyValue, CancellationToken cancellationToken = default) =>
     ExecuteKeyCommandAsync(nameof(CarInstantParameterDeleteAsync), keyValue, CarInstantParameterDelete, ResolveCarInstantParameterActorKey, cancellationToken);
@@ -344,12 +328,12 @@ public partial class BootService
 
   public Task<int> TaskInstanceAddAsync(TaskInstanceDto dto, CancellationToken cancellationToken = default) =>
       ExecuteDtoCommandAsync(nameof(TaskInstanceAddAsync), dto,
-        TaskInstanceAdd, static e => ResolveCarRuntimeActorKey(e.CarId), cancellationToken);
+        TaskInstanceAdd, e => ResolveCarRuntimeActorKey(e.CarId), cancellationToken);
 
   public Task<int> TaskInstanceAddAsync(List<TaskInstanceDto> dtos, CancellationToken cancellationToken = default) =>
       ExecuteDtoCommandAsync(nameof(TaskInstanceAddAsync), dtos,
         TaskInstanceAdd,
-        static items => GetActorKey(items, dto => ResolveCarRuntimeActorKey(dto.CarId)),
+        items => GetActorKey(items, dto => ResolveCarRuntimeActorKey(dto.CarId)),
         cancellationToken);
 
   public Task<int> TaskInstanceAddAsync(TaskInstance model, CancellationToken cancellationToken = default) => TaskInstanceAddAsync(model.Map<TaskInstanceDto>(), cancellationToken);
@@ -360,7 +344,7 @@ public partial class BootService
       CancellationToken cancellationToken = default) =>
       ExecuteDtoCommandAsync(nameof(TaskInstanceAddAsync), dto,
         item => TaskInstanceAdd(item, taskTemplateCode),
-            static item => ResolveCarRuntimeActorKey(item.CarId),
+            item => ResolveCarRuntimeActorKey(item.CarId),
         cancellationToken);
 
   public Task<int> TaskInstanceAddAsync(string taskTemplateCode, string code,
@@ -385,7 +369,7 @@ public partial class BootService
   public Task<int> TaskInstanceUpdateAsync(List<TaskInstanceDto> dtos, CancellationToken cancellationToken = default) =>
       ExecuteDtoCommandAsync(nameof(TaskInstanceUpdateAsync), dtos,
         TaskInstanceUpdate,
-        static items => GetActorKey(items, ResolveTaskInstanceActorKey),
+        items => GetActorKey(items, ResolveTaskInstanceActorKey),
         cancellationToken);
 
   public Task<int> SetTaskInstanceStateAsync(string taskId, string state,

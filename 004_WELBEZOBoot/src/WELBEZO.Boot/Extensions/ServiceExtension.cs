@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using WELBEZO.Boot.Services;
+using WELBEZO.Core.Services;
 
 namespace WELBEZO.Boot.Extensions;
 
@@ -17,7 +18,9 @@ public static class ServiceExtension
     /// <returns></returns>
     public static IServiceCollection AddService(this IServiceCollection services, ServiceLifetime lifetime = ServiceLifetime.Singleton)
     {
-        services.TryAdd(new ServiceDescriptor(typeof(IBootService), typeof(BootService), lifetime));
+        services.TryAdd(new ServiceDescriptor(typeof(BootService), typeof(BootService), lifetime));
+        services.TryAdd(new ServiceDescriptor(typeof(IBootService), provider => provider.GetRequiredService<BootService>(), lifetime));
+        services.TryAdd(new ServiceDescriptor(typeof(ICoreService), provider => provider.GetRequiredService<BootService>(), lifetime));
         return services;
     }
 }

@@ -229,25 +229,25 @@ namespace WELBEZO.Boot.Services
         public async Task<int> CarServiceStartAsync(string carId, CancellationToken cancellationToken = default)
         {
             await WaitForInitializationAsync(cancellationToken).ConfigureAwait(false);
-            return await DataAccessService.CarServiceStartAsync(carId, cancellationToken).ConfigureAwait(false);
+            return await StartCarServicesSerializedAsync([carId], cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<int> CarServiceStartAsync(IReadOnlyList<string> carIds, CancellationToken cancellationToken = default)
         {
             await WaitForInitializationAsync(cancellationToken).ConfigureAwait(false);
-            return await DataAccessService.CarServiceStartAsync(carIds, cancellationToken).ConfigureAwait(false);
+            return await StartCarServicesSerializedAsync(carIds, cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<int> CarServiceStopAsync(string carId, CancellationToken cancellationToken = default)
         {
             await WaitForInitializationAsync(cancellationToken).ConfigureAwait(false);
-            return await DataAccessService.CarServiceStopAsync(carId, cancellationToken).ConfigureAwait(false);
+            return await StopCarServicesSerializedAsync([carId], cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<int> CarServiceStopAsync(IReadOnlyList<string> carIds, CancellationToken cancellationToken = default)
         {
             await WaitForInitializationAsync(cancellationToken).ConfigureAwait(false);
-            return await DataAccessService.CarServiceStopAsync(carIds, cancellationToken).ConfigureAwait(false);
+            return await StopCarServicesSerializedAsync(carIds, cancellationToken).ConfigureAwait(false);
         }
 
         public CarService? FindCarServiceByCode(string carCode)

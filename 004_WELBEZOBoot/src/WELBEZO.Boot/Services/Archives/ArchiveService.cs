@@ -1,9 +1,6 @@
 using WELBEZO.Core;
 using Common.NETCore.Extensions;
 using Common.NETCore.Helpers;
-using Common.NETCore.Mapping;
-using Common.NETCore.Xml;
-using Common.NETCore.Json;
 using Common.Frame.Extensions;
 using WELBEZO.Boot.Extensions;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,11 +1,7 @@
 using System.Collections.Concurrent;
-using WELBEZO.Boot.Recovery;
 using WELBEZO.Boot.Services.Cars;
-using WELBEZO.Boot.Services.Hosts;
-using WELBEZO.Core.Access;
 using WELBEZO.Core.Services;
 using WELBEZO.Data;
-using WELBEZO.Data.Operations;
 using Microsoft.Extensions.Logging;
 
 namespace WELBEZO.Boot.Services;

@@ -36,7 +36,7 @@ namespace WELBEZO.Data.Entities.Flow.Types
             builder.Property(e => e.StartTime).HasColumnName("start_time").HasColumnType("timestamp");
             builder.Property(e => e.EndTime).HasColumnName("end_time").HasColumnType("timestamp");
             builder.Property(e => e.TaskDate).HasColumnName("task_date").HasColumnType("timestamp");
-            builder.Property(e => e.Recovery).HasColumnName("recovery").HasColumnType("varchar(50)");
+            builder.Property(e => e.Recovery).HasColumnName("recovery").HasColumnType("text");
             builder.Property(e => e.Nodes).HasColumnName("nodes").HasColumnType("jsonb");
             builder.Property(e => e.Edges).HasColumnName("edges").HasColumnType("jsonb");
             builder.HasOne(e => e.TaskTemplate).WithMany(e => e.TaskInstances).HasForeignKey(e => e.TaskTemplateId).OnDelete(DeleteBehavior.SetNull);

@@ -1,0 +1,235 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using AgvSimulation;
+using Common.Frame.Contexts;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
+using WELBEZO.Boot.Services;
+using WELBEZO.Data.Consts.Base;
+using WELBEZO.Data.Consts.Data;
+using WELBEZO.Data.Entities.Base;
+using WELBEZO.Data.Entities.Data;
+using WELBEZO.Data.Entities.Flow;
+using WELBEZO.Data.Dtos.Instant;
+using WELBEZO.Tests;
+
+namespace WELBEZO.Boot.Tests;
+
+/// <summary>
+/// 端到端夹具：程序按 Program.Compose 组合，车辆链路经进程内模拟器的 MQTT 代理连到一辆模拟车（环回端口）；
+/// 数据库与启动服务在本类的测试间共用（各测试不依赖先后次序）。
+/// End-to-end fixture: the program as Program.Compose builds it, its vehicle link talking MQTT to one simulated vehicle on a
+/// loopback port; database and boot service are shared by the tests of the class, which do not depend on their order.
+/// </summary>
+public sealed class EndToEndFixture : IAsyncLifetime
+{
+    private const string Database = "welbezo_e2e";
+    public const int OfflineSeconds = 2;
+
+    public AgvSimulator Simulator { get; private set; } = default!;
+    public IServiceProvider Provider { get; private set; } = default!;
+    public IBootService Boot { get; private set; } = default!;
+
+    public SimulatedVehicle Vehicle => Simulator.Vehicles[0];
+
+    public async Task InitializeAsync()
+    {
+        int port;
+        using (var listener = new TcpListener(IPAddress.Loopback, 0))
+        {
+            listener.Start();
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        // 模拟车停在 N1 (0, 0)、电量 77，数据库里的车还记着 N2 (1000, 0)、电量 0、离线
+        // the vehicle stands at N1 with 77 % battery; the stored car is still at N2, empty and offline
+        Simulator = new AgvSimulator(new AgvSimulatorOptions
+        {
+            Port = port,
+            IntervalMilliseconds = 100,
+            Vehicles = [new VehicleOptions { Manufacturer = "E2E", SerialNumber = "SIM-1", NodeId = "N1", X = 0, Y = 0, MapId = "M1", Battery = 77 }],
+        });
+        await Simulator.StartAsync();
+
+        await using (var connection = new NpgsqlConnection(TestDatabase.ConnectionString("postgres")))
+        {
+            await connection.OpenAsync();
+            await using var drop = new NpgsqlCommand($"DROP DATABASE IF EXISTS {Database} WITH (FORCE)", connection);
+            await drop.ExecuteNonQueryAsync();
+        }
+        NpgsqlConnection.ClearAllPools();
+
+        var configuration = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:WELBEZO"] = TestDatabase.ConnectionString(Database) })
+            .Build();
+        Provider = Program.Compose(configuration);
+        await SeedAsync(port);
+
+        Boot = Provider.GetRequiredService<IBootService>();
+        Boot.FlowDueTime = 100;
+        Boot.TrafficDueTime = 100;
+        Boot.UpdateDueTime = 100;
+        Boot.CarRequestDueTime = 100;
+        Boot.CarResponseDueTime = 50;
+        Boot.CarOfflineTime = OfflineSeconds;
+        await Boot.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Boot.StopAsync();
+        await ((IAsyncDisposable)Provider).DisposeAsync();
+        await Simulator.StopAsync();
+    }
+
+    private async Task SeedAsync(int port)
+    {
+        await using var scope = Provider.CreateAsyncScope();
+        var db = scope.ServiceProvider.GetRequiredService<FrameContext>();
+        db.Set<MapEntity>().Add(new MapEntity { Id = "M1", Code = "M1" });
+        for (var i = 1; i <= 3; i++)
+        {
+            db.Set<NodeEntity>().Add(new NodeEntity { Id = $"N{i}", Code = $"N{i}", NodeId = $"N{i}", Kind = "Node", Type = NodeConst.Type.NodeRect });
+            db.Set<NodePositionEntity>().Add(new NodePositionEntity { Id = $"NP{i}", NodeId = $"N{i}", MapId = "M1", X = (i - 1) * 1000, Y = 0 });
+        }
+        for (var i = 1; i < 3; i++)
+        {
+            db.Set<EdgeEntity>().Add(Edge(i, i + 1));
+            db.Set<EdgeEntity>().Add(Edge(i + 1, i));
+        }
+
+        db.Set<CarTypeEntity>().Add(new CarTypeEntity { Id = "CT1", Code = "CT1", Name = "AGV" });
+        db.Set<CarEntity>().Add(new CarEntity
+        {
+            Id = "C1", Code = "C1", Name = "C1", CarTypeId = "CT1", IpAddress = "127.0.0.1", Port = port, Manufacturer = "E2E", SerialNumber = "SIM-1",
+            CurrNodeId = "N2", X = 1000, IsOnline = false, IsNormal = true, ControlType = CarConst.ControlType.Automatic, CurrState = CarConst.State.None,
+        });
+        db.Set<TaskTemplateEntity>().Add(new TaskTemplateEntity { Id = "T1", Code = "MOVE", Name = "搬运", CarTypeId = "CT1", Type = "Normal" });
+        db.Set<TaskTemplateProcessEntity>().Add(new TaskTemplateProcessEntity { Id = "TP1", TaskTemplateId = "T1", Code = "P1", NodeId = "N3", Type = "Default" });
+        db.Set<TaskTemplateActionEntity>().Add(new TaskTemplateActionEntity { Id = "TA1", TaskTemplateProcessId = "TP1", ActionType = "pick", BlockingType = "HARD" });
+        await db.SaveChangesAsync();
+    }
+
+    private static EdgeEntity Edge(int from, int to) => new()
+    {
+        Id = $"E{from}{to}", Code = $"E{from}{to}", EdgeId = $"E{from}{to}", Kind = "Edge", Type = EdgeConst.Type.EdgeBeeline,
+        StartNodeId = $"N{from}", EndNodeId = $"N{to}", Length = 1000, MaxSpeed = 1,
+    };
+
+    public async Task<T> DbAsync<T>(Func<FrameContext, Task<T>> work)
+    {
+        await using var scope = Provider.CreateAsyncScope();
+        return await work(scope.ServiceProvider.GetRequiredService<FrameContext>());
+    }
+
+    public static async Task<bool> EventuallyAsync(Func<Task<bool>> condition, int seconds = 20)
+    {
+        var until = Stopwatch.StartNew();
+        while (until.Elapsed < TimeSpan.FromSeconds(seconds))
+        {
+            if (await condition()) return true;
+            await Task.Delay(50);
+        }
+        return await condition();
+    }
+
+    public static Task<bool> EventuallyAsync(Func<bool> condition, int seconds = 20) => EventuallyAsync(() => Task.FromResult(condition()), seconds);
+}
+
+/// <summary>
+/// 端到端：联机与位置、按模版编码加任务直到完成并入库、cancelOrder 即时动作、停发消息后离线。
+/// End to end: online and position, a task by template code driven to Completed and stored, a cancelOrder instant action,
+/// offline after the vehicle goes silent.
+/// </summary>
+public class EndToEndTests(EndToEndFixture fixture) : IClassFixture<EndToEndFixture>
+{
+    private IBootService Boot => fixture.Boot;
+
+    private Task<bool> OnlineAsync() => EndToEndFixture.EventuallyAsync(() => Boot.GetCarReadView("C1") is { Online: true });
+
+    [Fact]
+    public async Task The_car_goes_online_and_its_position_follows_the_state()
+    {
+        // 数据库里是 N2 / 1000 / 电量 0，车辆报告的是它所在的节点 / the database said N2, the vehicle reports where it is
+        Assert.True(await EndToEndFixture.EventuallyAsync(() =>
+            Boot.GetCarReadView("C1") is { Online: true } car && car.NodeId == fixture.Vehicle.LastNodeId && !fixture.Vehicle.IsSilent));
+
+        var view = Boot.GetCarReadView("C1")!;
+        var x = (int.Parse(view.NodeId[1..]) - 1) * 1000d;
+        Assert.Equal((x, 0d, 77d), (view.X, view.Y, view.Battery));
+        Assert.True(view.Normal);
+    }
+
+    [Fact]
+    public async Task A_task_added_by_template_code_is_driven_by_the_vehicle_and_completed_in_the_database()
+    {
+        Assert.True(await OnlineAsync());
+
+        Assert.Equal(1, await Boot.TaskInstanceAddAsync("MOVE", "TASK-1"));
+
+        Assert.True(await EndToEndFixture.EventuallyAsync(() => Boot.GetTaskInstanceReadView("TASK-1") is { State: "Completed" }));
+        var task = Boot.GetTaskInstanceReadView("TASK-1")!;
+        Assert.Equal("C1", task.CarId);
+        Assert.All(task.Processes, process => Assert.Equal("Completed", process.State));
+        Assert.All(task.Processes.SelectMany(process => process.Actions), action => Assert.Equal("Completed", action.State));
+        Assert.Equal((task.Id, "N3"), (fixture.Vehicle.OrderId, fixture.Vehicle.LastNodeId));
+        Assert.True(Boot.GetCarReadView("C1") is { NodeId: "N3", X: 2000 });
+
+        Assert.True(await EndToEndFixture.EventuallyAsync(() => fixture.DbAsync(async db =>
+            await db.Set<TaskInstanceEntity>().AnyAsync(item => item.Code == "TASK-1" && item.State == "Completed") &&
+            await db.Set<TaskInstanceProcessEntity>().CountAsync(item => item.TaskInstanceId == task.Id && item.State == "Completed") == 1 &&
+            await db.Set<TaskInstanceActionEntity>().CountAsync(item => item.ActionType == "pick" && item.State == "Completed") == 1)));
+    }
+
+    [Fact]
+    public async Task A_cancelOrder_instant_action_is_reported_finished_and_completed()
+    {
+        Assert.True(await OnlineAsync());
+
+        Assert.Equal(1, await Boot.CarInstantActionAddAsync(new CarInstantActionDto
+        {
+            Id = "IA-1", CarId = "C1", ActionType = "cancelOrder", BlockingType = "HARD", State = "Released", CarInstantParameters = [],
+        }));
+
+        // 完成后运行时会移除它，所以留住这个对象 / the runtime drops it once finished, so keep the object
+        var action = Boot.FindCarInstantActionById("IA-1");
+        Assert.NotNull(action);
+        Assert.True(await EndToEndFixture.EventuallyAsync(() => action.State == "Completed"));
+        Assert.NotNull(action.EndTime);
+    }
+
+    [Fact]
+    public async Task A_car_whose_vehicle_stops_publishing_goes_offline_after_CarOfflineTime()
+    {
+        Assert.True(await OnlineAsync());
+
+        fixture.Vehicle.IsSilent = true;
+        try
+        {
+            var silent = Stopwatch.StartNew();
+            Assert.True(await EndToEndFixture.EventuallyAsync(() => Boot.GetCarReadView("C1") is { Online: false }, EndToEndFixture.OfflineSeconds + 5));
+            Assert.InRange(silent.ElapsedMilliseconds, EndToEndFixture.OfflineSeconds * 1000 - 300, (EndToEndFixture.OfflineSeconds + 3) * 1000);
+        }
+        finally
+        {
+            fixture.Vehicle.IsSilent = false;
+        }
+        Assert.True(await OnlineAsync());
+    }
+
+    [Fact]
+    public async Task After_the_broker_restarts_the_link_reconnects_and_the_car_comes_back_online()
+    {
+        Assert.True(await OnlineAsync());
+
+        // 代理停掉：车辆先报 OFFLINE 再断开 / broker down: the vehicle reports OFFLINE, then the link drops
+        await fixture.Simulator.StopAsync();
+        Assert.True(await EndToEndFixture.EventuallyAsync(() => Boot.GetCarReadView("C1") is { Online: false }, EndToEndFixture.OfflineSeconds + 5));
+
+        await fixture.Simulator.StartAsync();
+        Assert.True(await EndToEndFixture.EventuallyAsync(() => Boot.GetCarReadView("C1") is { Online: true, NodeId: "N1" }));
+    }
+}
