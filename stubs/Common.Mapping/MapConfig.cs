@@ -40,20 +40,7 @@ public sealed class MapConfig<TSource, TDestination> : IMapConfig
         _rules.Add((source, destination) =>
         {
             var targets = (joins(source) ?? []).Select(target).Where(item => item is not null).ToList();
-            var items = MapperHelper.Map<List<TItem>>(targets) ?? [];
-            if (property.CanWrite && property.PropertyType.IsAssignableFrom(typeof(List<TItem>)))
-            {
-                property.SetValue(destination, items);
-            }
-            else if (property.GetValue(destination) is ICollection<TItem> collection)
-            {
-                collection.Clear();
-                foreach (var item in items) collection.Add(item);
-            }
-            else
-            {
-                throw new InvalidOperationException($"'{typeof(TDestination).Name}.{property.Name}' cannot take the bridged items.");
-            }
+            property.SetValue(destination, MapperHelper.Map<List<TItem>>(targets));
         });
         return this;
     }

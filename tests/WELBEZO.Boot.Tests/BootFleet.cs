@@ -11,7 +11,6 @@ using WELBEZO.Data.Consts.Base;
 using WELBEZO.Data.Consts.Data;
 using WELBEZO.Data.Entities.Base;
 using WELBEZO.Data.Entities.Data;
-using WELBEZO.Data.Entities.Flow;
 using WELBEZO.Data.Extensions;
 using WELBEZO.Data.Models.Data;
 using WELBEZO.Tests;
@@ -19,8 +18,8 @@ using WELBEZO.Tests;
 namespace WELBEZO.Boot.Tests;
 
 /// <summary>
-/// 测试车队：一张地图四个站点（直线双向连通）、一个车型、两辆车、一个任务模版；按程序的组合方式注册服务 /
-/// The test fleet: one map with four nodes on a two-way line, a car type, two cars and a task template; services composed as the program does.
+/// 测试车队：一张地图四个站点（直线双向连通）、一个车型、两辆车；按程序的组合方式注册服务 /
+/// The test fleet: one map with four nodes on a two-way line, a car type and two cars; services composed as the program does.
 /// </summary>
 public sealed class BootFleet : IAsyncLifetime
 {
@@ -48,11 +47,10 @@ public sealed class BootFleet : IAsyncLifetime
         var services = new ServiceCollection();
         services.AddLogging(builder => { if (Environment.GetEnvironmentVariable("BOOT_TEST_LOG") == "1") builder.AddSimpleConsole(o => o.TimestampFormat = "HH:mm:ss.fff ").AddFilter("Microsoft.EntityFrameworkCore", LogLevel.Warning); });
         Program.AddServices(services, configuration);
-        // 没有车辆：以替身取代默认车辆链路（真实链路由 EndToEnd 测试配模拟器覆盖） /
-        // no vehicle here: doubles replace the default link (the real link is covered by the EndToEnd tests with the simulator)
-        services.AddKeyedTransient<ICarSessionService, TestCarLink>(CarConst.Service.Default);
-        services.AddKeyedTransient<ICarRequestService, TestCarLink>(CarConst.Service.Default);
-        services.AddKeyedTransient<ICarResponseService, TestCarLink>(CarConst.Service.Default);
+        // 没有车辆：以替身取代默认会话（不连接），请求服务因此不发送，响应服务只执行各阶段（真实链路由 EndToEnd 测试配模拟器覆盖） /
+        // no vehicle here: a double replaces the default session (no connection), so the request service sends nothing and the
+        // response service only runs its stages (the real link is covered by the EndToEnd tests with the simulator)
+        services.AddKeyedTransient<ICarSessionService, TestCarSession>(CarConst.Service.Default);
 
         Provider = services.BuildServiceProvider();
         Provider.UseData();
@@ -96,8 +94,6 @@ public sealed class BootFleet : IAsyncLifetime
         db.Set<CarTypeEntity>().Add(new CarTypeEntity { Id = "CT1", Code = "CT1", Name = "AGV" });
         db.Set<CarEntity>().Add(Car("C1", "N1"));
         db.Set<CarEntity>().Add(Car("C2", "N4"));
-        db.Set<TaskTemplateEntity>().Add(new TaskTemplateEntity { Id = "T1", Code = "Move", Name = "搬运", CarTypeId = "CT1", Type = "Normal" });
-        db.Set<TaskTemplateProcessEntity>().Add(new TaskTemplateProcessEntity { Id = "TP1", TaskTemplateId = "T1", Code = "P1", NodeId = "N3", Type = "Default" });
         await db.SaveChangesAsync();
     }
 
@@ -151,29 +147,15 @@ public sealed class BootFleet : IAsyncLifetime
 }
 
 /// <summary>
-/// 测试用车辆链路：不连接车辆，车辆状态保持数据库中的值；响应时按 事件→即时→流程→数据 执行各阶段 /
-/// Test vehicle link: reaches no vehicle, the car keeps its stored state; the response runs the stages Event, Instant, Flow, Data.
+/// 测试用会话：不连接车辆，车辆状态保持数据库中的值 / Test session: reaches no vehicle, the car keeps its stored state.
 /// </summary>
-public sealed class TestCarLink : ICarSessionService, ICarRequestService, ICarResponseService
+public sealed class TestCarSession : ICarSessionService
 {
-    private CarService _carService = default!;
-
-    public void Initialize(CarService carService) => _carService = carService;
+    public void Initialize(CarService carService)
+    {
+    }
 
     public void Request(Car car)
     {
-    }
-
-    void ICarRequestService.Execute(Car car)
-    {
-    }
-
-    void ICarResponseService.Execute(Car car)
-    {
-        if (!ReferenceEquals(car, _carService.Car)) return;
-        _carService.CarEventService.Execute(car);
-        _carService.CarInstantService.Execute(car);
-        _carService.CarFlowService.Execute(car);
-        _carService.CarDataService.Execute(car);
     }
 }

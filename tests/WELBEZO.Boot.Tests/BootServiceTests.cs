@@ -1,15 +1,14 @@
 using Microsoft.EntityFrameworkCore;
 using WELBEZO.Data.Dtos.Data;
 using WELBEZO.Data.Entities.Data;
-using WELBEZO.Data.Entities.Flow;
 using WELBEZO.Data.Entities.Instant;
 using WELBEZO.Data.Entities.Record;
 
 namespace WELBEZO.Boot.Tests;
 
 /// <summary>
-/// 启动服务在 PostgreSQL 上的启停、车辆命令、任务派发与持久化、重载、归档 /
-/// The boot service on PostgreSQL: start/stop, car commands, dispatch and persistence, reload, archive.
+/// 启动服务在 PostgreSQL 上的启停、车辆命令、即时动作规则与持久化、重载、归档（任务派发见 EndToEndTests） /
+/// The boot service on PostgreSQL: start/stop, car commands, instant-action rules and persistence, reload, archive (dispatch: EndToEndTests).
 /// </summary>
 public class BootServiceTests(BootFleet fleet) : IClassFixture<BootFleet>, IAsyncLifetime
 {
@@ -77,20 +76,6 @@ public class BootServiceTests(BootFleet fleet) : IClassFixture<BootFleet>, IAsyn
 
         Assert.Equal(2, boot.CarAllList.Count);
         Assert.Equal(["C1", "C2"], boot.CarServices.Select(service => service.Car.Code).Order());
-    }
-
-    [Fact]
-    public async Task A_task_added_by_template_code_is_distributed_and_stored()
-    {
-        var boot = _fleet.Boot;
-        await boot.StartAsync();
-
-        Assert.Equal(1, await boot.TaskInstanceAddAsync("Move", "J1"));
-
-        Assert.True(await BootFleet.EventuallyAsync(() => boot.FindTaskInstanceByKey("J1") is { CarId: not null } task && task.State != "Released"));
-        var carId = boot.FindTaskInstanceByKey("J1")!.CarId;
-        Assert.True(await BootFleet.EventuallyAsync(() => _fleet.DbAsync(db =>
-            db.Set<TaskInstanceEntity>().AsNoTracking().AnyAsync(task => task.Code == "J1" && task.CarId == carId))));
     }
 
     [Fact]

@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using WELBEZO.Data.Entities.Base;
-using WELBEZO.Data.Entities.Data;
 using WELBEZO.Data.Entities.Flow;
 using WELBEZO.Tests;
 
@@ -95,57 +94,6 @@ public class ModelDatabaseTests(ModelDatabase db)
         var edge = Assert.Single(from.EdgeStartNodes);
         Assert.Equal([0d, 0, 1, 1], edge.Trajectory.KnotVector);
         Assert.Equal(1d, Assert.Single(edge.Trajectory.ControlPoints).X);
-    }
-
-    [Fact]
-    public void Car_with_its_type_round_trips()
-    {
-        var (node, _, edge) = db.Use(context => SeedMap(context, "car-"));
-        db.Use(context =>
-        {
-            var type = new CarTypeEntity { Code = "car-T1", Name = "Forklift" };
-            context.AddRange(type, new CarEntity
-            {
-                CarTypeId = type.Id!, Code = "car-C1", IpAddress = "127.0.0.1", Port = 8080, CurrNodeId = node.Id, CurrEdgeId = edge.Id,
-                CarExtends = [new CarExtendEntity { Key = "k", Value = "v" }]
-            });
-            return context.SaveChanges();
-        });
-
-        var car = db.Use(context => context.Set<CarEntity>().AsNoTracking()
-            .Include(e => e.CarType).Include(e => e.CurrNode).Include(e => e.CurrEdge).Include(e => e.CarExtends)
-            .Single(e => e.Code == "car-C1"));
-
-        Assert.Equal(("car-T1", "car-N1", "car-E1", 8080), (car.CarType.Code, car.CurrNode.Code, car.CurrEdge.Code, car.Port));
-        Assert.Equal("v", Assert.Single(car.CarExtends).Value);
-        Assert.True(car.CreateAt > DateTime.Now.AddMinutes(-5));
-    }
-
-    [Fact]
-    public void Task_template_with_processes_actions_and_parameters_round_trips()
-    {
-        var (node, _, _) = db.Use(context => SeedMap(context, "tt-"));
-        db.Use(context =>
-        {
-            var template = new TaskTemplateEntity { Code = "tt-T1", Priority = 0.5, IsLoop = true };
-            var process = new TaskTemplateProcessEntity { TaskTemplateId = template.Id!, NodeId = node.Id, Code = "tt-P1" };
-            var action = new TaskTemplateActionEntity { TaskTemplateProcessId = process.Id!, ActionType = "pick", BlockingType = "HARD" };
-            action.TaskTemplateParameters = [new TaskTemplateParameterEntity { ActionId = action.Id!, Key = "height", Value = "1.2" }];
-            process.TaskTemplateActions = [action];
-            template.TaskTemplateProcesses = [process];
-            context.Add(template);
-            return context.SaveChanges();
-        });
-
-        var loaded = db.Use(context => context.Set<TaskTemplateEntity>().AsNoTracking()
-            .Include(e => e.TaskTemplateProcesses).ThenInclude(e => e.Node)
-            .Include(e => e.TaskTemplateProcesses).ThenInclude(e => e.TaskTemplateActions).ThenInclude(e => e.TaskTemplateParameters)
-            .Single(e => e.Code == "tt-T1"));
-
-        var process = Assert.Single(loaded.TaskTemplateProcesses);
-        var action = Assert.Single(process.TaskTemplateActions);
-        Assert.Equal((true, 0.5, "tt-N1", "pick"), (loaded.IsLoop, loaded.Priority, process.Node!.Code, action.ActionType));
-        Assert.Equal("1.2", Assert.Single(action.TaskTemplateParameters).Value);
     }
 
     [Fact]

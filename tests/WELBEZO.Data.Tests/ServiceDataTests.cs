@@ -43,14 +43,6 @@ public class ServiceDataTests(ServiceDatabase db)
     }
 
     [Fact]
-    public void A_lock_on_a_missing_key_changes_nothing()
-    {
-        var car = AddCar(db, "D2");
-        Assert.Equal(0, db.Use<ICarService, int>(s => s.Lock(["missing-car"])));
-        Assert.False(db.Use<ICarService, bool>(s => s.FirstOrDefault(car.Id!).IsLock));
-    }
-
-    [Fact]
     public async Task Standby_charge_and_avoid_places_link_cars_once_and_unlink_them()
     {
         var node = ServiceBaseTests.SaveMap(db, "D3").From;

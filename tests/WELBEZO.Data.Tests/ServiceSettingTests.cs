@@ -33,12 +33,12 @@ public class ServiceSettingTests(ServiceDatabase db)
     [Fact]
     public async Task Config_data_is_saved_read_back_and_refused_when_invalid()
     {
-        Assert.Equal("10", db.Use<IConfigDataService, ConfigDataDto>(s => s.Get()).AlarmDayLimit);
+        Assert.Equal("10", (await db.UseAsync<IConfigDataService, ConfigDataDto>(s => s.GetAsync())).AlarmDayLimit);
         await db.UseAsync<IConfigDataService, int>(s => s.SaveAsync(new ConfigDataDto { AlarmDayLimit = "20", PreemptMode = "Action" }));
         var read = await db.UseAsync<IConfigDataService, ConfigDataDto>(s => s.GetAsync());
         Assert.Equal(("20", "Action"), (read.AlarmDayLimit, read.PreemptMode));
 
-        Assert.Throws<ValidationException>(() => db.Use<IConfigDataService, int>(s => s.Save(read with { CarMinBattery = "90", CarMaxBattery = "10" })));
-        Assert.Equal("30", db.Use<IConfigDataService, ConfigDataDto>(s => s.Get()).CarMinBattery);
+        await Assert.ThrowsAsync<ValidationException>(() => db.UseAsync<IConfigDataService, int>(s => s.SaveAsync(read with { CarMinBattery = "90", CarMaxBattery = "10" })));
+        Assert.Equal("30", (await db.UseAsync<IConfigDataService, ConfigDataDto>(s => s.GetAsync())).CarMinBattery);
     }
 }

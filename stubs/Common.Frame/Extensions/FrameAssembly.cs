@@ -1,6 +1,5 @@
 // 替身: 代替制造商的 Common.Frame 框架中的程序集发现 / stand-in for the maker's Common.Frame framework: application assembly discovery
 using System.Reflection;
-using System.Runtime.Loader;
 
 namespace Common.Frame.Extensions;
 
@@ -33,8 +32,8 @@ internal static class FrameAssembly
     #region Method
 
     /// <summary>
-    /// 加载并返回全部应用程序集 / loads and returns every application assembly: the loaded ones, those referenced by the entry,
-    /// calling and application assemblies, and the ones beside the program
+    /// 加载并返回全部应用程序集 / loads and returns every application assembly: the loaded ones and those referenced by the entry,
+    /// calling and application assemblies
     /// </summary>
     internal static IReadOnlyList<Assembly> Load(params Assembly?[] roots)
     {
@@ -74,15 +73,6 @@ internal static class FrameAssembly
                     if (!IsApplication(reference.Name, name) || found.ContainsKey(reference.Name!)) continue;
                     Add(TryLoad(() => Assembly.Load(reference)));
                 }
-            }
-
-            foreach (var file in Directory.EnumerateFiles(AppContext.BaseDirectory, name + "*.dll"))
-            {
-                var fileName = Path.GetFileNameWithoutExtension(file);
-                if (!IsApplication(fileName, name) || found.ContainsKey(fileName)) continue;
-                var loaded = TryLoad(() => Assembly.Load(AssemblyName.GetAssemblyName(file)))
-                             ?? TryLoad(() => AssemblyLoadContext.Default.LoadFromAssemblyPath(file));
-                if (loaded is not null) found.TryAdd(fileName, loaded);
             }
 
             return [.. found.Values.OrderBy(e => e.GetName().Name, StringComparer.Ordinal)];

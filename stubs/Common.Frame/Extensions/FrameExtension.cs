@@ -34,15 +34,14 @@ public static class FrameExtension
     /// <param name="configuration">配置 / configuration</param>
     /// <param name="name">应用名，即程序集名前缀和连接字符串名 / app name: assembly name prefix and connection string name</param>
     /// <param name="activationCode">激活码（交给框架，不做校验）/ activation code (handed in, not checked)</param>
-    /// <param name="setupAction">选项 / options</param>
+    /// <param name="setupAction">选项（调用方只传类型，无可用选项）/ options (callers pass the type only; there is no option to read)</param>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static IServiceCollection AddFrame(this IServiceCollection services, IConfiguration configuration, string name, string activationCode, Func<FrameOption>? setupAction = null)
     {
         ArgumentNullException.ThrowIfNull(configuration);
         ArgumentException.ThrowIfNullOrWhiteSpace(name);
 
-        var option = setupAction?.Invoke() ?? new FrameOption();
-        var connectionString = option.ConnectionString ?? configuration.GetConnectionString(name)
+        var connectionString = configuration.GetConnectionString(name)
             ?? throw new InvalidOperationException($"Connection string 'ConnectionStrings:{name}' is missing.");
 
         FrameAssembly.Name = name;

@@ -6,8 +6,4 @@ namespace Common.Frame.Options;
 /// </summary>
 public class FrameOption
 {
-    /// <summary>
-    /// 数据库连接字符串；为空时读取 ConnectionStrings:{应用名} / connection string; when empty, ConnectionStrings:{app name} is read
-    /// </summary>
-    public string? ConnectionString { get; set; }
 }

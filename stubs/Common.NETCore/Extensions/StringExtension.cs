@@ -31,20 +31,15 @@ public static class StringExtension
         var targetType = underlyingType ?? type;
         if (targetType == typeof(string) || targetType == typeof(object)) return value;
         if (targetType.IsEnum) return Enum.Parse(targetType, value!, true);
-        if (targetType == typeof(Guid)) return Guid.Parse(value!);
-        if (targetType == typeof(bool)) return value == "1" || (value != "0" && bool.Parse(value!));
-        if (targetType == typeof(DateTime)) return DateTime.Parse(value!, CultureInfo.InvariantCulture);
-        if (targetType == typeof(DateTimeOffset)) return DateTimeOffset.Parse(value!, CultureInfo.InvariantCulture);
-        if (targetType == typeof(TimeSpan)) return TimeSpan.Parse(value!, CultureInfo.InvariantCulture);
         if (typeof(IConvertible).IsAssignableFrom(targetType)) return Convert.ChangeType(value, targetType, CultureInfo.InvariantCulture);
 
         return TypeDescriptor.GetConverter(targetType).ConvertFromInvariantString(value!);
     }
 
-    /// <summary>转换为整数, 无法转换时返回默认值 / parses an integer; gives the default when the text is not one</summary>
-    public static int ToInt(this string? value, int defaultValue = 0)
+    /// <summary>转换为整数, 无法转换时返回 0 / parses an integer; gives 0 when the text is not one</summary>
+    public static int ToInt(this string? value)
     {
-        return int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? result : defaultValue;
+        return int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? result : 0;
     }
 
     #endregion

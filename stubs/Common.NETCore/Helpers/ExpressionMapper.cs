@@ -9,7 +9,7 @@ namespace Common.NETCore.Helpers;
 /// 参数换成目标类型, 成员按名称重新绑定 (可嵌套导航和集合) / parameters change type and members are bound again by name,
 /// through navigations and collections (e.g. <c>d =&gt; d.Items.Any(i =&gt; i.Code == c)</c>).
 /// </summary>
-public sealed class ExpressionMapper : ExpressionVisitor
+internal sealed class ExpressionMapper : ExpressionVisitor
 {
     #region Field
 

@@ -480,7 +480,7 @@ namespace WELBEZO.Core.Services.Data
             IsEnabledCarsDirty = true;
             IsDistributeTaskInstancesDirty = true;
             ResetTaskConstraintIndexNoLock();
-            ResetCarRecordSnapshotStateNoLock(true);
+            ResetCarRecordSnapshotStateNoLock(fullRefresh: false);
             TouchCarRuntimeSnapshotNoLock();
             InvalidateRuntimeReadSnapshotNoLock(
                 RuntimeReadSnapshotDirtyFlags.DistributeTaskInstances |
@@ -491,7 +491,7 @@ namespace WELBEZO.Core.Services.Data
         internal void TouchCarEnableStateBatchIndexNoLock()
         {
             ResetEnabledCarIndexNoLock();
-            ResetCarRecordSnapshotStateNoLock(true);
+            ResetCarRecordSnapshotStateNoLock(fullRefresh: false);
             ResetTaskConstraintIndexNoLock();
             IsDistributeTaskInstancesDirty = true;
             InvalidateRuntimeReadSnapshotNoLock(

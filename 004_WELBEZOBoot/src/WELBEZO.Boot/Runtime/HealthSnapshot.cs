@@ -1,8 +1,8 @@
 namespace WELBEZO.Boot.Runtime;
 
 /// <summary>
-/// 运行时健康计数快照，字段与 <c>WELBEZO.Data.Models.Runtime.Health</c> 一一对应 /
-/// Runtime health counters; the fields mirror <c>WELBEZO.Data.Models.Runtime.Health</c>.
+/// 运行时健康计数快照，字段取自 <c>WELBEZO.Data.Models.Runtime.Health</c> 中启动服务实际统计的部分（未构建预写日志与事件回调计数） /
+/// Runtime health counters: the fields of <c>WELBEZO.Data.Models.Runtime.Health</c> the boot service actually counts (no write-ahead store or event-callback counters are built).
 /// </summary>
 public sealed record HealthSnapshot
 {
@@ -55,12 +55,6 @@ public sealed record HealthSnapshot
     public int TaskBreakCount { get; init; }
     public int TaskPreemptCount { get; init; }
     public int TaskInterruptedCount { get; init; }
-    public long EventCallbackErrors { get; init; }
-    public long EventCallbackSlowCalls { get; init; }
-    public long EventCallbackSuppressed { get; init; }
-    public long EventCallbackWindowErrors { get; init; }
-    public long EventCallbackWindowSlowCalls { get; init; }
-    public long EventCallbackWindowSuppressed { get; init; }
     public long RouteSlowPlans { get; init; }
     public long RouteSlowReadLocks { get; init; }
     public long RouteBudgetExceeded { get; init; }
@@ -90,25 +84,6 @@ public sealed record HealthSnapshot
     public double CoreWriteLockP95WaitMs { get; init; }
     public double CoreWriteLockP99WaitMs { get; init; }
     public double CoreWriteLockMaxWaitMs { get; init; }
-    public bool WalRunning { get; init; }
-    public bool WalRecovering { get; init; }
-    public bool WalDirty { get; init; }
-    public bool WalWarningActive { get; init; }
-    public int WalQueueCapacity { get; init; }
-    public int WalRecoverCompactThreshold { get; init; }
-    public int WalRecoverReplayBatchSize { get; init; }
-    public int WalHealthPendingWarningCount { get; init; }
-    public int WalHealthRecoverWarningCount { get; init; }
-    public int WalHealthPendingAgeMs { get; init; }
-    public long WalLastAcceptedSequence { get; init; }
-    public long WalLastFlushedSequence { get; init; }
-    public long WalPendingBatches { get; init; }
-    public long WalOldestPendingAgeMs { get; init; }
-    public int WalRecoverBatches { get; init; }
-    public int WalRecoverJournalEntries { get; init; }
-    public int WalRecoverDeletedEntries { get; init; }
-    public int WalRecoverQuarantinedBatches { get; init; }
-    public long WalQueueSaturations { get; init; }
     public bool ReloadRunning { get; init; }
     public bool ReloadPending { get; init; }
     public long ReloadRequestCount { get; init; }
@@ -127,8 +102,4 @@ public sealed record HealthSnapshot
     public int OccupyTrafficActiveTraffics { get; init; }
     public int OccupyTrafficInvalidReferences { get; init; }
     public int OccupyTrafficMultiResourceCars { get; init; }
-    public int WalRecoverCapacity { get; init; }
-    public long WalRecoverBytes { get; init; }
-    public long WalRecoverByteLimit { get; init; }
-    public long WalJournalBytes { get; init; }
 }

@@ -718,25 +718,8 @@ public partial class BootService : CoreService, IBootService
     /// 在当前命令内设置车辆启用状态并启停其客户端服务（不再提交命令） /
     /// Sets the cars' enable state inside the current command and starts or stops their services.
     /// </summary>
-    private async Task<int> SetCarEnableStateAsync(List<string> ids, bool value, CancellationToken cancellationToken)
-    {
-        var before = new Dictionary<string, CarRuntimeSyncState>(StringComparer.Ordinal);
-        foreach (var id in ids)
-        {
-            var state = CaptureCarRuntimeSyncState(id);
-            if (state.Exists) before[state.Id] = state;
-        }
-
-        var changed = value ? CarEnable(ids) : CarDisable(ids);
-        var carIds = new HashSet<string>(before.Keys, StringComparer.Ordinal);
-        foreach (var id in ids)
-        {
-            if (FindCarByKey(id) is { } car) carIds.Add(car.Id);
-        }
-
-        await ReconcileCarRuntimeAsync(carIds, before, cancellationToken).ConfigureAwait(false);
-        return changed;
-    }
+    private Task<int> SetCarEnableStateAsync(List<string> ids, bool value, CancellationToken cancellationToken) =>
+        ExecuteCarRuntimeSyncCoreAsync(() => value ? CarEnable(ids) : CarDisable(ids), ids, cancellationToken);
 
     /// <summary>
     /// 从数据库读取单个车辆并重载到运行时，再启停其客户端服务 / Reads one car from the database, reloads it, then reconciles its service.

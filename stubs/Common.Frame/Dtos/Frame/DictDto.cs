@@ -12,9 +12,4 @@ public class DictDto : AuditDto
     /// 编码 / code
     /// </summary>
     public string? Code { get; set; }
-
-    /// <summary>
-    /// 名称 / name
-    /// </summary>
-    public string? Name { get; set; }
 }

@@ -85,8 +85,6 @@ public sealed class CarResponseService(ILogger<CarResponseService>? logger = nul
     private readonly Dictionary<string, string> _actionStatus = new(StringComparer.Ordinal);
     /// <summary> 当前错误（已记为报警） / errors present, already raised as alarms </summary>
     private HashSet<string> _errors = new(StringComparer.Ordinal);
-    private readonly int[] _failures = new int[Stages.Length];
-    private ResponseStageSnapshot[] _diagnostics = [];
 
     #endregion
 
@@ -94,9 +92,6 @@ public sealed class CarResponseService(ILogger<CarResponseService>? logger = nul
 
     /// <summary> 所属客户端服务 / the car service </summary>
     internal CarService CarService { get; private set; } = default!;
-
-    /// <summary> 最近一轮各阶段的耗时与失败次数 / the stages of the last round </summary>
-    internal IReadOnlyList<ResponseStageSnapshot> Diagnostics => _diagnostics;
 
     #endregion
 
@@ -403,13 +398,11 @@ public sealed class CarResponseService(ILogger<CarResponseService>? logger = nul
     /// <summary> 事件 → 即时 → 流程 → 数据 / Event, Instant, Flow, Data </summary>
     private void RunStages(Car car)
     {
-        var snapshots = new ResponseStageSnapshot[Stages.Length];
-        for (var i = 0; i < Stages.Length; i++)
+        foreach (var stage in Stages)
         {
-            var started = Stopwatch.GetTimestamp();
             try
             {
-                switch (Stages[i])
+                switch (stage)
                 {
                     case ResponseStage.Event: CarService.CarEventService.Execute(car); break;
                     case ResponseStage.Instant: CarService.CarInstantService.Execute(car); break;
@@ -419,12 +412,9 @@ public sealed class CarResponseService(ILogger<CarResponseService>? logger = nul
             }
             catch (Exception ex)
             {
-                _failures[i]++;
-                _logger.LogError(ex, "{Car} 阶段 {Stage} 失败 / stage failed", car.Code, Stages[i]);
+                _logger.LogError(ex, "{Car} 阶段 {Stage} 失败 / stage failed", car.Code, stage);
             }
-            snapshots[i] = new ResponseStageSnapshot(Stages[i], (long)Stopwatch.GetElapsedTime(started).TotalMilliseconds, _failures[i]);
         }
-        _diagnostics = snapshots;
     }
 
     #endregion

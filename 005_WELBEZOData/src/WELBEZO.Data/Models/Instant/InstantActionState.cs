@@ -3,5 +3,5 @@ namespace WELBEZO.Data.Models.Instant
     /// <summary>
     /// 车辆即时动作状态（取值同 CarInstantActionConst.State）/ car instant action state
     /// </summary>
-    public enum InstantActionState { Created, Released, Running, Completing, Canceling, Faulting, Completed, Canceled, Faulted }
+    public enum InstantActionState { Released }
 }

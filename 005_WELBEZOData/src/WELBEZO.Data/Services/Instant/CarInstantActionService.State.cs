@@ -2,6 +2,7 @@ using WELBEZO.Data.Consts.Instant;
 using WELBEZO.Data.Dtos.Instant;
 using WELBEZO.Data.Entities.Instant;
 using WELBEZO.Data.Models.Instant;
+using WELBEZO.Data.Services.Data;
 using WELBEZO.Data.Services.Runtime;
 
 using EFCore.BulkExtensions;
@@ -104,7 +105,7 @@ namespace WELBEZO.Data.Services.Instant
         /// <returns>标识集合</returns>
         private static IReadOnlyCollection<string> NormalizeKeys(List<string> keyValues)
         {
-            return keyValues.Select(key => key?.Trim()).Where(key => !string.IsNullOrEmpty(key)).Distinct(StringComparer.Ordinal).ToArray()!;
+            return DataIdSet.Create(keyValues.Select(key => key?.Trim()!));
         }
 
         /// <summary>

@@ -16,12 +16,6 @@ public class ConfigDataService(FrameContext context) : IConfigDataService
     #region 方法
 
     /// <inheritdoc />
-    public ConfigDataDto Get()
-    {
-        return GetAsync().GetAwaiter().GetResult();
-    }
-
-    /// <inheritdoc />
     public async Task<ConfigDataDto> GetAsync(CancellationToken cancellationToken = default)
     {
         string[] codes = [.. ConfigDataDto.Properties.Select(property => property.Name)];
@@ -38,12 +32,6 @@ public class ConfigDataService(FrameContext context) : IConfigDataService
             }
         }
         return dto.Normalize();
-    }
-
-    /// <inheritdoc />
-    public int Save(ConfigDataDto dto)
-    {
-        return SaveAsync(dto).GetAwaiter().GetResult();
     }
 
     /// <inheritdoc />

@@ -11,14 +11,7 @@ namespace WELBEZO.Data.Services.Record.Interfaces;
 /// </summary>
 public interface IAlarmService : IBaseService<FrameContext, AlarmEntity, AlarmDto>, IAuditService<FrameContext, AlarmEntity, AlarmDto>
 {
-    int AddModels(List<Alarm> models);
     Task<int> AddModelsAsync(List<Alarm> models, CancellationToken cancellationToken = default);
-    int AddModel(Alarm model);
     Task<List<Alarm>> LoadActiveCarAlarmsAsync(IReadOnlyCollection<string> carCodes, int limit, CancellationToken cancellationToken = default);
-    Task<int> DeleteM3Async(string? type = null);
-    Task<int> DeleteM1Async(string? type = null);
-    Task<int> DeleteW1Async(string? type = null);
-    Task<int> DeleteD1Async(string? type = null);
-    Task<int> DeleteAllAsync(string? type = null);
     Task<int> DeleteDayAsync(string? type = null, double day = 30, CancellationToken cancellationToken = default);
 }

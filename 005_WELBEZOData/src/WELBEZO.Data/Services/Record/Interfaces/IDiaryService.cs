@@ -11,13 +11,6 @@ namespace WELBEZO.Data.Services.Record.Interfaces;
 /// </summary>
 public interface IDiaryService : IBaseService<FrameContext, DiaryEntity, DiaryDto>, IAuditService<FrameContext, DiaryEntity, DiaryDto>
 {
-    int AddModels(List<Diary> models);
     Task<int> AddModelsAsync(List<Diary> models, CancellationToken cancellationToken = default);
-    int AddModel(Diary model);
-    Task<int> DeleteM3Async(string? type = null);
-    Task<int> DeleteM1Async(string? type = null);
-    Task<int> DeleteW1Async(string? type = null);
-    Task<int> DeleteD1Async(string? type = null);
-    Task<int> DeleteAllAsync(string? type = null);
     Task<int> DeleteDayAsync(string? type = null, double day = 30, CancellationToken cancellationToken = default);
 }

@@ -11,14 +11,7 @@ namespace WELBEZO.Data.Services.Record.Interfaces;
 /// </summary>
 public interface IMessageService : IBaseService<FrameContext, MessageEntity, MessageDto>, IAuditService<FrameContext, MessageEntity, MessageDto>
 {
-    int AddModels(List<Message> models);
     int AddModel(Message model);
     int AddItem(string text, string type = "None", string? data = null);
-    Task<int> AddItemAsync(string text, string type = "None", string? data = null);
-    Task<int> DeleteM3Async(string? type = null);
-    Task<int> DeleteM1Async(string? type = null);
-    Task<int> DeleteW1Async(string? type = null);
-    Task<int> DeleteD1Async(string? type = null);
-    Task<int> DeleteAllAsync(string? type = null);
     Task<int> DeleteDayAsync(string? type = null, double day = 30, CancellationToken cancellationToken = default);
 }

@@ -7,14 +7,8 @@ namespace WELBEZO.Data.Services.Setting.Interfaces;
 /// </summary>
 public interface IConfigDataService
 {
-    /// <summary>读取配置参数 / read the settings (missing keys keep their defaults)</summary>
-    ConfigDataDto Get();
-
-    /// <summary>异步读取配置参数 / read the settings</summary>
+    /// <summary>异步读取配置参数 / read the settings (missing keys keep their defaults)</summary>
     Task<ConfigDataDto> GetAsync(CancellationToken cancellationToken = default);
-
-    /// <summary>校验并保存配置参数 / validate and save the settings</summary>
-    int Save(ConfigDataDto dto);
 
     /// <summary>异步校验并保存配置参数 / validate and save the settings</summary>
     Task<int> SaveAsync(ConfigDataDto dto, CancellationToken cancellationToken = default);
