@@ -1,5 +1,6 @@
 using Common.Service.Pager;
 using Common.Service.Pager.Models;
+using FluentValidation;
 using WELBEZO.Data.Dtos.Data;
 using WELBEZO.Data.Services.Data.Interfaces;
 
@@ -40,6 +41,17 @@ public class ServiceDataTests(ServiceDatabase db)
         Assert.Equal(1, db.Use<ICarService, int>(s => s.Update(car)));
         var stored = db.Use<ICarService, CarDto>(s => s.FirstOrDefault(car.Id!));
         Assert.Equal(("renamed", 0d), (stored.Name, stored.Battery));
+    }
+
+    [Fact]
+    public void A_car_with_an_empty_code_is_refused_on_add()
+    {
+        var type = new CarTypeDto { Code = "D2T", Name = "type" };
+        Assert.Equal(1, db.Use<ICarTypeService, int>(s => s.Add(type)));
+        var car = new CarDto { Id = "CARX", CarTypeId = type.Id!, Code = "", IpAddress = "127.0.0.1" };
+
+        Assert.Throws<ValidationException>(() => db.Use<ICarService, int>(s => s.Add(car)));
+        Assert.Null(db.Use<ICarService, CarDto?>(s => s.FirstOrDefault(car.Id!)));
     }
 
     [Fact]

@@ -682,6 +682,7 @@ public class BaseService<Context, Entity, Dto> : IBaseService<Context, Entity, D
         var validateResult = Validator.Validate(dto, options =>
         {
             options.IncludeRuleSets(ruleSet);
+            if (ruleSet != "Delete") options.IncludeRulesNotInRuleSet();
             options.ThrowOnFailures();
         });
     }
@@ -698,6 +699,7 @@ public class BaseService<Context, Entity, Dto> : IBaseService<Context, Entity, D
         var validateResult = Validator.ValidateAsync(dto, options =>
         {
             options.IncludeRuleSets(ruleSet);
+            if (ruleSet != "Delete") options.IncludeRulesNotInRuleSet();
             options.ThrowOnFailures();
         }, cancellationToken);
 
