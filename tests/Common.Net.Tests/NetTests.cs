@@ -90,6 +90,22 @@ public class NetTests
     }
 
     [Fact]
+    public void Blocking_connects_work_however_many_there_are()
+    {
+        using var server = new TcpServer { LocalEndPoint = new IPEndPoint(IPAddress.Loopback, 0) };
+        server.StartAndAccept();
+
+        for (var i = 0; i < 10; i++)
+        {
+            using var udp = new UdpClient { RemoteEndPoint = new IPEndPoint(IPAddress.Loopback, FreePort()), ConnectTimeout = 2000 };
+            using var tcp = new TcpClient { RemoteEndPoint = server.Server.LocalEndPoint!, ConnectTimeout = 2000 };
+            udp.ConnectAndReceive();
+            tcp.Connect();
+            Assert.True(udp.IsConnected && tcp.IsConnected);
+        }
+    }
+
+    [Fact]
     public async Task Mqtt_clients_exchange_a_message_through_the_server()
     {
         var port = FreePort();

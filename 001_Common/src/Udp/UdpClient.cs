@@ -144,7 +144,7 @@ namespace Common.Net.Udp
 
             var asyncResult = Client.BeginConnect(RemoteEndPoint, null, null);
 
-            using (var waitHandle = asyncResult.AsyncWaitHandle)
+            var waitHandle = asyncResult.AsyncWaitHandle;
             {
                 if (!waitHandle.WaitOne(ConnectTimeout, true))
                 {

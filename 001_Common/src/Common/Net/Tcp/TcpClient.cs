@@ -86,7 +86,7 @@ namespace Common.Net.Tcp
             Client.ReceiveTimeout = ReceiveTimeout;
 
             var ar = Client.BeginConnect(RemoteEndPoint, null, null);
-            using var wh = ar.AsyncWaitHandle;
+            var wh = ar.AsyncWaitHandle;
             if (!wh.WaitOne(ConnectTimeout, true))
             {
                 Disconnect();
