@@ -106,6 +106,38 @@ public class NetTests
     }
 
     [Fact]
+    public async Task Tcp_peer_reset_raises_disconnected_once_on_both_sides_and_leaves_the_server()
+    {
+        using var server = new TcpServer { LocalEndPoint = new IPEndPoint(IPAddress.Loopback, 0) };
+        var accepted = new ConcurrentQueue<TcpClient>();
+        var events = new ConcurrentQueue<string>();
+        var serverDropped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        server.Accepted += (_, c) =>
+        {
+            accepted.Enqueue(c);
+            c.Disconnected += _ => { events.Enqueue("server"); serverDropped.TrySetResult(); };
+        };
+        server.StartAndAccept();
+
+        using var stays = new TcpClient { RemoteEndPoint = server.Server.LocalEndPoint!, ConnectTimeout = 2000 };
+        var reset = new TcpClient { RemoteEndPoint = server.Server.LocalEndPoint!, ConnectTimeout = 2000 };
+        var clientDropped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        reset.Disconnected += _ => { events.Enqueue("client"); clientDropped.TrySetResult(); };
+        await stays.ConnectAsync();
+        await reset.ConnectAndReceiveAsync();
+        while (accepted.Count < 2) await Task.Delay(10);
+
+        // 以 RST 断开 (linger 0) / drop with a reset (linger 0)
+        reset.Client.LingerState = new LingerOption(true, 0);
+        reset.Client.Close();
+        await Task.WhenAll(serverDropped.Task, clientDropped.Task).WaitAsync(Timeout);
+        reset.Dispose();
+
+        Assert.Equal(["client", "server"], events.Order());
+        Assert.Single(server.Clients);
+    }
+
+    [Fact]
     public async Task Mqtt_clients_exchange_a_message_through_the_server()
     {
         var port = FreePort();

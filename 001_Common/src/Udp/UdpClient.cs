@@ -39,6 +39,7 @@ namespace Common.Net.Udp
 
         internal void OnConnected(UdpClient client)
         {
+            Volatile.Write(ref _open, 1);
             Connected?.Invoke(client);
         }
 
@@ -96,6 +97,7 @@ namespace Common.Net.Udp
 
         private int _receiveBufferSize = 8192;
         private int _receiveLoopState;
+        private int _open;
 
         /// <summary>
         /// 是否已连接远程服务器
@@ -258,7 +260,7 @@ namespace Common.Net.Udp
         /// </summary>
         public void Disconnect()
         {
-            var waid = IsConnected;
+            var waid = Interlocked.Exchange(ref _open, 0) == 1;
 
             Client?.SafeClose();
 

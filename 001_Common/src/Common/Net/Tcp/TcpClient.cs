@@ -30,6 +30,7 @@ namespace Common.Net.Tcp
         }
         private int _receiveBufferSize = 8192;
         private int _receiveLoopState;
+        private int _open;
 
         public event ConnectedHandler? Connected;
         public event DisconnectedHandler? Disconnected;
@@ -43,6 +44,7 @@ namespace Common.Net.Tcp
 
         internal void OnConnected(TcpClient client)
         {
+            Volatile.Write(ref _open, 1);
             Connected?.Invoke(client);
         }
 
@@ -178,7 +180,7 @@ namespace Common.Net.Tcp
 
         public void Disconnect()
         {
-            var wasConnected = IsConnected;
+            var wasConnected = Interlocked.Exchange(ref _open, 0) == 1;
 
             Client?.SafeClose();
 
