@@ -65,6 +65,18 @@ public class BootServiceTests(BootFleet fleet) : IClassFixture<BootFleet>, IAsyn
     }
 
     [Fact]
+    public async Task A_car_whose_link_was_stopped_reads_offline()
+    {
+        var boot = _fleet.Boot;
+        await boot.StartAsync();
+        Assert.True(boot.GetCarReadView("C2")!.Online);
+
+        Assert.Equal(1, await boot.CarServiceStopAsync("C2"));
+
+        Assert.False(boot.GetCarReadView("C2")!.Online);
+    }
+
+    [Fact]
     public async Task A_command_for_an_unknown_car_returns_0_and_changes_nothing()
     {
         var boot = _fleet.Boot;

@@ -230,7 +230,7 @@ public sealed class CarResponseService(ILogger<CarResponseService>? logger = nul
     }
 
     /// <summary> 离线：CarOfflineTime 秒无消息或连接断开 / offline after silence or a broken link </summary>
-    private void SetOffline(Car car)
+    internal void SetOffline(Car car)
     {
         var boot = CarService.BootService;
         boot.ExecuteCarWrite(car, () =>
