@@ -185,6 +185,18 @@ public class EndToEndTests(EndToEndFixture fixture) : IClassFixture<EndToEndFixt
     }
 
     [Fact]
+    public async Task A_car_disabled_and_enabled_again_takes_a_task_bound_to_it_and_completes_it()
+    {
+        Assert.True(await OnlineAsync());
+        Assert.Equal(1, await Boot.CarEnableAsync("C1", false));
+        Assert.Equal(1, await Boot.CarEnableAsync("C1", true));
+
+        Assert.Equal(1, await Boot.TaskInstanceAddAsync("MOVE", "TASK-2", carId: "C1"));
+
+        Assert.True(await EndToEndFixture.EventuallyAsync(() => Boot.GetTaskInstanceReadView("TASK-2") is { State: "Completed", CarId: "C1" }));
+    }
+
+    [Fact]
     public async Task A_cancelOrder_instant_action_is_reported_finished_and_completed()
     {
         Assert.True(await OnlineAsync());

@@ -8,6 +8,7 @@ using WELBEZO.Boot.Services.Data.Stores;
 using WELBEZO.Boot.Services.Flows;
 using WELBEZO.Boot.Services.Traffics;
 using WELBEZO.Boot.Services.Updates;
+using WELBEZO.Core.Extensions;
 using WELBEZO.Core.Runtime;
 using WELBEZO.Core.Services;
 using WELBEZO.Data.Consts.Data;
@@ -1025,6 +1026,35 @@ public partial class BootService : CoreService, IBootService
     #endregion
 
     #region 重启恢复 Restart recovery
+
+    /// <summary>
+    /// 车辆恢复：恢复状态非 Runnable 的车辆再次上报位置后，有未完成任务时重建或对齐到当前子任务目标的路线并恢复，否则回到可运行 /
+    /// Car recovery: once a car whose recovery state is not Runnable reports a position again, its unfinished task has the route
+    /// rebuilt or aligned to the current process's target and resumes; without one the car becomes runnable.
+    /// </summary>
+    internal void RecoverCar(CarService carService)
+    {
+        var car = carService.Car;
+        if (car.IsRecoveryRunnable() || !car.IsOnline || car.CurrNode is null) return;
+
+        var context = new RecoveryExecutionContext(carService, car, GetCarOccupyState(car));
+        var before = car.RecoveryState;
+        var taskInstance = car.CurrTaskInstance;
+        var taskInstanceProcess = car.CurrTaskInstanceProcess ?? taskInstance?.ResolveRecoveryProcess(true);
+        if (taskInstance is null || taskInstanceProcess is null)
+        {
+            car.RecoveryState = CarConst.RecoveryState.Runnable;
+        }
+        else if (ResolveRecoveryTargetNodeForProcess(context, taskInstance, taskInstanceProcess) is { } targetNode
+                 && !TryCompleteRecoveryAtCurrentTargetNode(context, taskInstance, taskInstanceProcess, targetNode)
+                 && TryRecoverTaskRoute(context, taskInstanceProcess, targetNode))
+        {
+            CompleteRecoveredTaskResume(context, taskInstance);
+        }
+
+        var update = new RecoveryStateUpdate(car.RecoveryState != before, car.IsRecoveryRunnable());
+        if (update.Changed) MarkCarRuntimeStateChanged(car.Id, update.RefreshDispatchableIndex);
+    }
 
     /// <summary>
     /// 收敛恢复路线：路线收敛到当前位置，置恢复状态并记录日志 / Collapses the route to the current position, sets the recovery state and logs.

@@ -64,16 +64,16 @@ public enum ResponseStage
 
 /// <summary>
 /// 客户端响应服务（默认 "Default"）：把会话收到的最新 VDA5050 state 应用到车辆（联机、坐标、电量、当前节点、行驶/暂停、
-/// 动作状态、错误→报警），CarOfflineTime 秒无消息则离线，然后按 事件→即时→流程→数据 执行各阶段。
+/// 动作状态、错误→报警），CarOfflineTime 秒无消息则离线，然后按 恢复→事件→即时→流程→数据 执行各阶段。
 /// Response service ("Default"): applies the latest state to the car, marks it offline after CarOfflineTime seconds of
-/// silence, then runs the stages Event, Instant, Flow, Data.
+/// silence, then runs the stages Recovery, Event, Instant, Flow, Data.
 /// </summary>
 public sealed class CarResponseService(ILogger<CarResponseService>? logger = null) : ICarResponseService
 {
     #region 字段
 
     /// <summary> 阶段执行顺序 / the order of the stages </summary>
-    private static readonly ResponseStage[] Stages = [ResponseStage.Event, ResponseStage.Instant, ResponseStage.Flow, ResponseStage.Data];
+    private static readonly ResponseStage[] Stages = [ResponseStage.Recovery, ResponseStage.Event, ResponseStage.Instant, ResponseStage.Flow, ResponseStage.Data];
 
     private readonly ILogger _logger = logger ?? NullLogger<CarResponseService>.Instance;
     private long _stateVersion;
@@ -395,7 +395,7 @@ public sealed class CarResponseService(ILogger<CarResponseService>? logger = nul
 
     #region 阶段
 
-    /// <summary> 事件 → 即时 → 流程 → 数据 / Event, Instant, Flow, Data </summary>
+    /// <summary> 恢复 → 事件 → 即时 → 流程 → 数据 / Recovery, Event, Instant, Flow, Data </summary>
     private void RunStages(Car car)
     {
         foreach (var stage in Stages)
@@ -404,6 +404,7 @@ public sealed class CarResponseService(ILogger<CarResponseService>? logger = nul
             {
                 switch (stage)
                 {
+                    case ResponseStage.Recovery: CarService.BootService.RecoverCar(CarService); break;
                     case ResponseStage.Event: CarService.CarEventService.Execute(car); break;
                     case ResponseStage.Instant: CarService.CarInstantService.Execute(car); break;
                     case ResponseStage.Flow: CarService.CarFlowService.Execute(car); break;
