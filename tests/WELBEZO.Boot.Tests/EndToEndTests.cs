@@ -197,6 +197,18 @@ public class EndToEndTests(EndToEndFixture fixture) : IClassFixture<EndToEndFixt
     }
 
     [Fact]
+    public async Task A_second_task_for_the_busy_car_waits_and_is_completed_after_the_first()
+    {
+        Assert.True(await OnlineAsync());
+
+        Assert.Equal(1, await Boot.TaskInstanceAddAsync("MOVE", "TASK-3"));
+        Assert.Equal(1, await Boot.TaskInstanceAddAsync("MOVE", "TASK-4"));
+
+        Assert.True(await EndToEndFixture.EventuallyAsync(() => fixture.DbAsync(async db =>
+            await db.Set<TaskInstanceEntity>().CountAsync(item => (item.Code == "TASK-3" || item.Code == "TASK-4") && item.State == "Completed") == 2)));
+    }
+
+    [Fact]
     public async Task A_cancelOrder_instant_action_is_reported_finished_and_completed()
     {
         Assert.True(await OnlineAsync());

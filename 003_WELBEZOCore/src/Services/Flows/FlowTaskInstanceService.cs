@@ -446,7 +446,7 @@ namespace WELBEZO.Core.Services.Flows
                 return (true, search.car, TaskResult.Normal);
             }
 
-            return (true, null, search.hooked && search.hasCandidate
+            return (true, null, search.hasCandidate
                 ? TaskResult.TaskInstanceCarUnavailable
                 : TaskResult.TaskInstanceFindCarFaulted);
         }
