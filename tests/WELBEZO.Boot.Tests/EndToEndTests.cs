@@ -209,6 +209,21 @@ public class EndToEndTests(EndToEndFixture fixture) : IClassFixture<EndToEndFixt
     }
 
     [Fact]
+    public async Task A_task_added_as_Created_stays_in_the_runtime_until_it_is_released()
+    {
+        Assert.True(await OnlineAsync());
+        Assert.Equal(1, await Boot.TaskInstanceAddAsync("MOVE", "TASK-C", state: "Created"));
+        var id = Boot.GetTaskInstanceReadView("TASK-C")!.Id;
+
+        // 更新循环每 100 ms 运行一次 / the update loop runs every 100 ms
+        Assert.False(await EndToEndFixture.EventuallyAsync(() => Boot.GetTaskInstanceReadView("TASK-C") is null, 3));
+
+        Assert.Equal(1, await Boot.SetTaskInstanceStateAsync(id, "Released"));
+        Assert.True(await EndToEndFixture.EventuallyAsync(() => fixture.DbAsync(db =>
+            db.Set<TaskInstanceEntity>().AnyAsync(item => item.Code == "TASK-C" && item.State == "Completed"))));
+    }
+
+    [Fact]
     public async Task A_cancelOrder_instant_action_is_reported_finished_and_completed()
     {
         Assert.True(await OnlineAsync());

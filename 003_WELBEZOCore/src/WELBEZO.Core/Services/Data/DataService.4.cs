@@ -34,7 +34,7 @@ namespace WELBEZO.Core.Services.Data
                 // 只有进入停止状态的即时动作才会被延迟
                 DelayModels(CarInstantActions, time, static action => action.State.IsCarInstantActionStopState(), action => MarkCarInstantActionUpdateCaptureDirtyNoLock(action.Id));
                 // 只有已到达终态的任务才会被延迟
-                DelayModels(TaskInstances, time, static instance => !instance.State.IsTaskInstanceActivateState(), taskInstance => MarkTaskInstanceUpdateCaptureDirtyNoLock(taskInstance.Id));
+                DelayModels(TaskInstances, time, static instance => instance.State.IsTaskInstanceStopState(), taskInstance => MarkTaskInstanceUpdateCaptureDirtyNoLock(taskInstance.Id));
                 // 只有已完成的流量记录才会被延迟
                 DelayModels(CarTraffics, time, static traffic => traffic.IsFinish, traffic => MarkCarTrafficUpdateCaptureDirtyNoLock(traffic.Id));
             });
