@@ -24,9 +24,9 @@ namespace WELBEZO.Boot.Tests;
 /// End-to-end fixture: the program as Program.Compose builds it, its vehicle link talking MQTT to one simulated vehicle on a
 /// loopback port; database and boot service are shared by the tests of the class, which do not depend on their order.
 /// </summary>
-public sealed class EndToEndFixture : IAsyncLifetime
+public class EndToEndFixture : IAsyncLifetime
 {
-    private const string Database = "welbezo_e2e";
+    protected virtual string Database => "welbezo_e2e";
     public const int OfflineSeconds = 2;
 
     public AgvSimulator Simulator { get; private set; } = default!;
@@ -50,7 +50,7 @@ public sealed class EndToEndFixture : IAsyncLifetime
         {
             Port = port,
             IntervalMilliseconds = 100,
-            Vehicles = [new VehicleOptions { Manufacturer = "E2E", SerialNumber = "SIM-1", NodeId = "N1", X = 0, Y = 0, MapId = "M1", Battery = 77 }],
+            Vehicles = Vehicles,
         });
         await Simulator.StartAsync();
 
@@ -78,6 +78,8 @@ public sealed class EndToEndFixture : IAsyncLifetime
         await Boot.StartAsync();
     }
 
+    protected virtual List<VehicleOptions> Vehicles => [new VehicleOptions { Manufacturer = "E2E", SerialNumber = "SIM-1", NodeId = "N1", X = 0, Y = 0, MapId = "M1", Battery = 77 }];
+
     public async Task DisposeAsync()
     {
         await Boot.StopAsync();
@@ -85,7 +87,7 @@ public sealed class EndToEndFixture : IAsyncLifetime
         await Simulator.StopAsync();
     }
 
-    private async Task SeedAsync(int port)
+    protected virtual async Task SeedAsync(int port)
     {
         await using var scope = Provider.CreateAsyncScope();
         var db = scope.ServiceProvider.GetRequiredService<FrameContext>();
@@ -113,7 +115,7 @@ public sealed class EndToEndFixture : IAsyncLifetime
         await db.SaveChangesAsync();
     }
 
-    private static EdgeEntity Edge(int from, int to) => new()
+    protected static EdgeEntity Edge(int from, int to) => new()
     {
         Id = $"E{from}{to}", Code = $"E{from}{to}", EdgeId = $"E{from}{to}", Kind = "Edge", Type = EdgeConst.Type.EdgeBeeline,
         StartNodeId = $"N{from}", EndNodeId = $"N{to}", Length = 1000, MaxSpeed = 1,
@@ -270,5 +272,75 @@ public class EndToEndTests(EndToEndFixture fixture) : IClassFixture<EndToEndFixt
 
         await fixture.Simulator.StartAsync();
         Assert.True(await EndToEndFixture.EventuallyAsync(() => Boot.GetCarReadView("C1") is { Online: true, NodeId: "N1" }));
+    }
+}
+
+/// <summary>
+/// 相向夹具：走廊 N8—N1—N3（双向），N1 旁有避让点 A5（N5）；C1（SIM-1）在 N3，C2（SIM-2）在 N8；避让模版可抢占、优先级更高。
+/// Head-on fixture: a two-way corridor N8—N1—N3 with the avoid point A5 (N5) off N1; C1 (SIM-1) at N3, C2 (SIM-2) at N8; the
+/// Avoid template preempts with a higher priority.
+/// </summary>
+public sealed class HeadOnFixture : EndToEndFixture
+{
+    protected override string Database => "welbezo_headon";
+
+    protected override List<VehicleOptions> Vehicles =>
+    [
+        new() { Manufacturer = "E2E", SerialNumber = "SIM-1", NodeId = "N3", X = 2000, MapId = "M1" },
+        new() { Manufacturer = "E2E", SerialNumber = "SIM-2", NodeId = "N8", X = 0, MapId = "M1" },
+    ];
+
+    protected override async Task SeedAsync(int port)
+    {
+        await using var scope = Provider.CreateAsyncScope();
+        var db = scope.ServiceProvider.GetRequiredService<FrameContext>();
+        db.Set<MapEntity>().Add(new MapEntity { Id = "M1", Code = "M1" });
+        foreach (var (id, x, y) in new[] { (8, 0, 0), (1, 1000, 0), (3, 2000, 0), (5, 1000, 1000) })
+        {
+            db.Set<NodeEntity>().Add(new NodeEntity { Id = $"N{id}", Code = $"N{id}", NodeId = $"N{id}", Kind = "Node", Type = NodeConst.Type.NodeRect });
+            db.Set<NodePositionEntity>().Add(new NodePositionEntity { Id = $"NP{id}", NodeId = $"N{id}", MapId = "M1", X = x, Y = y });
+        }
+        foreach (var (from, to) in new[] { (8, 1), (1, 8), (1, 3), (3, 1), (1, 5), (5, 1) })
+            db.Set<EdgeEntity>().Add(Edge(from, to));
+
+        db.Set<CarTypeEntity>().Add(new CarTypeEntity { Id = "CT1", Code = "CT1", Name = "AGV" });
+        foreach (var (car, node) in new[] { ("C1", "N3"), ("C2", "N8") })
+        {
+            db.Set<CarEntity>().Add(new CarEntity
+            {
+                Id = car, Code = car, Name = car, CarTypeId = "CT1", IpAddress = "127.0.0.1", Port = port, Manufacturer = "E2E", SerialNumber = $"SIM-{car[1]}",
+                CurrNodeId = node, IsNormal = true, ControlType = CarConst.ControlType.Automatic,
+            });
+            db.Set<CarAvoidEntity>().Add(new CarAvoidEntity { Id = $"CA{car}", CarId = car, AvoidId = "A5" });
+        }
+        db.Set<AvoidEntity>().Add(new AvoidEntity { Id = "A5", Code = "A5", NodeId = "N5", State = AvoidConst.State.Normal });
+        db.Set<TaskTemplateEntity>().Add(new TaskTemplateEntity { Id = "TA", Code = "Avoid", Name = "避让", Type = "Avoid", IsPreempt = true, Priority = 100 });
+        db.Set<TaskTemplateProcessEntity>().Add(new TaskTemplateProcessEntity { Id = "TAP", TaskTemplateId = "TA", Code = "P1", NodeId = "N5", Type = "Default" });
+        db.Set<TaskTemplateEntity>().Add(new TaskTemplateEntity { Id = "T1", Code = "GO", Name = "去", CarTypeId = "CT1", Type = "Normal" });
+        db.Set<TaskTemplateProcessEntity>().Add(new TaskTemplateProcessEntity { Id = "TP1", TaskTemplateId = "T1", Code = "P1", NodeId = "N1", Type = "Default" });
+        await db.SaveChangesAsync();
+    }
+}
+
+/// <summary>相向而行、优先级相同的两车：一车避让，两任务都完成 / two cars of equal priority meeting head-on: one avoids, both tasks complete</summary>
+public class HeadOnTests(HeadOnFixture fixture) : IClassFixture<HeadOnFixture>
+{
+    [Fact]
+    public async Task Two_cars_of_equal_priority_meeting_head_on_both_complete_and_never_share_a_node()
+    {
+        var boot = fixture.Boot;
+        Assert.True(await EndToEndFixture.EventuallyAsync(() => boot.GetCarReadView("C1") is { Online: true } && boot.GetCarReadView("C2") is { Online: true }));
+
+        Assert.Equal(1, await boot.TaskInstanceAddAsync("GO", "H-1", carId: "C1", nodes: ["N8"]));
+        Assert.Equal(1, await boot.TaskInstanceAddAsync("GO", "H-2", carId: "C2", nodes: ["N3"]));
+
+        var shared = false;
+        Assert.True(await EndToEndFixture.EventuallyAsync(async () =>
+        {
+            shared |= boot.GetCarReadView("C1")?.NodeId == boot.GetCarReadView("C2")?.NodeId;
+            return await fixture.DbAsync(db => db.Set<TaskInstanceEntity>().CountAsync(item => item.Code.StartsWith("H-") && item.State == "Completed")) == 2;
+        }, 40));
+        Assert.False(shared);
+        Assert.True(await fixture.DbAsync(db => db.Set<TaskInstanceEntity>().AnyAsync(item => item.Type == "Avoid" && item.State == "Completed")));
     }
 }

@@ -147,8 +147,8 @@ internal sealed class TrafficAvoidService
             }
             else
             {
-                var toHasAvoid = TrafficService.CoreService.TryGetAvoid(toCar, _ => 0, out _, out var toRemainingEdges);
-                var fromHasAvoid = TrafficService.CoreService.TryGetAvoid(fromCar, _ => 0, out _, out var fromRemainingEdges);
+                var toHasAvoid = TrafficService.CoreService.TryGetAvoid(TrafficService.CoreService.FindCarByKey(toCar.Id) ?? toCar, _ => 0, out _, out var toRemainingEdges);
+                var fromHasAvoid = TrafficService.CoreService.TryGetAvoid(TrafficService.CoreService.FindCarByKey(fromCar.Id) ?? fromCar, _ => 0, out _, out var fromRemainingEdges);
                 if (!toHasAvoid && !fromHasAvoid)
                     return false;
 
