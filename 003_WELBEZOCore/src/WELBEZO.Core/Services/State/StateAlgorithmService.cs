@@ -7,15 +7,15 @@ using Microsoft.Extensions.Logging;
 
 namespace WELBEZO.Core.Services
 {
-    public delegate bool? TryEnterControlNodeExecuteHandler(Car car, Data.Models.Base.Node node, ref Data.Models.Base.Node result);
-    public delegate bool? TryEnterControlEdgeExecuteHandler(Car car, Data.Models.Base.Edge edge, ref Data.Models.Base.Edge result);
-    public delegate bool? TryEnterControlZoneExecuteHandler(Car car, Data.Models.Base.Zone zone, ref Data.Models.Base.Zone result);
-    public delegate bool? TryEnterNodeExecuteHandler(Car car, Data.Models.Base.Node node, ref Data.Models.Base.Node result, ref List<Data.Models.Base.Zone> zonesResult);
-    public delegate bool? TryEnterEdgeExecuteHandler(Car car, Data.Models.Base.Edge edge, ref Data.Models.Base.Edge result);
-    public delegate bool? TryEnterEdge2ExecuteHandler(Car car, Data.Models.Base.Edge edge, ref Data.Models.Base.Edge result, ref Data.Models.Base.Node startNodeResult, ref Data.Models.Base.Node endNodeResult);
-    public delegate bool? TryLeaveControlNodeExecuteHandler(Car car, Data.Models.Base.Node node, ref Data.Models.Base.Node result);
-    public delegate bool? TryLeaveControlEdgeExecuteHandler(Car car, Data.Models.Base.Edge edge, ref Data.Models.Base.Edge result);
-    public delegate bool? TryLeaveNodeExecuteHandler(Car car, Data.Models.Base.Node node, ref Data.Models.Base.Node result, ref List<Data.Models.Base.Zone> zonesResult);
-    public delegate bool? TryLeaveEdgeExecuteHandler(Car car, Data.Models.Base.Edge edge, ref Data.Models.Base.Edge result);
-    public delegate bool? TryLeaveEdge2ExecuteHandler(Car car, Data.Models.Base.Edge edge, ref Data.Models.Base.Edge result, ref Data.Models.Base.Node startNodeResult, ref Data.Models.Base.Node endNodeResult);
+    public delegate bool? TryEnterControlNodeExecuteHandler(Car car, Node node, ref Node result);
+    public delegate bool? TryEnterControlEdgeExecuteHandler(Car car, Edge edge, ref Edge result);
+    public delegate bool? TryEnterControlZoneExecuteHandler(Car car, Zone zone, ref Zone result);
+    public delegate bool? TryEnterNodeExecuteHandler(Car car, Node node, ref Node result, ref List<Zone> zonesResult);
+    public delegate bool? TryEnterEdgeExecuteHandler(Car car, Edge edge, ref Edge result);
+    public delegate bool? TryEnterEdge2ExecuteHandler(Car car, Edge edge, ref Edge result, ref Node startNodeResult, ref Node endNodeResult);
+    public delegate bool? TryLeaveControlNodeExecuteHandler(Car car, Node node, ref Node result);
+    public delegate bool? TryLeaveControlEdgeExecuteHandler(Car car, Edge edge, ref Edge result);
+    public delegate bool? TryLeaveNodeExecuteHandler(Car car, Node node, ref Node result, ref List<Zone> zonesResult);
+    public delegate bool? TryLeaveEdgeExecuteHandler(Car car, Edge edge, ref Edge result);
+    public delegate bool? TryLeaveEdge2ExecuteHandler(Car car, Edge edge, ref Edge result, ref Node startNodeResult, ref Node endNodeResult);
 }
