@@ -146,6 +146,7 @@ public class EndToEndFixture : IAsyncLifetime
 /// End to end: online and position, a task by template code driven to Completed and stored, a cancelOrder instant action,
 /// offline after the vehicle goes silent.
 /// </summary>
+[Collection("EndToEnd")]
 public class EndToEndTests(EndToEndFixture fixture) : IClassFixture<EndToEndFixture>
 {
     private IBootService Boot => fixture.Boot;
@@ -286,8 +287,8 @@ public sealed class HeadOnFixture : EndToEndFixture
 
     protected override List<VehicleOptions> Vehicles =>
     [
-        new() { Manufacturer = "E2E", SerialNumber = "SIM-1", NodeId = "N3", X = 2000, MapId = "M1" },
-        new() { Manufacturer = "E2E", SerialNumber = "SIM-2", NodeId = "N8", X = 0, MapId = "M1" },
+        new() { Manufacturer = "HEAD", SerialNumber = "SIM-1", NodeId = "N3", X = 2000, MapId = "M1" },
+        new() { Manufacturer = "HEAD", SerialNumber = "SIM-2", NodeId = "N8", X = 0, MapId = "M1" },
     ];
 
     protected override async Task SeedAsync(int port)
@@ -308,7 +309,7 @@ public sealed class HeadOnFixture : EndToEndFixture
         {
             db.Set<CarEntity>().Add(new CarEntity
             {
-                Id = car, Code = car, Name = car, CarTypeId = "CT1", IpAddress = "127.0.0.1", Port = port, Manufacturer = "E2E", SerialNumber = $"SIM-{car[1]}",
+                Id = car, Code = car, Name = car, CarTypeId = "CT1", IpAddress = "127.0.0.1", Port = port, Manufacturer = "HEAD", SerialNumber = $"SIM-{car[1]}",
                 CurrNodeId = node, IsNormal = true, ControlType = CarConst.ControlType.Automatic,
             });
             db.Set<CarAvoidEntity>().Add(new CarAvoidEntity { Id = $"CA{car}", CarId = car, AvoidId = "A5" });
@@ -322,7 +323,11 @@ public sealed class HeadOnFixture : EndToEndFixture
     }
 }
 
-/// <summary>相向而行、优先级相同的两车：一车避让，两任务都完成 / two cars of equal priority meeting head-on: one avoids, both tasks complete</summary>
+/// <summary>
+/// 相向而行、优先级相同的两车：一车避让，两任务都完成（与 EndToEndTests 同一集合，不并行计时）/
+/// two cars of equal priority meeting head-on: one avoids, both tasks complete (one collection with EndToEndTests: no parallel timing)
+/// </summary>
+[Collection("EndToEnd")]
 public class HeadOnTests(HeadOnFixture fixture) : IClassFixture<HeadOnFixture>
 {
     [Fact]
