@@ -196,7 +196,8 @@ public class EndToEndTests(EndToEndFixture fixture) : IClassFixture<EndToEndFixt
 
         Assert.Equal(1, await Boot.TaskInstanceAddAsync("MOVE", "TASK-2", carId: "C1"));
 
-        Assert.True(await EndToEndFixture.EventuallyAsync(() => Boot.GetTaskInstanceReadView("TASK-2") is { State: "Completed", CarId: "C1" }));
+        Assert.True(await EndToEndFixture.EventuallyAsync(() => fixture.DbAsync(db =>
+            db.Set<TaskInstanceEntity>().AnyAsync(item => item.Code == "TASK-2" && item.CarId == "C1" && item.State == "Completed"))));
     }
 
     [Fact]
