@@ -173,11 +173,13 @@ public class EndToEndTests(EndToEndFixture fixture) : IClassFixture<EndToEndFixt
 
         Assert.Equal(1, await Boot.TaskInstanceAddAsync("MOVE", "TASK-1"));
 
-        Assert.True(await EndToEndFixture.EventuallyAsync(() => Boot.GetTaskInstanceReadView("TASK-1") is { State: "Completed" }));
-        var task = Boot.GetTaskInstanceReadView("TASK-1")!;
+        // 完成后运行时会移除它，所以留住这个对象 / the runtime drops it once finished, so keep the object
+        var task = Boot.FindTaskInstanceByKey("TASK-1");
+        Assert.NotNull(task);
+        Assert.True(await EndToEndFixture.EventuallyAsync(() => task.State == "Completed"));
         Assert.Equal("C1", task.CarId);
-        Assert.All(task.Processes, process => Assert.Equal("Completed", process.State));
-        Assert.All(task.Processes.SelectMany(process => process.Actions), action => Assert.Equal("Completed", action.State));
+        Assert.All(task.TaskInstanceProcesses, process => Assert.Equal("Completed", process.State));
+        Assert.All(task.TaskInstanceProcesses.SelectMany(process => process.TaskInstanceActions), action => Assert.Equal("Completed", action.State));
         Assert.Equal((task.Id, "N3"), (fixture.Vehicle.OrderId, fixture.Vehicle.LastNodeId));
         Assert.True(Boot.GetCarReadView("C1") is { NodeId: "N3", X: 2000 });
 
