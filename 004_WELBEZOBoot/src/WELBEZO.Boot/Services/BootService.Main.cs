@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using WELBEZO.Boot.Runtime;
+using HealthSnapshot = WELBEZO.Data.Models.Runtime.Health;
 using WELBEZO.Boot.Services.Archives;
 using WELBEZO.Boot.Services.Cars;
 using WELBEZO.Boot.Services.Commands;

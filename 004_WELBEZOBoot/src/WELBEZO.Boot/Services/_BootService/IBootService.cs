@@ -1,6 +1,7 @@
 using Common.Frame.Dtos.Frame;
 using Common.Frame.Services.Trace.Interfaces;
 using WELBEZO.Boot.Runtime;
+using HealthSnapshot = WELBEZO.Data.Models.Runtime.Health;
 using WELBEZO.Boot.Services.Archives;
 using WELBEZO.Boot.Services.Cars;
 using WELBEZO.Boot.Services.Data.Stores;
