@@ -13,7 +13,9 @@ using WELBEZO.Data.Consts.Data;
 using WELBEZO.Data.Entities.Base;
 using WELBEZO.Data.Entities.Data;
 using WELBEZO.Data.Entities.Flow;
+using WELBEZO.Data.Dtos.Flow;
 using WELBEZO.Data.Dtos.Instant;
+using WELBEZO.Data.Services.Flow.Interfaces;
 using WELBEZO.Tests;
 
 namespace WELBEZO.Boot.Tests;
@@ -227,6 +229,26 @@ public class EndToEndTests(EndToEndFixture fixture) : IClassFixture<EndToEndFixt
         Assert.Equal(1, await Boot.SetTaskInstanceStateAsync(id, "Released"));
         Assert.True(await EndToEndFixture.EventuallyAsync(() => fixture.DbAsync(db =>
             db.Set<TaskInstanceEntity>().AnyAsync(item => item.Code == "TASK-C" && item.State == "Completed"))));
+    }
+
+    [Fact]
+    public async Task A_task_stored_Released_while_the_program_is_stopped_is_completed_after_it_starts_again()
+    {
+        Assert.True(await OnlineAsync());
+        await Boot.StopAsync();
+        var task = new TaskInstanceDto { Code = "TASK-DB", State = "Released", Type = "Normal", TaskTemplateId = "T1", CarTypeId = "CT1" };
+        task.TaskInstanceProcesses = [new TaskInstanceProcessDto { TaskInstanceId = task.Id!, Code = "P1", NodeId = "N3", Type = "Default", State = "Released" }];
+        await using (var scope = fixture.Provider.CreateAsyncScope())
+            await scope.ServiceProvider.GetRequiredService<ITaskInstanceService>().AddAsync(task);
+
+        // 车辆在程序启动后一秒才开始报告 / the vehicle reports only a second after the program starts
+        fixture.Vehicle.IsSilent = true;
+        await Boot.StartAsync();
+        await Task.Delay(1000);
+        fixture.Vehicle.IsSilent = false;
+
+        Assert.True(await EndToEndFixture.EventuallyAsync(() => fixture.DbAsync(db =>
+            db.Set<TaskInstanceEntity>().AnyAsync(item => item.Code == "TASK-DB" && item.State == "Completed"))));
     }
 
     [Fact]

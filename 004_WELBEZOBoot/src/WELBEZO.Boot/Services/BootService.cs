@@ -241,13 +241,17 @@ namespace WELBEZO.Boot.Services
         public async Task<int> CarServiceStopAsync(string carId, CancellationToken cancellationToken = default)
         {
             await WaitForInitializationAsync(cancellationToken).ConfigureAwait(false);
-            return await StopCarServicesSerializedAsync([carId], cancellationToken).ConfigureAwait(false);
+            return await CarServiceStopAsync([carId], cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<int> CarServiceStopAsync(IReadOnlyList<string> carIds, CancellationToken cancellationToken = default)
         {
             await WaitForInitializationAsync(cancellationToken).ConfigureAwait(false);
-            return await StopCarServicesSerializedAsync(carIds, cancellationToken).ConfigureAwait(false);
+            var responseServices = carIds.Select(FindCarService).Select(service => service?.ResponseService).OfType<CarResponseService>().ToList();
+            var count = await StopCarServicesSerializedAsync(carIds, cancellationToken).ConfigureAwait(false);
+            // 停止链路的车辆离线，同车辆超时；程序停止与重载换链不经此处 / these cars go offline, as on a vehicle timeout; the program's stop and a reload's relinking don't pass here
+            responseServices.Where(service => service.CarService.Car.IsOnline).ToList().ForEach(service => service.SetOffline(service.CarService.Car));
+            return count;
         }
 
         public CarService? FindCarServiceByCode(string carCode)

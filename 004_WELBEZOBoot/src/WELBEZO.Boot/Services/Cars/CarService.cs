@@ -131,8 +131,6 @@ public sealed class CarService
         try
         {
             await BootService.UnregisterCarServiceAsync(this, cancellationToken).ConfigureAwait(false);
-            // 链路停止后车辆离线，同车辆超时 / once the link stops the car goes offline, as on a vehicle timeout
-            if (Car.IsOnline && ResponseService is CarResponseService responseService) responseService.SetOffline(Car);
 
             BootService.OnCarServiceRequestEnding(this);
             BootService.OnCarServiceResponseEnding(this);
