@@ -80,6 +80,8 @@ public class EndToEndFixture : IAsyncLifetime
         await Boot.StartAsync();
     }
 
+    protected virtual int NodeCount => 3;
+
     protected virtual List<VehicleOptions> Vehicles => [new VehicleOptions { Manufacturer = "E2E", SerialNumber = "SIM-1", NodeId = "N1", X = 0, Y = 0, MapId = "M1", Battery = 77 }];
 
     public async Task DisposeAsync()
@@ -94,12 +96,12 @@ public class EndToEndFixture : IAsyncLifetime
         await using var scope = Provider.CreateAsyncScope();
         var db = scope.ServiceProvider.GetRequiredService<FrameContext>();
         db.Set<MapEntity>().Add(new MapEntity { Id = "M1", Code = "M1" });
-        for (var i = 1; i <= 3; i++)
+        for (var i = 1; i <= NodeCount; i++)
         {
             db.Set<NodeEntity>().Add(new NodeEntity { Id = $"N{i}", Code = $"N{i}", NodeId = $"N{i}", Kind = "Node", Type = NodeConst.Type.NodeRect });
             db.Set<NodePositionEntity>().Add(new NodePositionEntity { Id = $"NP{i}", NodeId = $"N{i}", MapId = "M1", X = (i - 1) * 1000, Y = 0 });
         }
-        for (var i = 1; i < 3; i++)
+        for (var i = 1; i < NodeCount; i++)
         {
             db.Set<EdgeEntity>().Add(Edge(i, i + 1));
             db.Set<EdgeEntity>().Add(Edge(i + 1, i));
@@ -372,5 +374,50 @@ public class HeadOnTests(HeadOnFixture fixture) : IClassFixture<HeadOnFixture>
         }, 40));
         Assert.False(shared);
         Assert.True(await fixture.DbAsync(db => db.Set<TaskInstanceEntity>().AnyAsync(item => item.Type == "Avoid" && item.State == "Completed")));
+    }
+}
+
+/// <summary>
+/// 走廊夹具：N1…N8（双向），模版 LONG 到 N8 取货、回 N1 放货 / Corridor fixture: N1…N8 both ways; template LONG picks at N8, drops back at N1.
+/// </summary>
+public sealed class CorridorFixture : EndToEndFixture
+{
+    protected override string Database => "welbezo_corridor";
+
+    protected override int NodeCount => 8;
+
+    protected override async Task SeedAsync(int port)
+    {
+        await base.SeedAsync(port);
+        await using var scope = Provider.CreateAsyncScope();
+        var db = scope.ServiceProvider.GetRequiredService<FrameContext>();
+        db.Set<TaskTemplateEntity>().Add(new TaskTemplateEntity { Id = "TL", Code = "LONG", Name = "往返", CarTypeId = "CT1", Type = "Normal" });
+        db.Set<TaskTemplateProcessEntity>().Add(new TaskTemplateProcessEntity { Id = "TL1", TaskTemplateId = "TL", Code = "P1", NodeId = "N8", Type = "Default", SortNumber = 1 });
+        db.Set<TaskTemplateProcessEntity>().Add(new TaskTemplateProcessEntity { Id = "TL2", TaskTemplateId = "TL", Code = "P2", NodeId = "N1", Type = "Default", SortNumber = 2 });
+        db.Set<TaskTemplateActionEntity>().Add(new TaskTemplateActionEntity { Id = "TLA1", TaskTemplateProcessId = "TL1", ActionType = "pick", BlockingType = "HARD" });
+        db.Set<TaskTemplateActionEntity>().Add(new TaskTemplateActionEntity { Id = "TLA2", TaskTemplateProcessId = "TL2", ActionType = "drop", BlockingType = "HARD" });
+        await db.SaveChangesAsync();
+    }
+}
+
+/// <summary>
+/// 任务中重启车辆链路：新链路续接车辆持有的订单，任务完成 / a link restarted during a task goes on with the vehicle's order; the task completes
+/// </summary>
+[Collection("EndToEnd")]
+public class CorridorTests(CorridorFixture fixture) : IClassFixture<CorridorFixture>
+{
+    [Fact]
+    public async Task A_link_restarted_during_a_task_goes_on_with_the_order_the_vehicle_holds_and_the_task_completes()
+    {
+        var boot = fixture.Boot;
+        Assert.True(await EndToEndFixture.EventuallyAsync(() => boot.GetCarReadView("C1") is { Online: true }));
+        Assert.Equal(1, await boot.TaskInstanceAddAsync("LONG", "B-T"));
+        Assert.True(await EndToEndFixture.EventuallyAsync(() => fixture.Vehicle.LastNodeId == "N3"));
+
+        Assert.Equal(1, await boot.CarServiceStopAsync("C1"));
+        Assert.Equal(1, await boot.CarServiceStartAsync("C1"));
+
+        Assert.True(await EndToEndFixture.EventuallyAsync(() => fixture.DbAsync(db =>
+            db.Set<TaskInstanceEntity>().AnyAsync(item => item.Code == "B-T" && item.State == "Completed"))));
     }
 }

@@ -17,6 +17,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using WELBEZO.Data.Consts.Data;
 using WELBEZO.Data.Models.Base;
+using State = WELBEZO.Data.Models.State.State;
 
 namespace WELBEZO.Boot.Services.Cars;
 
@@ -71,7 +72,8 @@ public sealed class CarRequestService(ILogger<CarRequestService>? logger = null)
 
         var plan = CarService.BootService.ReadLock(() => Capture(car));
 
-        if (plan.Order is { } order && BuildOrder(plan, order) is { } orderMessage)
+        // 订单在收到车辆的 state 之后才发 / orders wait for the vehicle's first state
+        if (plan.Order is { } order && session.Read().State is { } state && BuildOrder(plan, order, state) is { } orderMessage)
         {
             session.Prepare("order", JsonSerializer.Serialize(orderMessage, CarSessionService.Json));
             _logger.LogInformation("{Car} order {OrderId}/{OrderUpdateId}: {Nodes} 节点 / nodes",
@@ -187,8 +189,19 @@ public sealed class CarRequestService(ILogger<CarRequestService>? logger = null)
     /// 新任务发新订单（sequenceId 从 0 起，节点偶数、路段奇数）；同一任务从上次已释放的最后节点（拼接节点）起发更新，
     /// 内容未变则不发 / a new order per task; later an update from the stitching node, only when something changed
     /// </summary>
-    private OrderMessage? BuildOrder(RequestPlan plan, OrderPlan order)
+    private OrderMessage? BuildOrder(RequestPlan plan, OrderPlan order, string stateJson)
     {
+        if (order.OrderId != _orderId && JsonSerializer.Deserialize<State>(stateJson, CarSessionService.Json) is { } state && state.OrderId == order.OrderId)
+        {
+            // 任务中链路重启：车辆仍持有本订单，从它报告的 orderUpdateId 与节点续发更新 /
+            // the link restarted during the task: the vehicle still holds the order, so go on from the update id and nodes it reports
+            _orderId = state.OrderId;
+            _orderUpdateId = state.OrderUpdateId;
+            _nodes = [new OrderNode(state.LastNodeId ?? "", state.LastNodeSequenceId, true, null, []),
+                .. state.NodeStates.OrderBy(item => item.SequenceId).Select(item => new OrderNode(item.NodeId, item.SequenceId, item.Released, null, []))];
+            _edges = state.EdgeStates.OrderBy(item => item.SequenceId).Select(item => new OrderEdge(item.EdgeId, item.SequenceId, item.Released, "", "", [])).ToList();
+        }
+
         if (order.OrderId != _orderId)
         {
             _orderId = order.OrderId;
