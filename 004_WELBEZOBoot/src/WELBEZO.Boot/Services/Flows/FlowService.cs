@@ -160,11 +160,11 @@ public class FlowService : IAsyncDisposable
 
         if (car.Battery < minBattery || car.Battery < car.MinBattery)
         {
-            return !atCharge && BootService.TryGetChargeTaskInstance(car, null!, out taskInstance);
+            return !atCharge && BootService.TryGetChargeTaskInstance(car, _ => 0, out taskInstance);
         }
 
         return !BootService.StandbyList.Any(standby => standby.NodeId == car.CurrNodeId)
-            && BootService.TryGetStandbyTaskInstance(car, null!, out taskInstance);
+            && BootService.TryGetStandbyTaskInstance(car, _ => 0, out taskInstance);
     }
 
     /// <summary>
