@@ -70,3 +70,33 @@ public class IdleCarTests(StandbyFixture fixture) : IClassFixture<StandbyFixture
         Assert.True(boot.GetCarReadView("C1") is { NodeId: "N4" });
     }
 }
+
+/// <summary> 重复夹具：同一车队，自己的数据库与厂商 / repeat fixture: the same fleet, a database and manufacturer of its own </summary>
+public sealed class RepeatFixture : StandbyFixture
+{
+    protected override string Database => "welbezo_repeat";
+    protected override string Manufacturer => "REPEAT";
+}
+
+/// <summary>
+/// 同一车辆两次去同一待命点：两条系统任务都入库，之后的任务也照常入库 /
+/// a car sent twice to one standby point: both system tasks are stored, and so is a task added after them
+/// </summary>
+[Collection("EndToEnd")]
+public class RepeatedSystemTaskTests(RepeatFixture fixture) : IClassFixture<RepeatFixture>
+{
+    [Fact]
+    public async Task A_car_making_the_same_system_task_twice_stores_both_and_later_tasks()
+    {
+        Task<bool> CompletedAsync(string code, int count) => EndToEndFixture.EventuallyAsync(() => fixture.DbAsync(async db =>
+            await db.Set<TaskInstanceEntity>().CountAsync(item => item.Code == code && item.State == "Completed") == count));
+
+        Assert.True(await CompletedAsync("C1=>S1", 1));
+        Assert.Equal(1, await fixture.Boot.TaskInstanceAddAsync("MOVE", "GO-1"));
+        Assert.True(await CompletedAsync("GO-1", 1));
+
+        Assert.True(await CompletedAsync("C1=>S1", 2));
+        Assert.Equal(1, await fixture.Boot.TaskInstanceAddAsync("MOVE", "GO-2"));
+        Assert.True(await CompletedAsync("GO-2", 1));
+    }
+}

@@ -43,7 +43,7 @@ namespace WELBEZO.Data.Entities.Flow.Types
             builder.HasOne(e => e.Append).WithMany().HasForeignKey(e => e.AppendId).OnDelete(DeleteBehavior.SetNull);
             builder.HasOne(e => e.Car).WithMany(e => e.TaskInstances).HasForeignKey(e => e.CarId).OnDelete(DeleteBehavior.SetNull);
             builder.HasOne(e => e.CarType).WithMany(e => e.TaskInstances).HasForeignKey(e => e.CarTypeId).OnDelete(DeleteBehavior.SetNull);
-            builder.HasIndex(e => e.Code).IsUnique();
+            builder.HasIndex(e => e.Code);
             builder.HasIndex(e => e.State);
             builder.HasIndex(e => e.CarId);
         }
