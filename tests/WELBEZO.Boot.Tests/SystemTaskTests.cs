@@ -2,10 +2,8 @@ using AgvSimulation;
 using Common.Frame.Contexts;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using WELBEZO.Data.Consts.Base;
 using WELBEZO.Data.Consts.Data;
 using WELBEZO.Data.Dtos.Setting;
-using WELBEZO.Data.Entities.Base;
 using WELBEZO.Data.Entities.Data;
 using WELBEZO.Data.Entities.Flow;
 using WELBEZO.Data.Services.Setting.Interfaces;
@@ -13,15 +11,16 @@ using WELBEZO.Data.Services.Setting.Interfaces;
 namespace WELBEZO.Boot.Tests;
 
 /// <summary>
-/// 待命夹具：端到端车队加 N4，待命点 S1 在 N1、充电点 K1 在 N4，都链接到车 C1（模拟车在 N3、电量 80）；
+/// 待命夹具：端到端车队延到 N4，待命点 S1 在 N1、充电点 K1 在 N4，都链接到车 C1（模拟车在 N3、电量 80）；
 /// 空闲 3 秒即提交系统任务；模版 Standby、Charge 与去 N3 的 MOVE。
-/// Standby fixture: the end-to-end fleet with N4 added, standby point S1 at N1 and charger K1 at N4, both linked to car C1 (the
+/// Standby fixture: the end-to-end fleet extended to N4, standby point S1 at N1 and charger K1 at N4, both linked to car C1 (the
 /// vehicle at N3 with 80 % battery); idle for 3 s the car gets a system task; templates Standby, Charge and MOVE to N3.
 /// </summary>
 public class StandbyFixture : EndToEndFixture
 {
     protected override string Database => "welbezo_standby";
     protected virtual string Manufacturer => "STANDBY";
+    protected override int NodeCount => 4;
 
     protected override List<VehicleOptions> Vehicles => [new() { Manufacturer = Manufacturer, SerialNumber = "SIM-1", NodeId = "N3", X = 2000, MapId = "M1", Battery = 80 }];
 
@@ -32,9 +31,6 @@ public class StandbyFixture : EndToEndFixture
         await scope.ServiceProvider.GetRequiredService<IConfigDataService>().SaveAsync(new ConfigDataDto { CarIdleSecond = "3" });
         var db = scope.ServiceProvider.GetRequiredService<FrameContext>();
         (await db.Set<CarEntity>().FindAsync("C1"))!.Manufacturer = Manufacturer;
-        db.Set<NodeEntity>().Add(new NodeEntity { Id = "N4", Code = "N4", NodeId = "N4", Kind = "Node", Type = NodeConst.Type.NodeRect });
-        db.Set<NodePositionEntity>().Add(new NodePositionEntity { Id = "NP4", NodeId = "N4", MapId = "M1", X = 3000, Y = 0 });
-        db.Set<EdgeEntity>().AddRange(Edge(3, 4), Edge(4, 3));
         db.Set<StandbyEntity>().Add(new StandbyEntity { Id = "S1", Code = "S1", NodeId = "N1", State = StandbyConst.State.Normal });
         db.Set<CarStandbyEntity>().Add(new CarStandbyEntity { Id = "CS1", CarId = "C1", StandbyId = "S1" });
         db.Set<ChargeEntity>().Add(new ChargeEntity { Id = "K1", Code = "K1", NodeId = "N4", State = ChargeConst.State.Normal });

@@ -250,7 +250,7 @@ namespace WELBEZO.Boot.Services
             var responseServices = carIds.Select(FindCarService).Select(service => service?.ResponseService).OfType<CarResponseService>().ToList();
             var count = await StopCarServicesSerializedAsync(carIds, cancellationToken).ConfigureAwait(false);
             // 停止链路的车辆离线，同车辆超时；程序停止与重载换链不经此处 / these cars go offline, as on a vehicle timeout; the program's stop and a reload's relinking don't pass here
-            responseServices.Where(service => service.CarService.Car.IsOnline).ToList().ForEach(service => service.SetOffline(service.CarService.Car));
+            foreach (var service in responseServices.Where(service => service.CarService.Car.IsOnline)) service.SetOffline(service.CarService.Car);
             return count;
         }
 
