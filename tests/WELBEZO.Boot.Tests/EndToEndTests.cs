@@ -37,6 +37,9 @@ public class EndToEndFixture : IAsyncLifetime
 
     public SimulatedVehicle Vehicle => Simulator.Vehicles[0];
 
+    /// <summary> 模拟器日志（收到的订单、完成的动作） / the simulator's log: orders received, actions finished </summary>
+    public System.Collections.Concurrent.ConcurrentQueue<string> Log { get; } = new();
+
     public async Task InitializeAsync()
     {
         int port;
@@ -53,7 +56,7 @@ public class EndToEndFixture : IAsyncLifetime
             Port = port,
             IntervalMilliseconds = 100,
             Vehicles = Vehicles,
-        });
+        }, Log.Enqueue);
         await Simulator.StartAsync();
 
         await using (var connection = new NpgsqlConnection(TestDatabase.ConnectionString("postgres")))
@@ -419,5 +422,30 @@ public class CorridorTests(CorridorFixture fixture) : IClassFixture<CorridorFixt
 
         Assert.True(await EndToEndFixture.EventuallyAsync(() => fixture.DbAsync(db =>
             db.Set<TaskInstanceEntity>().AnyAsync(item => item.Code == "B-T" && item.State == "Completed"))));
+    }
+
+    [Fact]
+    public async Task A_task_that_ends_while_ReloadDataAsync_loads_stays_Completed_and_no_order_goes_out_for_it()
+    {
+        var boot = fixture.Boot;
+        Assert.True(await EndToEndFixture.EventuallyAsync(() => boot.GetCarReadView("C1") is { Online: true, NodeId: "N1" }));
+        Assert.Equal(1, await boot.TaskInstanceAddAsync("MOVE", "B-R"));
+        Assert.True(await EndToEndFixture.EventuallyAsync(() => fixture.Vehicle.LastNodeId == "N3", 30));
+
+        // 末个动作（N3 取货）执行时重载：任务入库为完成后，运行时不再读到它未完成，车辆也不再收到它的订单 /
+        // reload while the last action (pick at N3) runs: once stored Completed, the task never reads unfinished again and gets no order
+        var reload = boot.ReloadDataAsync("test");
+        Assert.True(await EndToEndFixture.EventuallyAsync(() => fixture.DbAsync(db => db.Set<TaskInstanceEntity>().AnyAsync(item => item.Code == "B-R" && item.State == "Completed"))));
+        var ended = fixture.Log.Count;
+        var states = new HashSet<string?>();
+        for (var i = 0; i < 200 || !reload.IsCompleted; i++)
+        {
+            states.Add(boot.GetTaskInstanceReadView("B-R")?.State);
+            await Task.Delay(10);
+        }
+
+        Assert.Subset(new HashSet<string?> { null, "Completed" }, states);
+        Assert.Equal("Completed", await fixture.DbAsync(db => db.Set<TaskInstanceEntity>().Where(item => item.Code == "B-R").Select(item => item.State).SingleAsync()));
+        Assert.DoesNotContain(fixture.Log.Skip(ended), line => line.Contains($"order {fixture.Vehicle.OrderId}/"));
     }
 }

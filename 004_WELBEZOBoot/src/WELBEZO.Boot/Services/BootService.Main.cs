@@ -384,6 +384,17 @@ public partial class BootService : CoreService, IBootService
         scheduler.Upsert(CreateLoopJob("boot:update", "更新", RuntimeJobKind.Other, UpdateDueTime, _updateService.ExecuteAsync));
     }
 
+    /// <summary> 加入或更新四个循环作业与各车辆服务的作业 / Upserts the four loop jobs and every car service's jobs </summary>
+    private void UpsertRuntimeJobs(RuntimeScheduler scheduler)
+    {
+        UpsertLoopJobs(scheduler);
+        foreach (var service in CarServices)
+        {
+            scheduler.Upsert(service.CreateRequestJob());
+            scheduler.Upsert(service.CreateResponseJob());
+        }
+    }
+
     private static async Task RemoveLoopJobsAsync(RuntimeScheduler scheduler)
     {
         foreach (var id in new[] { "boot:archive", "boot:traffic", "boot:flow", "boot:update" })
@@ -462,7 +473,8 @@ public partial class BootService : CoreService, IBootService
     }
 
     /// <summary>
-    /// 重载：先排空未写入的运行时增量，再从数据库装载运行时数据，最后按前后状态启停车辆服务
+    /// 重载：先排空未写入的运行时增量，再从数据库装载运行时数据，最后按前后状态启停车辆服务；
+    /// 排空前停下循环与车辆作业，运行时到装载完成都不再变化，之后重新加入作业
     /// </summary>
     private async Task<int> ReloadDataCoreAsync(string reason, CancellationToken cancellationToken)
     {
@@ -473,6 +485,12 @@ public partial class BootService : CoreService, IBootService
         _lastReloadReason = reason;
         try
         {
+            if (_scheduler is { } scheduler)
+            {
+                await RemoveLoopJobsAsync(scheduler).ConfigureAwait(false);
+                await StopCarRuntimesAsync(CarServices, CancellationToken.None).ConfigureAwait(false);
+            }
+
             using (var drain = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
             {
                 drain.CancelAfter(DataStoreStopDrainTimeoutMilliseconds);
@@ -504,6 +522,7 @@ public partial class BootService : CoreService, IBootService
         }
         finally
         {
+            if (_scheduler is { } scheduler) UpsertRuntimeJobs(scheduler);
             Interlocked.Exchange(ref _lastReloadDurationMs, (long)Stopwatch.GetElapsedTime(startedAt).TotalMilliseconds);
             Interlocked.Exchange(ref _reloadRunning, 0);
         }
@@ -534,14 +553,7 @@ public partial class BootService : CoreService, IBootService
         await ReloadConfigAsync(nameof(AcceptRuntimeChangesAsync), cancellationToken).ConfigureAwait(false);
 
         // 按当前间隔重新登记循环与车辆作业
-        var scheduler = _scheduler;
-        if (scheduler == null) return;
-        UpsertLoopJobs(scheduler);
-        foreach (var service in CarServices)
-        {
-            scheduler.Upsert(service.CreateRequestJob());
-            scheduler.Upsert(service.CreateResponseJob());
-        }
+        if (_scheduler is { } scheduler) UpsertRuntimeJobs(scheduler);
     }
 
     /// <inheritdoc />
