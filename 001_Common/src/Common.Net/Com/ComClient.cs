@@ -328,6 +328,10 @@ public class ComClient : IDisposable
 
                     OnReaded(this, data);
                 }
+                catch (TimeoutException)
+                {
+                    continue;
+                }
                 catch
                 {
                     Close();
@@ -363,6 +367,10 @@ public class ComClient : IDisposable
                     }
 
                     OnReaded(this, data);
+                }
+                catch (TimeoutException)
+                {
+                    continue;
                 }
                 catch
                 {
