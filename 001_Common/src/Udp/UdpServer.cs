@@ -457,7 +457,13 @@ namespace Common.Net.Udp
             try
             {
                 var receiveBuffer = new byte[ReceiveBufferSize];
-                var res = await Server!.ReceiveFromAsync(receiveBuffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0))
+                using var cts = new CancellationTokenSource();
+                if (ReceiveTimeout > 0)
+                {
+                    cts.CancelAfter(ReceiveTimeout);
+                }
+
+                var res = await Server!.ReceiveFromAsync(receiveBuffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0), cts.Token)
                     .ConfigureAwait(false);
                 byte[]? result = CreateReceived(receiveBuffer, res.ReceivedBytes);
                 if (result == null)
