@@ -76,7 +76,7 @@ public class PageTests
         ]);
         sql = SqlHelper.ParserOrders(sql, [new Order { Field = "weight", Sequence = OrderSequence.DESC }, new Order { Field = "code" }]);
 
-        Assert.Equal("SELECT * FROM (SELECT * FROM (SELECT * FROM item) WHERE weight BETWEEN 1 AND 9 OR name LIKE '%o''h%' AND 1=0) ORDER BY weight DESC,code ASC", sql);
+        Assert.Equal("SELECT * FROM (SELECT * FROM (SELECT * FROM item) WHERE weight BETWEEN '1' AND '9' OR name LIKE '%o''h%' AND 1=0) ORDER BY weight DESC,code ASC", sql);
         Assert.Equal("q", SqlHelper.ParserWheres("q", []));
         Assert.Throws<ArgumentNullException>(() => SqlHelper.ParseWhereOperator(new Where { Field = null!, Value = "1" }));
     }

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using Common.NETCore;
 using Common.Service.Pager.Models;
 
@@ -55,23 +56,23 @@ public static class SqlHelper
         switch (where.Operator)
         {
             case WhereOperator.Equal:
-                return $"{where.Field} = {where.Value}";
+                return $"{SafeField(where.Field)} = {QuoteValue(where.Value)}";
             case WhereOperator.NotEqual:
-                return $"{where.Field} != {where.Value}";
+                return $"{SafeField(where.Field)} != {QuoteValue(where.Value)}";
             case WhereOperator.Greater:
-                return $"{where.Field} > {where.Value}";
+                return $"{SafeField(where.Field)} > {QuoteValue(where.Value)}";
             case WhereOperator.GreaterEqual:
-                return $"{where.Field} >= {where.Value}";
+                return $"{SafeField(where.Field)} >= {QuoteValue(where.Value)}";
             case WhereOperator.Less:
-                return $"{where.Field} < {where.Value}";
+                return $"{SafeField(where.Field)} < {QuoteValue(where.Value)}";
             case WhereOperator.LessEqual:
-                return $"{where.Field} <= {where.Value}";
+                return $"{SafeField(where.Field)} <= {QuoteValue(where.Value)}";
             case WhereOperator.Contains:
-                return $"{where.Field} LIKE '%{EscapeLikeValue(where.Value)}%'";
+                return $"{SafeField(where.Field)} LIKE '%{EscapeLikeValue(where.Value)}%'";
             case WhereOperator.StartsWith:
-                return $"{where.Field} LIKE '{EscapeLikeValue(where.Value)}%'";
+                return $"{SafeField(where.Field)} LIKE '{EscapeLikeValue(where.Value)}%'";
             case WhereOperator.EndsWith:
-                return $"{where.Field} LIKE '%{EscapeLikeValue(where.Value)}'";
+                return $"{SafeField(where.Field)} LIKE '%{EscapeLikeValue(where.Value)}'";
             case WhereOperator.In:
             {
                 var tokens = SplitValues(where.Value);
@@ -80,7 +81,7 @@ public static class SqlHelper
                     return "1=0";
                 }
 
-                return $"{where.Field} IN ({string.Join(", ", tokens)})";
+                return $"{SafeField(where.Field)} IN ({string.Join(", ", tokens.Select(QuoteValue))})";
             }
             case WhereOperator.NotIn:
             {
@@ -90,7 +91,7 @@ public static class SqlHelper
                     return "1=1";
                 }
 
-                return $"{where.Field} NOT IN ({string.Join(", ", tokens)})";
+                return $"{SafeField(where.Field)} NOT IN ({string.Join(", ", tokens.Select(QuoteValue))})";
             }
             case WhereOperator.Between:
             {
@@ -100,7 +101,7 @@ public static class SqlHelper
                     throw new NotImplementedException("Between 参数错误");
                 }
 
-                return $"{where.Field} BETWEEN {tokens[0]} AND {tokens[1]}";
+                return $"{SafeField(where.Field)} BETWEEN {QuoteValue(tokens[0])} AND {QuoteValue(tokens[1])}";
             }
             default:
                 throw new NotImplementedException("不支持此操作");
@@ -131,9 +132,9 @@ public static class SqlHelper
         switch (order.Sequence)
         {
             case OrderSequence.ASC:
-                return $"{order.Field} ASC";
+                return $"{SafeField(order.Field)} ASC";
             case OrderSequence.DESC:
-                return $"{order.Field} DESC";
+                return $"{SafeField(order.Field)} DESC";
             default:
                 throw new NotImplementedException("不支持此操作");
         }
@@ -147,5 +148,22 @@ public static class SqlHelper
     private static string EscapeLikeValue(string value)
     {
         return value.Replace("'", "''");
+    }
+
+    private static readonly Regex FieldPattern = new(@"^[\w.$#]+\z");
+
+    private static string SafeField(string field)
+    {
+        if (field == null || !FieldPattern.IsMatch(field))
+        {
+            throw new ArgumentException("Invalid field name", nameof(field));
+        }
+
+        return field;
+    }
+
+    private static string QuoteValue(string value)
+    {
+        return $"'{value.Replace("'", "''")}'";
     }
 }
