@@ -104,6 +104,11 @@ public class AuditInterceptor : SaveChangesInterceptor
 
         foreach (var change in changes)
         {
+            if (change.State is not (EntityState.Added or EntityState.Modified))
+            {
+                continue;
+            }
+
             var audit = change.Entity;
 
             audit.UpdateAt = now;
