@@ -461,7 +461,7 @@ public partial class CoreService(
         }
 
         result = null;
-        return false;
+        return true;
     }
 
     #endregion TaskInstance
