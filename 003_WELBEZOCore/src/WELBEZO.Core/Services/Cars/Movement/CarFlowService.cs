@@ -184,6 +184,8 @@ internal sealed class CarFlowService
         {
             RestoreTraversedRouteNoLock(car);
             SetCarNext(car);
+            car.EndNode = endNode;
+            car.EndNodeId = endNode.Id;
             return true;
         }
 
