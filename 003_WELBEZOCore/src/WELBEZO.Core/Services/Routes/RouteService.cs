@@ -611,7 +611,7 @@ namespace WELBEZO.Core.Services.Routes
                 foreach (var edge in route)
                 {
                     if (edge == null ||
-                        context.EdgeById.TryGetValue(edge.Id, out var currentEdge) && !ReferenceEquals(currentEdge, edge) ||
+                        !context.EdgeById.TryGetValue(edge.Id, out var currentEdge) || !ReferenceEquals(currentEdge, edge) ||
                         edge.StartNodeId != currentNode.Id || !ReferenceEquals(edge.StartNode, currentNode) ||
                         !context.NodeById.TryGetValue(edge.EndNodeId, out var nextNode) ||
                         !ReferenceEquals(edge.EndNode, nextNode) ||
