@@ -168,7 +168,11 @@ internal sealed class TrafficService
                 continue;
             }
 
-            if (TrafficAvoidService.TryExecuteTrafficAvoidCycle(cycle, out var avoidCar, out var task) && task is not null)
+            if (throttle && cycle.Any(traffic => IsThrottled(traffic, now)))
+            {
+                skipped++;
+            }
+            else if (TrafficAvoidService.TryExecuteTrafficAvoidCycle(cycle, out var avoidCar, out var task) && task is not null)
             {
                 result.Add(task);
                 if (throttle && avoidCar is not null)
@@ -251,6 +255,13 @@ internal sealed class TrafficService
         var waited = (now - (traffic.StartTime ?? traffic.CreateAt)).TotalMilliseconds;
         return waited >= fromOptions.UnilateralAvoidWaitMilliseconds
             && _unilateralAttempts.GetValueOrDefault(traffic.Id) < fromOptions.UnilateralAvoidRepeatCount;
+    }
+
+    private bool IsThrottled(CarTraffic traffic, DateTime now)
+    {
+        return _carCooldowns.TryGetValue(traffic.FromCarId, out var fromUntil) && fromUntil > now
+            || _carCooldowns.TryGetValue(traffic.ToCarId, out var toUntil) && toUntil > now
+            || _pairRetries.TryGetValue(GetPairKey(traffic), out var retryAt) && retryAt > now;
     }
 
     /// <summary>
