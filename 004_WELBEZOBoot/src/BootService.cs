@@ -289,7 +289,7 @@ public partial class BootService
         return 0;
     if (IsCoreLockHeld || (CommandService?.IsExecuting ?? false))
     {
-      using var flow = ExecutionContext.IsFlowSuppressed() ? new AsyncFlowControl() : ExecutionContext.SuppressFlow();
+      using var flow = ExecutionContext.IsFlowSuppressed() ? (AsyncFlowControl?)null : ExecutionContext.SuppressFlow();
       _ = Task.Run(() => SubmitTaskAsync(dto, key));
     }
     else
