@@ -159,7 +159,7 @@ public static partial class ServiceExtension
                 Name = AppSqliteConst.DefaultUsername,
                 TrueName = "系统超级管理员",
                 Password = bcryptPassword,
-                PasswordDisplay = AppSqliteConst.DefaultPassword
+                PasswordDisplay = string.Empty
             });
         }
 
