@@ -88,7 +88,7 @@ namespace WELBEZO.Data.Dtos.Factsheet
         /// <summary>
         /// 描述只能包含下划线、数字、字母或空格！
         /// </summary>
-        public double Description { get; set; }
+        public string? Description { get; set; }
 
         #region 导航属性
 
