@@ -62,7 +62,7 @@ public class CarEntityType : AuditEntityType<CarEntity>
         builder.HasOne(e => e.CarType)
                .WithMany(e => e.Cars)
                .HasForeignKey(e => e.CarTypeId)
-               .OnDelete(DeleteBehavior.SetNull);
+               .OnDelete(DeleteBehavior.Restrict);
         builder.HasOne(e => e.PrevNode)
                .WithMany(e => e.CarPrevNodes)
                .HasForeignKey(e => e.PrevNodeId)
