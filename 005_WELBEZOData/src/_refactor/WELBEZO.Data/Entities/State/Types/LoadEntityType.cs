@@ -34,7 +34,7 @@ namespace WELBEZO.Data.Entities.State.Types
         .OnDelete(DeleteBehavior.Cascade);
 
       builder.HasIndex(p => p.StateId);
-      builder.HasIndex(p => p.LoadId).IsUnique();
+      builder.HasIndex(p => p.LoadId);
     }
   }
 }
