@@ -109,7 +109,7 @@ public class LoadSetEntity : AuditEntity
     /// <summary>
     /// 描述
     /// </summary>
-    public double Description { get; set; }
+    public string? Description { get; set; }
 
     //Navigation properties:
     public virtual LoadSpecificationEntity? LoadSpecification { get; set; }

@@ -68,7 +68,7 @@ public class LoadSetEntityType : Common.Service.Entities.Types.AuditEntityType<L
             .HasColumnType("float8");
         builder.Property(e => e.Description)
             .HasColumnName("description")
-            .HasColumnType("float8");
+            .HasColumnType("text");
 
         // Relationships
         builder.HasOne(e => e.LoadSpecification).WithMany(e => e.LoadSets).HasForeignKey(e => e.LoadSpecificationId).OnDelete(DeleteBehavior.Cascade);
