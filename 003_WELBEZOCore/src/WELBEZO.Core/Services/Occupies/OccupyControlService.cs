@@ -289,7 +289,7 @@ internal sealed class OccupyControlService(OccupyService occupyService) {
         _pendingCars.TryRemove(car.Id, out _);
         return false;
       }
-      using var flowControl = ExecutionContext.IsFlowSuppressed() ? default : ExecutionContext.SuppressFlow();
+      using var flowControl = ExecutionContext.IsFlowSuppressed() ? (AsyncFlowControl?)null : ExecutionContext.SuppressFlow();
       var result = Task.Run(() => {
         try {
           var defaultResult = false;
