@@ -493,7 +493,13 @@ namespace Common.Net.Udp
             {
                 var receiveBuffer = new byte[ReceiveBufferSize];
                 var buffer = receiveBuffer;
-                int received = await Client!.ReceiveAsync(receiveBuffer, SocketFlags.None)
+                using var cts = new CancellationTokenSource();
+                if (ReceiveTimeout > 0)
+                {
+                    cts.CancelAfter(ReceiveTimeout);
+                }
+
+                int received = await Client!.ReceiveAsync(receiveBuffer, SocketFlags.None, cts.Token)
                     .ConfigureAwait(false);
                 byte[]? result = CreateReceived(buffer, received);
                 if (result == null)

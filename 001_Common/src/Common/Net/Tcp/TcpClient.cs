@@ -385,7 +385,8 @@ namespace Common.Net.Tcp
             try
             {
                 var receiveBuffer = new byte[ReceiveBufferSize];
-                var result = await ReceivePacketAsync(receiveBuffer).ConfigureAwait(false);
+                var result = await ReceivePacketAsync(receiveBuffer)
+                    .WaitAsync(TimeSpan.FromMilliseconds(ReceiveTimeout > 0 ? ReceiveTimeout : -1)).ConfigureAwait(false);
                 if (result == null)
                 {
                     await DisconnectAsync().ConfigureAwait(false);
