@@ -87,6 +87,13 @@ public class NetTests
         Assert.Equal("ping", Encoding.ASCII.GetString(data));
         Assert.Equal(client.Client!.LocalEndPoint, from);
         Assert.Equal("pong", Encoding.ASCII.GetString(reply!));
+
+        // 对端不应答时按 ReceiveTimeout 结束而非一直等待 / a peer that never answers ends the call at ReceiveTimeout instead of waiting forever
+        using var mute = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        using var asking = new UdpClient { RemoteEndPoint = mute.Client.LocalEndPoint!, ReceiveTimeout = 200 };
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => asking.SendAndReceiveAsync([1]).WaitAsync(Timeout));
+        server.ReceiveTimeout = 200;
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => server.SendAndReceiveAsync([1], mute.Client.LocalEndPoint!).WaitAsync(Timeout));
     }
 
     [Fact]
@@ -183,7 +190,7 @@ public class NetTests
                 await Task.Delay(20);
             }
 
-            using var reader = new ComClient { PortName = $"{name}-a", BaudRate = 115200 };
+            using var reader = new ComClient { PortName = $"{name}-a", BaudRate = 115200, ReadTimeout = 100 };
             using var writer = new ComClient { PortName = $"{name}-b", BaudRate = 115200 };
             var chunks = new ConcurrentQueue<byte[]>();
             var all = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -193,6 +200,8 @@ public class NetTests
                 if (chunks.Sum(chunk => chunk.Length) >= 4) all.TrySetResult();
             };
             reader.OpenAndRead();
+            // 线路空闲超过 ReadTimeout 不关闭串口 / a line idle longer than ReadTimeout keeps the port open
+            await Task.Delay(300);
 
             Assert.True(writer.Write([0xAA, 0x01, 0x02, 0x55]));
             await all.Task.WaitAsync(Timeout);

@@ -57,13 +57,16 @@ public class InterceptorTests : IClassFixture<InterceptorDatabase>
     public void Failed_save_clears_the_change_tracker()
     {
         using var context = _db.CreateContext();
-        context.Add(new ItemEntity { Code = "DUP" });
+        var saved = new ItemEntity { Code = "DUP", Remark = "kept" };
+        context.Add(saved);
         context.SaveChanges();
 
         context.Add(new ItemEntity { Code = "DUP" });
         Assert.Throws<DbUpdateException>(() => context.SaveChanges());
 
         Assert.Empty(context.ChangeTracker.Entries());
+        // 未改动的实体不记失败信息 / an unchanged entity does not take the failure's message
+        Assert.Equal("kept", saved.Remark);
         Assert.Equal(1, context.Set<ItemEntity>().Count());
     }
 }
