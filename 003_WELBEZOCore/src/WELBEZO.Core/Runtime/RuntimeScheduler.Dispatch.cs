@@ -23,82 +23,82 @@ public sealed partial class RuntimeScheduler : IAsyncDisposable
 
     private void ExecuteDispatchTick(long tick)
     {
-        var m_startTimestamp = Stopwatch.GetTimestamp();
+        var startTimestamp = Stopwatch.GetTimestamp();
         DrainCommands(tick);
         DrainIsolationRetries(tick);
-        var m_Slot = _wheelSlots[(int)(tick & _wheelMask)];
-        var m_DueCount = m_Slot.Count;
-        _heartbeatMetrics.RecordDue(m_DueCount);
-        if (m_DueCount == 0)
+        var slot = _wheelSlots[(int)(tick & _wheelMask)];
+        var dueCount = slot.Count;
+        _heartbeatMetrics.RecordDue(dueCount);
+        if (dueCount == 0)
         {
             TrimIdleBuffer(_requeueBuffer, 0);
             TrimIdleBuffer(_normalDueBuffer, 0);
-            RecordTickElapsed(m_startTimestamp);
+            RecordTickElapsed(startTimestamp);
             TryLogHeartbeat(tick);
             return;
         }
 
-        var m_DispatchState = new DispatchTickState(tick, m_startTimestamp);
+        var dispatchState = new DispatchTickState(tick, startTimestamp);
         _requeueBuffer.Clear();
-        _requeueBuffer.EnsureCapacity(m_DueCount);
-        _normalDueBuffer.EnsureCapacity(m_DueCount);
+        _requeueBuffer.EnsureCapacity(dueCount);
+        _normalDueBuffer.EnsureCapacity(dueCount);
         try
         {
-            for (var index = 0; index < m_DueCount; index++)
+            for (var index = 0; index < dueCount; index++)
             {
-                var m_Job = m_Slot[index];
-                if (!m_Job.Job.IsCritical)
+                var job = slot[index];
+                if (!job.Job.IsCritical)
                 {
-                    _normalDueBuffer.Add(m_Job);
+                    _normalDueBuffer.Add(job);
                 }
             }
 
-            var m_NormalIndex = 0;
-            var m_CriticalSinceNormal = 0;
-            for (var index = 0; index < m_DueCount; index++)
+            var normalIndex = 0;
+            var criticalSinceNormal = 0;
+            for (var index = 0; index < dueCount; index++)
             {
-                var m_Job = m_Slot[index];
-                if (!m_Job.Job.IsCritical)
+                var job = slot[index];
+                if (!job.Job.IsCritical)
                 {
                     continue;
                 }
 
-                ProcessDueJob(m_Job, ref m_DispatchState, _requeueBuffer);
-                if (++m_CriticalSinceNormal == 16)
+                ProcessDueJob(job, ref dispatchState, _requeueBuffer);
+                if (++criticalSinceNormal == 16)
                 {
-                    m_CriticalSinceNormal = 0;
-                    if (m_NormalIndex < _normalDueBuffer.Count)
+                    criticalSinceNormal = 0;
+                    if (normalIndex < _normalDueBuffer.Count)
                     {
-                        ProcessDueJob(_normalDueBuffer[m_NormalIndex++], ref m_DispatchState, _requeueBuffer);
+                        ProcessDueJob(_normalDueBuffer[normalIndex++], ref dispatchState, _requeueBuffer);
                     }
                 }
             }
 
-            for (; m_NormalIndex < _normalDueBuffer.Count; m_NormalIndex++)
+            for (; normalIndex < _normalDueBuffer.Count; normalIndex++)
             {
-                ProcessDueJob(_normalDueBuffer[m_NormalIndex], ref m_DispatchState, _requeueBuffer);
+                ProcessDueJob(_normalDueBuffer[normalIndex], ref dispatchState, _requeueBuffer);
             }
         }
         finally
         {
             _normalDueBuffer.Clear();
-            TrimIdleBuffer(_normalDueBuffer, m_DispatchState.DispatchedCount + m_DispatchState.DeferredCount);
-            m_Slot.Clear();
+            TrimIdleBuffer(_normalDueBuffer, dispatchState.DispatchedCount + dispatchState.DeferredCount);
+            slot.Clear();
         }
 
         RequeueBatch(_requeueBuffer);
-        TrimIdleBuffer(_requeueBuffer, m_DispatchState.DispatchedCount + m_DispatchState.DeferredCount);
-        RecordTickElapsed(m_startTimestamp);
-        CompleteDispatchTick(tick, m_DueCount, m_DispatchState);
+        TrimIdleBuffer(_requeueBuffer, dispatchState.DispatchedCount + dispatchState.DeferredCount);
+        RecordTickElapsed(startTimestamp);
+        CompleteDispatchTick(tick, dueCount, dispatchState);
     }
 
     private void RetryIsolation(RuntimeShardItem item)
     {
-        var m_Job = item.ScheduledJob;
+        var job = item.ScheduledJob;
         if (
-            !m_Job.IsCanceled
+            !job.IsCanceled
             && Volatile.Read(in _isStarted) != 0
-            && Interlocked.Exchange(ref m_Job.IsolationRetryQueued, 1) == 0
+            && Interlocked.Exchange(ref job.IsolationRetryQueued, 1) == 0
         )
         {
             _isolationRetries.Enqueue(item);
@@ -107,30 +107,30 @@ public sealed partial class RuntimeScheduler : IAsyncDisposable
 
     private void DrainIsolationRetries(long tick)
     {
-        var m_Drained = 0;
-        while (m_Drained < _options.MaxDispatchPerTick && _isolationRetries.TryDequeue(out var m_RetryJob))
+        var drained = 0;
+        while (drained < _options.MaxDispatchPerTick && _isolationRetries.TryDequeue(out var retryJob))
         {
-            var m_retryDue = m_RetryJob.ScheduledJob;
-            Volatile.Write(ref m_retryDue.IsolationRetryQueued, 0);
+            var retryDue = retryJob.ScheduledJob;
+            Volatile.Write(ref retryDue.IsolationRetryQueued, 0);
 
             if (
-                !m_retryDue.IsCanceled
-                && _jobMap.TryGetValue(m_retryDue.Job.Id, out var m_CurrentJob)
-                && ReferenceEquals(m_CurrentJob, m_retryDue)
-                && m_retryDue.NextTick > tick
-                && m_retryDue.DueTick == m_RetryJob.DueTick + m_retryDue.IntervalTick
+                !retryDue.IsCanceled
+                && _jobMap.TryGetValue(retryDue.Job.Id, out var currentJob)
+                && ReferenceEquals(currentJob, retryDue)
+                && retryDue.NextTick > tick
+                && retryDue.DueTick == retryJob.DueTick + retryDue.IntervalTick
             )
             {
-                RemoveScheduledJobNoLock(m_retryDue);
-                if (m_retryDue.DueTick > tick)
+                RemoveScheduledJobNoLock(retryDue);
+                if (retryDue.DueTick > tick)
                 {
-                    m_retryDue.DueTick -= m_retryDue.IntervalTick;
+                    retryDue.DueTick -= retryDue.IntervalTick;
                 }
-                m_retryDue.NextTick = tick;
-                _wheelSlots[(int)(tick & _wheelMask)].Add(m_retryDue);
+                retryDue.NextTick = tick;
+                _wheelSlots[(int)(tick & _wheelMask)].Add(retryDue);
             }
 
-            m_Drained++;
+            drained++;
         }
     }
 
@@ -148,9 +148,9 @@ public sealed partial class RuntimeScheduler : IAsyncDisposable
                 return false;
             }
 
-            if (_pendingCommands.TryGetValue(command.JobId, out var m_PreviousCommand))
+            if (_pendingCommands.TryGetValue(command.JobId, out var previousCommand))
             {
-                m_PreviousCommand.Applied?.TrySetResult(false);
+                previousCommand.Applied?.TrySetResult(false);
                 _heartbeatMetrics.RecordCommandCoalesced();
             }
 
@@ -169,9 +169,9 @@ public sealed partial class RuntimeScheduler : IAsyncDisposable
     {
         if (Volatile.Read(in _primaryCommandReadsSinceOverflow) >= 16)
         {
-            while (_overflowCommandKeys.TryDequeue(out var m_OverflowKey))
+            while (_overflowCommandKeys.TryDequeue(out var overflowKey))
             {
-                if (!TryAcceptCommandKey(m_OverflowKey, true, out jobId))
+                if (!TryAcceptCommandKey(overflowKey, true, out jobId))
                 {
                     continue;
                 }
@@ -183,15 +183,15 @@ public sealed partial class RuntimeScheduler : IAsyncDisposable
             Interlocked.Exchange(ref _primaryCommandReadsSinceOverflow, 0);
         }
 
-        if (_commandKeysChannel.Reader.TryRead(out var m_PrimaryKey))
+        if (_commandKeysChannel.Reader.TryRead(out var primaryKey))
         {
             Interlocked.Increment(ref _primaryCommandReadsSinceOverflow);
-            return TryAcceptCommandKey(m_PrimaryKey, false, out jobId);
+            return TryAcceptCommandKey(primaryKey, false, out jobId);
         }
 
-        while (_overflowCommandKeys.TryDequeue(out var m_FallbackKey))
+        while (_overflowCommandKeys.TryDequeue(out var fallbackKey))
         {
-            if (!TryAcceptCommandKey(m_FallbackKey, true, out jobId))
+            if (!TryAcceptCommandKey(fallbackKey, true, out jobId))
             {
                 continue;
             }
@@ -241,11 +241,11 @@ public sealed partial class RuntimeScheduler : IAsyncDisposable
             return true;
         }
 
-        var m_TotalQueueLength = Interlocked.Increment(ref _overflowCommandCount);
-        var m_OverflowNodeCount = Interlocked.Increment(ref _overflowCommandNodeCount);
+        var totalQueueLength = Interlocked.Increment(ref _overflowCommandCount);
+        var overflowNodeCount = Interlocked.Increment(ref _overflowCommandNodeCount);
         if (
-            m_TotalQueueLength > _options.CommandOverflowQueueCapacity
-            || m_OverflowNodeCount > _options.CommandOverflowQueueCapacity
+            totalQueueLength > _options.CommandOverflowQueueCapacity
+            || overflowNodeCount > _options.CommandOverflowQueueCapacity
         )
         {
             if (_overflowCommandSet.TryRemove(jobId, out _))
@@ -273,24 +273,24 @@ public sealed partial class RuntimeScheduler : IAsyncDisposable
                 {
                     return;
                 }
-                if (_jobMap.TryGetValue(command.Job.Id, out var m_existing))
+                if (_jobMap.TryGetValue(command.Job.Id, out var existing))
                 {
-                    m_existing.CancelWithLogging(_logger);
-                    RemoveScheduledJobNoLock(m_existing);
+                    existing.CancelWithLogging(_logger);
+                    RemoveScheduledJobNoLock(existing);
                 }
                 else
                 {
                     Interlocked.Increment(ref _activeJobCount);
                 }
 
-                var m_scheduledJob = new ScheduledRuntimeJob(
+                var scheduledJob = new ScheduledRuntimeJob(
                     command.Job,
                     _options.TickMilliseconds,
                     tick,
                     _shards.Length
                 );
-                _jobMap[command.Job.Id] = m_scheduledJob;
-                _wheelSlots[(int)(m_scheduledJob.NextTick & _wheelMask)].Add(m_scheduledJob);
+                _jobMap[command.Job.Id] = scheduledJob;
+                _wheelSlots[(int)(scheduledJob.NextTick & _wheelMask)].Add(scheduledJob);
                 break;
             case RuntimeCommandType.Remove:
                 RemoveJobNoLock(command.JobId);
@@ -300,42 +300,42 @@ public sealed partial class RuntimeScheduler : IAsyncDisposable
 
     private void RebaseOverdueJobs(long targetTick)
     {
-        List<ScheduledRuntimeJob>? m_DueBuffer = null;
+        List<ScheduledRuntimeJob>? dueBuffer = null;
         for (var slotIndex = 0; slotIndex < _wheelSlots.Length; slotIndex++)
         {
-            var m_Slot = _wheelSlots[slotIndex];
+            var slot = _wheelSlots[slotIndex];
             var deferred = 0;
-            for (var index = 0; index < m_Slot.Count; index++)
+            for (var index = 0; index < slot.Count; index++)
             {
-                var m_ScheduledJob = m_Slot[index];
-                if (!m_ScheduledJob.IsCanceled && m_ScheduledJob.NextTick <= targetTick)
+                var scheduledJob = slot[index];
+                if (!scheduledJob.IsCanceled && scheduledJob.NextTick <= targetTick)
                 {
-                    var m_OverdueTicks = (ulong)(targetTick - m_ScheduledJob.DueTick);
-                    var m_PhaseRemainder = (
-                        m_ScheduledJob.IntervalTick - (long)(m_OverdueTicks % (ulong)(long)m_ScheduledJob.IntervalTick)
-                    ) % m_ScheduledJob.IntervalTick;
-                    m_ScheduledJob.NextTick = AddTicks(
+                    var overdueTicks = (ulong)(targetTick - scheduledJob.DueTick);
+                    var phaseRemainder = (
+                        scheduledJob.IntervalTick - (long)(overdueTicks % (ulong)(long)scheduledJob.IntervalTick)
+                    ) % scheduledJob.IntervalTick;
+                    scheduledJob.NextTick = AddTicks(
                         targetTick,
-                        Math.Min(m_PhaseRemainder, (long)Math.Max(1, WheelRestartDelayMilliseconds / _options.TickMilliseconds))
+                        Math.Min(phaseRemainder, (long)Math.Max(1, WheelRestartDelayMilliseconds / _options.TickMilliseconds))
                     );
-                    (m_DueBuffer ??= []).Add(m_ScheduledJob);
+                    (dueBuffer ??= []).Add(scheduledJob);
                     continue;
                 }
 
-                m_Slot[deferred++] = m_ScheduledJob;
+                slot[deferred++] = scheduledJob;
             }
 
-            m_Slot.RemoveRange(deferred, m_Slot.Count - deferred);
+            slot.RemoveRange(deferred, slot.Count - deferred);
         }
 
-        if (m_DueBuffer == null)
+        if (dueBuffer == null)
         {
             return;
         }
 
-        foreach (var m_DueScheduledJob in m_DueBuffer)
+        foreach (var dueScheduledJob in dueBuffer)
         {
-            _wheelSlots[(int)(m_DueScheduledJob.NextTick & _wheelMask)].Add(m_DueScheduledJob);
+            _wheelSlots[(int)(dueScheduledJob.NextTick & _wheelMask)].Add(dueScheduledJob);
         }
     }
 
@@ -346,25 +346,25 @@ public sealed partial class RuntimeScheduler : IAsyncDisposable
             return;
         }
 
-        if (_jobMap.Remove(jobId, out var m_job))
+        if (_jobMap.Remove(jobId, out var job))
         {
-            m_job.CancelWithLogging(_logger);
-            RemoveScheduledJobNoLock(m_job);
+            job.CancelWithLogging(_logger);
+            RemoveScheduledJobNoLock(job);
             TryDecrement(ref _activeJobCount);
         }
     }
 
     private void RemoveScheduledJobNoLock(ScheduledRuntimeJob job)
     {
-        var m_Slot = _wheelSlots[(int)(job.NextTick & _wheelMask)];
-        for (var index = m_Slot.Count - 1; index >= 0; index--)
+        var slot = _wheelSlots[(int)(job.NextTick & _wheelMask)];
+        for (var index = slot.Count - 1; index >= 0; index--)
         {
-            if (!ReferenceEquals(m_Slot[index], job))
+            if (!ReferenceEquals(slot[index], job))
             {
                 continue;
             }
 
-            m_Slot.RemoveAt(index);
+            slot.RemoveAt(index);
             return;
         }
     }
@@ -384,10 +384,10 @@ public sealed partial class RuntimeScheduler : IAsyncDisposable
 
     private void RecordTickElapsed(long startTimestamp)
     {
-        var m_Elapsed = GetElapsedMilliseconds(startTimestamp);
-        Interlocked.Exchange(ref _lastTickElapsedMilliseconds, m_Elapsed);
-        UpdateMax(ref _maxTickElapsedMilliseconds, m_Elapsed);
-        _heartbeatMetrics.RecordTickElapsed(m_Elapsed, Math.Max(_options.TickMilliseconds, _options.DispatchBudgetMillisecondsPerTick));
+        var elapsed = GetElapsedMilliseconds(startTimestamp);
+        Interlocked.Exchange(ref _lastTickElapsedMilliseconds, elapsed);
+        UpdateMax(ref _maxTickElapsedMilliseconds, elapsed);
+        _heartbeatMetrics.RecordTickElapsed(elapsed, Math.Max(_options.TickMilliseconds, _options.DispatchBudgetMillisecondsPerTick));
     }
 
     private void CompleteDispatchTick(long tick, int dueCount, DispatchTickState dispatchState)
@@ -446,10 +446,10 @@ public sealed partial class RuntimeScheduler : IAsyncDisposable
             var dispatchLagMilliseconds = 0;
             if (dispatchState.Tick > job.DueTick)
             {
-                var m_LagTicks = (ulong)(dispatchState.Tick - job.DueTick);
-                dispatchLagMilliseconds = m_LagTicks >= (ulong)(int.MaxValue / _options.TickMilliseconds)
+                var lagTicks = (ulong)(dispatchState.Tick - job.DueTick);
+                dispatchLagMilliseconds = lagTicks >= (ulong)(int.MaxValue / _options.TickMilliseconds)
                     ? int.MaxValue
-                    : (int)m_LagTicks * _options.TickMilliseconds;
+                    : (int)lagTicks * _options.TickMilliseconds;
             }
 
             var enqueuedAt = Stopwatch.GetTimestamp();
@@ -468,8 +468,8 @@ public sealed partial class RuntimeScheduler : IAsyncDisposable
                 return;
             }
 
-            var m_OverdueTicks = (ulong)(dispatchState.Tick - job.DueTick);
-            job.DueTick = job.NextTick = dispatchState.Tick + job.IntervalTick - (long)(m_OverdueTicks % (ulong)(long)job.IntervalTick);
+            var overdueTicks = (ulong)(dispatchState.Tick - job.DueTick);
+            job.DueTick = job.NextTick = dispatchState.Tick + job.IntervalTick - (long)(overdueTicks % (ulong)(long)job.IntervalTick);
             requeueJobs.Add(job);
         }
         catch (Exception ex)
