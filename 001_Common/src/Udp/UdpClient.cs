@@ -421,10 +421,9 @@ namespace Common.Net.Udp
                 {
                     try
                     {
-                        var buffer = receiveBuffer;
                         int received = await Client!.ReceiveAsync(receiveBuffer, SocketFlags.None)
                             .ConfigureAwait(false);
-                        byte[]? data = CreateReceived(buffer, received);
+                        byte[]? data = CreateReceived(receiveBuffer, received);
                         if (data == null)
                         {
                             continue;
@@ -492,7 +491,6 @@ namespace Common.Net.Udp
             try
             {
                 var receiveBuffer = new byte[ReceiveBufferSize];
-                var buffer = receiveBuffer;
                 using var cts = new CancellationTokenSource();
                 if (ReceiveTimeout > 0)
                 {
@@ -501,7 +499,7 @@ namespace Common.Net.Udp
 
                 int received = await Client!.ReceiveAsync(receiveBuffer, SocketFlags.None, cts.Token)
                     .ConfigureAwait(false);
-                byte[]? result = CreateReceived(buffer, received);
+                byte[]? result = CreateReceived(receiveBuffer, received);
                 if (result == null)
                 {
                     return null;

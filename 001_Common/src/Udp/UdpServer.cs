@@ -202,13 +202,13 @@ namespace Common.Net.Udp
         /// </summary>
         public void Stop()
         {
-            var waid = IsRunning;
+            var wasRunning = IsRunning;
 
             IsRunning = false;
 
             Server?.SafeClose();
 
-            if (waid)
+            if (wasRunning)
             {
                 OnStopped(this);
             }
