@@ -1,5 +1,5 @@
 // 全局引用 / project-wide usings: the entity and EntityType files under Entities.Order and Entities.State
-// (Projects/… and Backend/source/…) name AuditEntity, AuditEntityType<>, EntityTypeBuilder<> and DeleteBehavior without usings.
+// (Entities/Order/… and Entities/State/…) name AuditEntity, AuditEntityType<>, EntityTypeBuilder<> and DeleteBehavior without usings.
 global using Common.Service.Entities;
 global using Common.Service.Entities.Types;
 global using Microsoft.EntityFrameworkCore;
