@@ -168,7 +168,7 @@ internal sealed class TrafficService
                 continue;
             }
 
-            if (throttle && cycle.Any(traffic => IsThrottled(traffic, now)))
+            if (throttle && cycle.Any(traffic => IsThrottled(traffic.FromCarId, traffic.ToCarId, GetPairKey(traffic), now)))
             {
                 skipped++;
             }
@@ -242,9 +242,7 @@ internal sealed class TrafficService
     /// </summary>
     private bool CanDecide(CarTraffic traffic, string pairKey, Car fromCar, Car toCar, TrafficAvoidOptions fromOptions, TrafficAvoidOptions toOptions, DateTime now)
     {
-        if (_carCooldowns.TryGetValue(fromCar.Id, out var fromUntil) && fromUntil > now
-            || _carCooldowns.TryGetValue(toCar.Id, out var toUntil) && toUntil > now
-            || _pairRetries.TryGetValue(pairKey, out var retryAt) && retryAt > now)
+        if (IsThrottled(fromCar.Id, toCar.Id, pairKey, now))
         {
             return false;
         }
@@ -257,11 +255,11 @@ internal sealed class TrafficService
             && _unilateralAttempts.GetValueOrDefault(traffic.Id) < fromOptions.UnilateralAvoidRepeatCount;
     }
 
-    private bool IsThrottled(CarTraffic traffic, DateTime now)
+    private bool IsThrottled(string fromCarId, string toCarId, string pairKey, DateTime now)
     {
-        return _carCooldowns.TryGetValue(traffic.FromCarId, out var fromUntil) && fromUntil > now
-            || _carCooldowns.TryGetValue(traffic.ToCarId, out var toUntil) && toUntil > now
-            || _pairRetries.TryGetValue(GetPairKey(traffic), out var retryAt) && retryAt > now;
+        return _carCooldowns.TryGetValue(fromCarId, out var fromUntil) && fromUntil > now
+            || _carCooldowns.TryGetValue(toCarId, out var toUntil) && toUntil > now
+            || _pairRetries.TryGetValue(pairKey, out var retryAt) && retryAt > now;
     }
 
     /// <summary>
