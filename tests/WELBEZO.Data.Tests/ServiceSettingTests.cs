@@ -1,8 +1,11 @@
+using Common.Frame.Contexts;
 using FluentValidation;
 using WELBEZO.Data.Dtos.Connection;
 using WELBEZO.Data.Dtos.Factsheet;
 using WELBEZO.Data.Dtos.Setting;
 using WELBEZO.Data.Dtos.State;
+using WELBEZO.Data.Entities.Factsheet;
+using WELBEZO.Data.Entities.Order;
 using WELBEZO.Data.Services.Connection.Interfaces;
 using WELBEZO.Data.Services.Factsheet.Interfaces;
 using WELBEZO.Data.Services.Setting.Interfaces;
@@ -18,7 +21,7 @@ public class ServiceSettingTests(ServiceDatabase db)
     public void Factsheet_connection_and_state_of_a_car_are_stored()
     {
         var car = ServiceDataTests.AddCar(db, "S1");
-        Assert.Equal(1, db.Use<IFactsheetService, int>(s => s.Add(new FactsheetDto { CarId = car.Id!, Manufacturer = "ACME", SerialNumber = "S1" })));
+        Assert.Equal(2, db.Use<IFactsheetService, int>(s => s.Add(new FactsheetDto { CarId = car.Id!, Manufacturer = "ACME", SerialNumber = "S1", LocalizationParameters = new() { FactsheetId = "", Description = "2D lidar" } })));
         Assert.Equal(1, db.Use<IStateService, int>(s => s.Add(new StateDto { CarId = car.Id!, Manufacturer = "ACME", SerialNumber = "S1", Driving = true })));
         var connection = new ConnectionDto { CarId = car.Id!, Manufacturer = "ACME", SerialNumber = "S1", ConnectionState = "ONLINE" };
         Assert.Equal(1, db.Use<IConnectionService, int>(s => s.Add(connection)));
@@ -28,6 +31,15 @@ public class ServiceSettingTests(ServiceDatabase db)
         Assert.Equal("ACME", db.Use<IFactsheetService, string>(s => s.ToList(e => e.CarId == car.Id).Single().Manufacturer));
         Assert.Equal("OFFLINE", db.Use<IConnectionService, string>(s => s.FirstOrDefault(connection.Id!).ConnectionState));
         Assert.True(db.Use<IStateService, bool>(s => s.ToList(e => e.CarId == car.Id).Single().Driving));
+        Assert.Equal("2D lidar", db.Use<FrameContext, string?>(c => c.Set<LocalizationParametersEntity>().Single(e => e.Factsheet!.CarId == car.Id).Description));
+
+        // 两个订单经过同一地图节点与边 / two orders pass the same map node and edge
+        OrderEntity Order()
+        {
+            var node = new NodeEntity { Kind = "Map", Type = "Normal", Code = "N1", NodeId = "N1" };
+            return new() { CarId = car.Id!, ZoneSetId = "", Nodes = [node], Edges = [new() { Kind = "Map", Type = "Line", Code = "E1", EdgeId = "E1", StartNodeId = node.Id!, EndNodeId = node.Id! }] };
+        }
+        Assert.Equal(6, db.Use<FrameContext, int>(c => { c.AddRange(Order(), Order()); return c.SaveChanges(); }));
     }
 
     [Fact]

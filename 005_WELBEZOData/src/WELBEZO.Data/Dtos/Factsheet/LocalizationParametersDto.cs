@@ -9,7 +9,7 @@ namespace WELBEZO.Data.Dtos.Factsheet
         /// <summary>
         /// 定位方法的详细说明
         /// </summary>
-        public int Description { get; set; }
+        public string? Description { get; set; }
 
         #region 导航属性
 

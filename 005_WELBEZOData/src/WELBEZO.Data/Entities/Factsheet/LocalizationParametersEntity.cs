@@ -6,7 +6,7 @@ public class LocalizationParametersEntity : AuditEntity
 {
     public required string FactsheetId { get; set; }
 
-    public int Description { get; set; }
+    public string? Description { get; set; }
 
     //Navigation properties:
     public virtual FactsheetEntity? Factsheet { get; set; }

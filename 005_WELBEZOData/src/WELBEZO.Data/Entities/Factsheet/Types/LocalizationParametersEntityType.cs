@@ -15,7 +15,7 @@ public class LocalizationParametersEntityType : AuditEntityType<LocalizationPara
         builder.ToTable("factsheet_localization_parameters");
 
         builder.Property(e => e.FactsheetId).HasColumnName("factsheet_id").HasColumnType("varchar(50)").IsRequired();
-        builder.Property(e => e.Description).HasColumnName("description").HasColumnType("int4");
+        builder.Property(e => e.Description).HasColumnName("description").HasColumnType("text");
 
         builder.HasIndex(e => e.FactsheetId).IsUnique();
     }

@@ -142,8 +142,8 @@ public class EdgeEntityType : AuditEntityType<EdgeEntity>
         // Actions - handled by ActionEntity
 
         // Additional indexes
-        builder.HasIndex(p => p.Code).IsUnique();
-        builder.HasIndex(p => p.EdgeId).IsUnique();
+        builder.HasIndex(p => p.Code);
+        builder.HasIndex(p => p.EdgeId);
         builder.HasIndex(p => p.SequenceId);
         builder.HasIndex(p => p.StartNodeId);
         builder.HasIndex(p => p.EndNodeId);

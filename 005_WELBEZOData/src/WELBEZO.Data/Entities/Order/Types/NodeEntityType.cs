@@ -65,7 +65,7 @@ public class NodeEntityType : AuditEntityType<NodeEntity>
             .OnDelete(DeleteBehavior.Cascade);
 
         // Additional indexes
-        builder.HasIndex(p => p.Code).IsUnique();
-        builder.HasIndex(p => p.NodeId).IsUnique();
+        builder.HasIndex(p => p.Code);
+        builder.HasIndex(p => p.NodeId);
     }
 }
